@@ -1,0 +1,27 @@
+namespace ObraRen.Editors
+{
+    using System.Windows.Controls;
+    using System.Windows;
+
+    public partial class ClauseBlockView : UserControl
+    {
+        public ClauseBlockView()
+        {
+            this.InitializeComponent();
+            
+            this.DataContextChanged += new DependencyPropertyChangedEventHandler(ClauseBlockView_DataContextChanged);            
+        }
+
+        /// <summary>
+        /// Gives a clause block with no condition an empty term expression as soon as it is bound,
+        /// so the condition editor always has a model object to show and edit.
+        /// </summary>
+        private void ClauseBlockView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            QL.ClauseBlock clauseBlock = (QL.ClauseBlock)this.DataContext;
+            
+            if (clauseBlock.Condition == null)
+                clauseBlock.Condition = new QExp.TermExpression();
+        }
+    }
+}

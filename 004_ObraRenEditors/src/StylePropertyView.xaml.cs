@@ -1,0 +1,46 @@
+namespace ObraRen.Editors
+{
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Linq;
+    using Evvidor.Editors;
+    using QLS;
+    using Validators;
+    using Evvidor.Editors.Text;
+
+    public partial class StylePropertyView : UserControl
+    {
+        public StylePropertyView()
+        {
+            this.InitializeComponent();
+            
+            this.DataContextChanged += new DependencyPropertyChangedEventHandler(StylePropertyView_DataContextChanged);            
+        }
+
+        /// <summary>
+        /// A style property with no value gets an empty term expression when bound, so its value
+        /// editor always has an expression to show.
+        /// </summary>
+        private void StylePropertyView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            var styleProperty = (StyleProperty)this.DataContext;
+
+            if (styleProperty.Value == null)
+                styleProperty.Value = new QExp.TermExpression();
+        }
+
+        /// <summary>
+        /// Offers the predefined values for the current key as keywords; a key without predefined
+        /// values adds no suggestions.
+        /// </summary>
+        private void Value_PopulateCompletion(object sender, PopulateCompletionEventArgs e)
+        {
+            var key = ((StyleProperty)this.DataContext).Key;
+
+            if (PredefinedStyleProperties.Properties.ContainsKey(key))
+            {
+                PredefinedStyleProperties.Properties[key].Values.ToList().ForEach(V => e.Collection.Add(new CompletionItem { Name= V, Type= CompletionItem.ItemType.Keyword, Description = V}));
+            }
+        }
+    }
+}

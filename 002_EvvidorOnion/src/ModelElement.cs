@@ -73,8 +73,8 @@ namespace Evvidor.Onion
         {
             using (var np = new MemoryStream())
             {
-                Serializer.Serialize(np, this);
-                using (var dp = new MemoryStream(np.GetBuffer()))
+                Serializer.NonGeneric.Serialize(np, this);
+                using (var dp = new MemoryStream(np.ToArray()))
                 {
                     return Serializer.Deserialize<T>(dp);
                 }
@@ -83,7 +83,7 @@ namespace Evvidor.Onion
 
         public ModelElement Clone()
         {
-            var cloneMethod = GetType().GetMethod("Clone");
+            var cloneMethod = GetType().GetMethod("Clone", 1, Type.EmptyTypes);
             var finalMethod = cloneMethod.MakeGenericMethod(GetType());
             var o = finalMethod.Invoke(this, null) as ModelElement;
             return o;
@@ -101,7 +101,7 @@ namespace Evvidor.Onion
 
         public ModelElement Copy()
         {
-            var copyMethod = GetType().GetMethod("Copy");
+            var copyMethod = GetType().GetMethod("Copy", 1, Type.EmptyTypes);
             var finalMethod = copyMethod.MakeGenericMethod(GetType());
             var o = finalMethod.Invoke(this, null) as ModelElement;
             return o;

@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 using System.Text;
 using Evvidor.Onion;
 using Evvidor.Onion.Validation;
-using Evvidor.Onion.Restrictions;
 using YamlDotNet.RepresentationModel;
 namespace ObraRen.QExp
 {

@@ -9,14 +9,11 @@ using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using ObraRen.QExp;
 using ProtoBuf;
-using Newtonsoft.Json;
-using ObraRen.Extensions;
 using YamlDotNet.RepresentationModel;
 using YamlDotNet.RepresentationModel.Serialization;
 using System.Linq;
 using System.CodeDom.Compiler;
 using System.IO;
-using ObraRen.UI;
 
 namespace ObraRen.QL{
 	[Serializable]

@@ -10,7 +10,6 @@ using Evvidor.Onion;
 using Evvidor.Onion.Validation;
 using ProtoBuf;
 using YamlDotNet.RepresentationModel;
-using Newtonsoft.Json;
 using System.Text;
 
 using ObraRen.QLS;

@@ -1,5 +1,4 @@
 using Evvidor.Onion;
-using Evvidor.Onion.Ott;
 using Evvidor.Onion.Parsing;
 namespace ObraRen.QExp {
 	/// <summary>

@@ -5,47 +5,6 @@ namespace ObraRen.QExp {
     using System.IO;
 
 
-    internal enum EQExpPeg {
-_ExpressionMain_ = 0,
-_Expression_ = 10,
-_TernaryExpression_ = 20,
-_Expression2_ = 30,
-_UnaryExpression_ = 40,
-_BinaryExpression_ = 50,
-_BasicExpression_ = 60,
-_ParentesisExpression_ = 70,
-_NumberExpression_ = 80,
-_LiteralExpression_ = 90,
-_BooleanLiteralExpression_ = 100,
-_Term_ = 110,
-_UnaryOperator_ = 120,
-_Operator_ = 130,
-_Number_ = 140,
-_ID_ = 150,
-_GT_ = 160,
-_LT_ = 170,
-_GTE_ = 180,
-_LTE_ = 190,
-_EQ_ = 200,
-_NEQ_ = 210,
-_NOT_ = 220,
-_BOOL_KEYWORD_ = 230,
-_TRUE_ = 240,
-_FALSE_ = 250,
-_PLUS_ = 260,
-_MINUS_ = 270,
-_DIVIDE_ = 280,
-_MULTIPLY_ = 290,
-_LPAREN_ = 300,
-_RPAREN_ = 310,
-_QUOTE_ = 320,
-_TERNARYOP_ = 330,
-_COLON_ = 340,
-_SEMI_ = 350,
-_STRING_CONTENT_ = 360,
-_STRING_LITERAL_ = 370,
-_expect_file_end_ = 380,
-    }
 
     internal class QExpPeg : Evvidor.Onion.Parsing.PegCharParser {
 
@@ -232,8 +191,9 @@ _expect_file_end_ = 380,
 
         public bool Operator() {
             return this.TreeNT(130, delegate () {
-                // Alternatives are tried in order, and the first match wins.
-                return this.PLUS() || this.MINUS() || this.DIVIDE() || this.MULTIPLY() || this.GT() || this.LT() || this.GTE() || this.LTE() || this.EQ() || this.NEQ();
+                // Alternatives are tried in order, and the first match wins; two-character
+                // operators come before their one-character prefixes.
+                return this.PLUS() || this.MINUS() || this.DIVIDE() || this.MULTIPLY() || this.GTE() || this.LTE() || this.GT() || this.LT() || this.EQ() || this.NEQ();
             });
         }
 

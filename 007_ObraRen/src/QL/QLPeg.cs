@@ -1,6 +1,5 @@
 using System;
 using Evvidor.Onion;
-using Evvidor.Onion.Ott;
 using Evvidor.Onion.Parsing;
 namespace ObraRen.QL {
     /// <summary>

@@ -296,12 +296,12 @@ public bool UnaryOperator()
 }
 
 /// <summary>
-/// [Rule 210] Operator = PLUS | MINUS | DIVIDE | MULTIPLY | GT | LT | GTE | LTE | EQ | NEQ
+/// [Rule 210] Operator = PLUS | MINUS | DIVIDE | MULTIPLY | GTE | LTE | GT | LT | EQ | NEQ
 /// </summary>
 public bool Operator()
 {
     return TreeNT((int)EQLSPeg.Operator, () =>
-        (PLUS() || MINUS() || DIVIDE() || MULTIPLY() || GT() || LT() || GTE() || LTE() || EQ() || NEQ()));
+        (PLUS() || MINUS() || DIVIDE() || MULTIPLY() || GTE() || LTE() || GT() || LT() || EQ() || NEQ()));
 }
 
 /// <summary>

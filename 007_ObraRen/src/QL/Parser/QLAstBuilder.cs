@@ -1,6 +1,5 @@
 using ObraRen.QExp;
 using Evvidor.Onion;
-using Evvidor.Onion.Collections;
 using Evvidor.Onion.Parsing;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,4 @@
 using System.Linq;
-using ObraRen.Models.QLS;
-using ObraRen.Models.QLS.Types.Abstracts;
-using ObraRen.Models.QLS.Types.Helpers;
 using Evvidor.Onion.Parsing;
 using Evvidor.Onion.Validation;
 using System.IO;
@@ -139,6 +136,7 @@ namespace ObraRen.QLS.Parser
                 .Replace("<<LBRACKET>>", "'{'")
                 .Replace("<<RBRACKET>>", "'}'")
                 .Replace("<<IF>>", "'if'")
+                .Replace("<<Expression>>", "expression")
             ;
         }
     }

@@ -374,6 +374,13 @@ namespace ObraRen.Validators
                 boolLiteralExpression.Type = "boolean";
                 return boolLiteralExpression.Type;
             }
+
+            var parentesisExpression = modelElement as ParentesisExpression;
+            if (parentesisExpression != null)
+            {
+                parentesisExpression.Type = BuildTypeFor(parentesisExpression.InnerExpression, symTable);
+                return parentesisExpression.Type;
+            }
             throw new ApplicationException("Unimplemented case for:" + modelElement.GetType());
         }
 
@@ -393,12 +400,12 @@ namespace ObraRen.Validators
 
 
         /// <summary>
-        /// A question with no type text gets the "missing" error; type text that maps to Unknown
+        /// A question with no type text gets the "missing" error; type text that maps to None
         /// gets the "unsupported" error.
         /// </summary>
         private bool CheckValidQuestionType(Question question)
         {
-            if (question.QuestionType==QuestionType.Unknown && string.IsNullOrEmpty(question.Type))
+            if (question.QuestionType==QuestionType.None && string.IsNullOrEmpty(question.Type))
             {
                 _errorReporter.ReportError(ErrorType.Error, string.Format("Type is missing in question {0}.", question.Name), question, question.Name);
                 return false;
@@ -412,7 +419,7 @@ namespace ObraRen.Validators
                 case QuestionType.Money:
                 case QuestionType.String:
                     return true;
-                case QuestionType.Unknown:
+                case QuestionType.None:
                     _errorReporter.ReportError(ErrorType.Error, string.Format("{0} is an invalid/unsupported type in question {1}."
                                                         , question.Type, question.Name), question, question.Name);
                     return false;

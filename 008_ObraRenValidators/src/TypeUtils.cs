@@ -364,34 +364,31 @@ namespace ObraRen.Validators
          
             switch (type)
             {
-                case QuestionType.boolean:
+                case QuestionType.Boolean:
                     if ("radio".Equals(controlValue) ||
                         "combobox".Equals(controlValue) ||
                         "checkbox".Equals(controlValue))
                         return true;
                     else
                         return false;
-                case QuestionType.money:
-                case QuestionType.decimalType:
-                case QuestionType.date:
+                case QuestionType.Money:
+                case QuestionType.Decimal:
+                case QuestionType.Date:
                     if ("text".Equals(controlValue))
                         return true;
                     else
                         return false;
-                case QuestionType.integer:
+                case QuestionType.Integer:
                     if ("text".Equals(controlValue))
                         return true;
                     else
                         return false;
-                case QuestionType.@string:
+                case QuestionType.String:
                     if ("text".Equals(controlValue) ||
                         "textarea".Equals(controlValue))
                         return true;
                     else
                         return false;
-                // A note takes no input control, so every value is rejected.
-                case QuestionType.note:
-                    return false;
                 default:
                     return false;                
             }
@@ -399,28 +396,24 @@ namespace ObraRen.Validators
         }
 
         /// <summary>
-        /// Every type except boolean defaults to "text", including note, even though
-        /// IsControlValidForType accepts no control for a note.
+        /// Every type except boolean defaults to "text".
         /// </summary>
         internal static string GetDefaultControlForType(QuestionType questionType)
         {
             switch (questionType)
             {
-                case QuestionType.boolean:
+                case QuestionType.Boolean:
                     return "checkbox";
 
-                case QuestionType.money:
-                case QuestionType.decimalType:
-                case QuestionType.date:
+                case QuestionType.Money:
+                case QuestionType.Decimal:
+                case QuestionType.Date:
                     return "text";
 
-                case QuestionType.integer:
+                case QuestionType.Integer:
                     return "text";
 
-                case QuestionType.@string:
-                    return "text";
-
-                case QuestionType.note:
+                case QuestionType.String:
                     return "text";
 
                 default:

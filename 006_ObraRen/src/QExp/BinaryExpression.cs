@@ -531,9 +531,8 @@ namespace ObraRen.QExp
 		public static BinaryExpression EssentialDeserializeString(string payload)
 		{
 			var model = Expression.DeserializeModelItems(payload);
-			// Single throws unless the payload holds exactly one BinaryExpression. A payload with
-			// nested binary expressions therefore fails here.
-			var found = model.Values.Where( it => it.Element is BinaryExpression).Single();
+			// The root is the first record written.
+			var found = model.Values.Where( it => it.Element is BinaryExpression).First();
 			// Left and Right are stored as ids, so references are resolved against the whole
 			// parsed set before the element is returned.
 			return ResolveEssentialReferencesForBinaryExpression(found.SerializationId,model);

@@ -557,9 +557,8 @@ namespace ObraRen.QExp
     public static BooleanLiteralExpression EssentialDeserializeString(string payload)
     {
       var dict = Expression.DeserializeModelItems(payload);
-      // Single throws unless the payload holds exactly one BooleanLiteralExpression. Zero or
-      // several such items fail.
-      var selected = dict.Values.Where(it => it.Element is BooleanLiteralExpression).Single();
+      // The root is the first record written.
+      var selected = dict.Values.Where(it => it.Element is BooleanLiteralExpression).First();
       return Expression.ResolveEssentialReferencesForBooleanLiteralExpression(selected.SerializationId, dict);
     }
 

@@ -438,12 +438,12 @@ namespace ObraRen.QExp {
 		}
 
 		/// <summary>
-		/// Parses every item into a table keyed by serial id, picks the Expression entry with
-		/// Single, and links its children from that table.
+		/// Parses every item into a table keyed by serial id, takes the first record written as
+		/// the root, and links its children from that table.
 		/// </summary>
 		public static Expression EssentialDeserializeString(string payload) {
 			var dic = DeserializeModelItems(payload);
-			var hook = dic.Values.Where(it => it.Element is Expression).Single();
+			var hook = dic.Values.Where(it => it.Element is Expression).First();
 			return ResolveEssentialReferencesForExpression(hook.SerializationId, dic);
 		}		
 

@@ -634,9 +634,8 @@ namespace ObraRen.QExp
 		{
 			var itemsAsDictionary = Expression.DeserializeModelItems(payload);
 			
-            // Single throws when the payload holds no LiteralExpression or more than one, and that
-            // exception reaches the caller or DeserializeFile's error reporter.
-            var item = itemsAsDictionary.Values.Where(it => it.Element is LiteralExpression).Single();
+            // The root is the first record written.
+            var item = itemsAsDictionary.Values.Where(it => it.Element is LiteralExpression).First();
 			return Expression.ResolveEssentialReferencesForLiteralExpression (item.SerializationId, itemsAsDictionary);
 		}
 

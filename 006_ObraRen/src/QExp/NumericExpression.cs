@@ -428,9 +428,8 @@ namespace ObraRen.QExp
 		public static new NumericExpression EssentialDeserializeString(string payload)
 		{
 			var nodeHelperItems = Expression.DeserializeModelItems(payload);
-			// Single throws unless the payload holds exactly one NumericExpression item, both when
-			// there is none and when there are several.
-			var root = nodeHelperItems.Values.Where(it => it.Element is NumericExpression).Single();
+			// The root is the first record written.
+			var root = nodeHelperItems.Values.Where(it => it.Element is NumericExpression).First();
 	        return ResolveEssentialReferencesForNumericExpression(root.SerializationId, nodeHelperItems);
 		}		
 

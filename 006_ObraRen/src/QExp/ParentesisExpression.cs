@@ -596,9 +596,8 @@ namespace ObraRen.QExp
 		public static ParentesisExpression EssentialDeserializeString(string payload)
 		{
 			var items = Expression.DeserializeModelItems(payload);
-			// Single() requires exactly one ParentesisExpression item in the payload. Zero items,
-			// or several (for example a nested parenthesis), throw InvalidOperationException.
-			var rootItem = items.Values.Where(it => it.Element is ParentesisExpression).Single();
+			// The root is the first record written.
+			var rootItem = items.Values.Where(it => it.Element is ParentesisExpression).First();
 
 			// References between items are resolved starting from the root's serialization id, so
 			// InnerExpression is rebuilt as an object rather than left as an id.

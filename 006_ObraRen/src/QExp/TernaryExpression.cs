@@ -686,9 +686,8 @@ namespace ObraRen.QExp
 		public static TernaryExpression EssentialDeserializeString(string payload)
 		{
 			var modelItemDic = DeserializeModelItems(payload);
-			// Single throws unless exactly one TernaryExpression is in the payload; nested
-			// ternaries in the same payload make loading fail.
-			var trueClassType = modelItemDic.Values.Where(it => it.Element as TernaryExpression != null).Single();
+			// The root is the first record written.
+			var trueClassType = modelItemDic.Values.Where(it => it.Element as TernaryExpression != null).First();
 			return ResolveEssentialReferencesForTernaryExpression(trueClassType.SerializationId,
 						modelItemDic);
 		}

@@ -701,9 +701,8 @@ namespace ObraRen.QExp
         {
             var dict = DeserializeModelItems(payload);
 
-            // Single throws when the payload holds no UnaryExpression or more than one, so a file
-            // whose inner expression is itself a UnaryExpression cannot be loaded this way.
-            var root = dict.Values.Where(it => it.Element is UnaryExpression).Single();
+            // The root is the first record written.
+            var root = dict.Values.Where(it => it.Element is UnaryExpression).First();
 
             // References such as InnerExpression are resolved from the dictionary of all
             // deserialized items, keyed by serialization id.

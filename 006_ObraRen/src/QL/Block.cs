@@ -99,6 +99,7 @@ namespace ObraRen.QL{
 		}
 		#endregion
 		#region Conversion
+		[XmlIgnore]
 		public List<Question> AllQuestions
 		{
 			get {
@@ -491,9 +492,8 @@ namespace ObraRen.QL{
 		public static Block EssentialDeserializeString(string payload)
 		{
 			var allItems = Form.DeserializeModelItems(payload);
-			// Single throws unless exactly one parsed item is a Block, so a payload with no Block
-			// or with several fails here.
-			var rootItem = allItems.Values.Where(it => it.Element is Block).Single();
+			// The root is the first record written.
+			var rootItem = allItems.Values.Where(it => it.Element is Block).First();
 			// References are resolved starting from the root's serialization id, so the returned
 			// block is rebuilt from the full item map and not from the raw parsed element.
 			return Form.ResolveEssentialReferencesForBlock(rootItem.SerializationId, allItems);

@@ -578,9 +578,8 @@ namespace ObraRen.QL
         public static ClauseBlock EssentialDeserializeString(string payload)
         {
             var itemsMap = Form.DeserializeModelItems(payload);
-            // Single throws unless the payload contains exactly one ClauseBlock, so text holding
-            // nested clause blocks fails here.
-            var target = itemsMap.Values.Where(it => it.Element is ClauseBlock).Single();
+            // The root is the first record written.
+            var target = itemsMap.Values.Where(it => it.Element is ClauseBlock).First();
             return Form.ResolveEssentialReferencesForClauseBlock(target.SerializationId, itemsMap);
         }
 

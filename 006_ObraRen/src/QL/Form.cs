@@ -572,8 +572,8 @@ public class Form : Model, IHasGlobalId
 	public static Form EssentialDeserializeString(string payload)
 	{
 		var list = DeserializeModelItems(payload);
-		// Single throws unless the payload holds exactly one Form element.
-		var modelItem = list.Values.Where(it => it.Element is Form).Single();
+		// The root is the first record written.
+		var modelItem = list.Values.Where(it => it.Element is Form).First();
 		// Only after every item is created are cross references resolved, walking down from the
 		// form root.
 		return ResolveEssentialReferencesForForm(modelItem.SerializationId, list);

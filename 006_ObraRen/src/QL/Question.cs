@@ -557,7 +557,7 @@ SerializationUtil.EssentialSerialize("Name", Name, sb, indentLevel);
 
       DeserializationNodeHelper mainItem = items.Values
         .Where(it => it.Element is Question)
-        .Single();
+        .First();
         
       return Form.ResolveEssentialReferencesForQuestion(mainItem.SerializationId, items);
     }

@@ -591,12 +591,11 @@ namespace ObraRen.QLS
 		{
             var deserializedItems = FormStyle.DeserializeModelItems(payload);
 
-            // Single throws when the payload holds no SectionStyle or more than one, so only a
-            // payload with exactly one section can be loaded this way.
+            // The root is the first record written.
             var sectionStyleItem = deserializedItems
 				.Values
 				.Where(it => it.Element is SectionStyle)
-				.Single();
+				.First();
 				
 			// The resolver is looked up by serial id so that references to nested style
 			// definitions are restored from the same parsed set of items.

@@ -432,10 +432,8 @@ namespace ObraRen.QLS
 		public static FormStyle EssentialDeserializeString(string payload)
 		{
 			var dic = DeserializeModelItems(payload);
-			// Exactly one FormStyle must be in the payload: Single throws when there are none or
-			// more than one, and that exception reaches the caller or the error reporter of
-			// DeserializeFile.
-			var element = dic.Values.Where(it => it.Element is FormStyle).Single();
+			// The root is the first record written.
+			var element = dic.Values.Where(it => it.Element is FormStyle).First();
 			return ResolveEssentialReferencesForFormStyle(element.SerializationId, dic);
 		}
 

@@ -512,9 +512,8 @@ namespace ObraRen.QLS
         public static QuestionStyle EssentialDeserializeString(string payload)
         {
             var items = FormStyle.DeserializeModelItems(payload);
-            // Single() throws unless the payload contains exactly one QuestionStyle element. The
-            // throw surfaces through DeserializeFile as an UnableToLoadFile error.
-            var it = items.Values.Where(node => node.Element is QuestionStyle).Single();
+            // The root is the first record written.
+            var it = items.Values.Where(node => node.Element is QuestionStyle).First();
             // References between serialized items are resolved by id through FormStyle, so nested
             // style properties come back linked to this instance.
             return FormStyle.ResolveEssentialReferencesForQuestionStyle(it.SerializationId, items);

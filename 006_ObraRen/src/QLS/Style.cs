@@ -510,7 +510,7 @@ namespace ObraRen.QLS
         public static Style EssentialDeserializeString(string payload)
         {              
                 var  elements = FormStyle.DeserializeModelItems(payload);            
-                var form = elements.Values.Where(it => it.Element is Style).Single();
+                var form = elements.Values.Where(it => it.Element is Style).First();
                 return FormStyle.ResolveEssentialReferencesForStyle(form.SerializationId, elements);        
         }
 

@@ -602,9 +602,8 @@ namespace ObraRen.QLS
         public static StyleDef EssentialDeserializeString(string payload)
         {
             var allItems = FormStyle.DeserializeModelItems(payload);
-            // Single throws unless the payload holds exactly one StyleDef item, so zero or several
-            // definitions make loading fail.
-            var me = allItems.Values.Where(it => it.Element is StyleDef).Single();
+            // The root is the first record written.
+            var me = allItems.Values.Where(it => it.Element is StyleDef).First();
             // References are resolved from the serial id found in the payload, not from Id.
             var result = FormStyle.ResolveEssentialReferencesForStyleDef(me.SerializationId, allItems);
             return result;

@@ -564,8 +564,8 @@ namespace ObraRen.QLS
         {
             // The FormStyle will include the contents of this object as well as that this object will have no parents
             var all = FormStyle.DeserializeModelItems(payload);
-            // Single throws if the payload holds zero StyleProperty items or more than one.
-            var typeHelper = all.Values.Where(it => it.Element is StyleProperty).Single();
+            // The root is the first record written.
+            var typeHelper = all.Values.Where(it => it.Element is StyleProperty).First();
             return FormStyle.ResolveEssentialReferencesForStyleProperty(typeHelper.SerializationId, all);
         }
 

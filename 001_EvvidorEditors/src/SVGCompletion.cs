@@ -16,7 +16,10 @@ namespace Evvidor.Editors
 		{
 			ClassType,
 			AttributeType,
-			RoleType
+			RoleType,
+			Element = ClassType,
+			Identifier = AttributeType,
+			Keyword = RoleType
 		}
 
 		private ItemType type;

@@ -525,7 +525,7 @@ namespace obraRen
 			// program handles .txt files.
 			File.WriteAllText("source.html.txt", lastHtmlSource);
 			
-			var startInfo = new ProcessStartInfo("source.html.txt");
+			var startInfo = new ProcessStartInfo("source.html.txt") { UseShellExecute = true };
 			Process.Start(startInfo);
 		}
 

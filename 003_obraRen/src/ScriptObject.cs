@@ -56,7 +56,7 @@ namespace obraRen
                 File.AppendAllText(path, key + " = " + formContent[key] + Environment.NewLine);
 
             }
-            ProcessStartInfo info = new ProcessStartInfo(path);
+            ProcessStartInfo info = new ProcessStartInfo(path) { UseShellExecute = true };
             // Opens the text file with the program Windows associates with its extension.
             Process.Start(info);
         }

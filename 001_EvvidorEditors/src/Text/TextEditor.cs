@@ -14,6 +14,7 @@ using System.Globalization;
 using System.Linq;
 using System.Collections;
 using System.Collections.ObjectModel;
+using Evvidor.Editors.UI;
 
 namespace Evvidor.Editors.Text
 {

@@ -100,6 +100,9 @@ namespace obraRen
 			// Foldings are computed once here. Later updates only come through
 			// FoldingUpdateTimerTick.
 			_foldingStrategy.UpdateFoldings(_foldingManager, textEditor.Document);		
+			var foldingUpdateTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
+			foldingUpdateTimer.Tick += FoldingUpdateTimerTick;
+			foldingUpdateTimer.Start();
 		}
 
 		private void LoadSamples()
@@ -338,9 +341,9 @@ namespace obraRen
 					Number = ++i,
 					Description = input.Message,
 					Level = TranslateSeverity(input.ErrorType),
-					Column = input.ModelElement.SourceBlock.Start.Column,
-					Line = input.ModelElement.SourceBlock.Start.Line,
-					Size = input.ModelElement.SourceBlock.End.Position - input.ModelElement.SourceBlock.Start.Position,
+					Column = input.Column,
+					Line = input.Line,
+					Size = input.Length,
 					ModelElement = input.ModelElement
 				};
 

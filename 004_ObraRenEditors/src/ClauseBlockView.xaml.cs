@@ -18,9 +18,10 @@ namespace ObraRen.Editors
         /// </summary>
         private void ClauseBlockView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            QL.ClauseBlock clauseBlock = (QL.ClauseBlock)this.DataContext;
+            QL.ClauseBlock clauseBlock = this.DataContext as QL.ClauseBlock;
             
-            if (clauseBlock.Condition == null)
+            // A removed item's view is left with a placeholder data context, not a clause block.
+            if (clauseBlock != null && clauseBlock.Condition == null)
                 clauseBlock.Condition = new QExp.TermExpression();
         }
     }

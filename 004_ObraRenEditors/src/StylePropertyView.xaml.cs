@@ -23,9 +23,10 @@ namespace ObraRen.Editors
         /// </summary>
         private void StylePropertyView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var styleProperty = (StyleProperty)this.DataContext;
+            var styleProperty = this.DataContext as StyleProperty;
 
-            if (styleProperty.Value == null)
+            // A removed item's view is left with a placeholder data context, not a style property.
+            if (styleProperty != null && styleProperty.Value == null)
                 styleProperty.Value = new QExp.TermExpression();
         }
 

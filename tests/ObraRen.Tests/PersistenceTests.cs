@@ -93,6 +93,11 @@ namespace ObraRen.Tests
             var copy = (FormStyle)model.Copy();
             AssertSame(model, copy);
             Assert.Empty(copy.CollectChildren<IModelElement>().Select(e => e.Id).Intersect(model.CollectChildren<IModelElement>().Select(e => e.Id)));
+
+            var question = model.Form.GetQuestion("valueResidue");
+            var pasted = Assert.IsType<Question>(question.Copy());
+            AssertSame(question, pasted);
+            Assert.NotEqual(question.Id, pasted.Id);
         }
 
         [Fact]

@@ -44,7 +44,8 @@ namespace Evvidor.Onion
 		essentialgzipb64 = EssentialGzipBase64,
 		EssentialGzipBase64Deserialize = EssentialGzipBase64,
 
-		// Take the format from the file name.
+		// Names each class reads as 'take the format from the file name' or as 'Essential', and
+		// that stand beside Auto, Essential and each other as cases of one switch.
 		Auto3 = 20,
 		AutoDetect,
 		AutoResolveByExtension,
@@ -59,7 +60,7 @@ namespace Evvidor.Onion
 		Unknown,
 		Unspecified,
 
-		// Formats that no model writes.
+		// Other formats, each a case of its own.
 		Bmp = 40,
 		Csv,
 		CsvDynamic,

@@ -54,7 +54,7 @@ namespace Evvidor.Onion
 					{
 						throw new InvalidOperationException(string.Format("Merge conflict: {0} vs {1}", left, right));
 					}
-					return leftMissing ? right : left;
+					goto case EMergeStrategy.TakeMine;
 				default:
 					return right;
 			}

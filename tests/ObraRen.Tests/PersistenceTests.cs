@@ -42,21 +42,20 @@ namespace ObraRen.Tests
                 ESerializationFormat.Essential, ESerializationFormat.EssentialGzip, ESerializationFormat.EssentialGzipBase64,
                 ESerializationFormat.Xml, ESerializationFormat.XmlGzip, ESerializationFormat.Json, ESerializationFormat.Yaml, ESerializationFormat.Binary,
             };
-            foreach (var format in formats)
+            Action<string, ESerializationFormat> roundTrip = (file, format) =>
             {
                 var reporter = new SimpleErrorReporter();
-                var file = Path.Combine(_folder, "model." + format);
                 model.SerializeFile(file, format, reporter);
                 AssertSame(model, FormStyle.DeserializeFile(file, format, reporter));
                 Assert.Empty(reporter.Errors);
+            };
+            foreach (var format in formats)
+            {
+                roundTrip(Path.Combine(_folder, "model." + format), format);
             }
             foreach (var extension in new[] { ".txt", ".gz", ".b64", ".xml", ".xml.gz", ".json", ".yaml", ".bin" })
             {
-                var reporter = new SimpleErrorReporter();
-                var file = Path.Combine(_folder, "model" + extension);
-                model.SerializeFile(file, ESerializationFormat.FromExtension, reporter);
-                AssertSame(model, FormStyle.DeserializeFile(file, ESerializationFormat.FromExtension, reporter));
-                Assert.Empty(reporter.Errors);
+                roundTrip(Path.Combine(_folder, "model" + extension), ESerializationFormat.FromExtension);
             }
             Assert.StartsWith("<?xml", File.ReadAllText(Path.Combine(_folder, "model.xml")));
             Assert.StartsWith("{", File.ReadAllText(Path.Combine(_folder, "model.json")));

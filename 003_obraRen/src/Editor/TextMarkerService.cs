@@ -117,8 +117,9 @@ namespace obraRen.Editor
                     if (marker.MarkerType == TextMarkerType.SquigglyUnderline)
                     {
                         var pen = new Pen(new SolidColorBrush(marker.MarkerColor), 1);
-                        for (double x = rect.Left; x + 2 <= rect.Right; x += 2)
-                            drawingContext.DrawLine(pen, new Point(x, rect.Bottom - ((int)(x - rect.Left) % 4 == 0 ? 0 : 2)), new Point(x + 2, rect.Bottom - ((int)(x - rect.Left) % 4 == 0 ? 2 : 0)));
+                        bool rising = true;
+                        for (double x = rect.Left; x + 2 <= rect.Right; x += 2, rising = !rising)
+                            drawingContext.DrawLine(pen, new Point(x, rect.Bottom - (rising ? 0 : 2)), new Point(x + 2, rect.Bottom - (rising ? 2 : 0)));
                     }
                 }
             }

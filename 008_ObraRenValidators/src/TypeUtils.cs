@@ -98,15 +98,11 @@ namespace ObraRen.Validators
                 || ">=".Equals(operatorName)
                 || "<=".Equals(operatorName))
             {
-                    // Numeric operands report their widened numeric type here, and two dates
-                    // report "date".
-                    if(IsNumericType(type1) && IsNumericType(type2))
+                    // Two numeric operands or two dates compare to a boolean.
+                    if((IsNumericType(type1) && IsNumericType(type2))
+                        || (IsDate(type1) && IsDate(type2)))
                     {
-                        return CoherceTypesForPrecision(type1, type2);
-                    }
-                    else if(IsDate(type1) && IsDate(type2))
-                    {
-                        return "date";
+                        return "boolean";
                     }
                     else
                     {
@@ -119,7 +115,7 @@ namespace ObraRen.Validators
                 // Equal types, or any two numeric types, may be compared.
                 if(AreTypeEquatable(type1, type2))
                 {
-                    return CoherceTypesForPrecision(type1, type2);
+                    return "boolean";
                 }
             }
 
@@ -151,8 +147,7 @@ namespace ObraRen.Validators
         /// <summary>
         /// Picks the wider of two numeric types, ordered integer &lt; decimal &lt; money. For
         /// example, integer with decimal gives "decimal", and decimal with money gives "money".
-        /// Equal types return unchanged, which lets "==" on two strings or two dates pass through.
-        /// Any other mixed pair gives "error".
+        /// Equal types return unchanged. Any other mixed pair gives "error".
         /// </summary>
         private static string CoherceTypesForPrecision(string type1, string type2)
         {

@@ -94,6 +94,15 @@ namespace ObraRen.Tests
         }
 
         [Fact]
+        public void ComparisonsAreBooleanAndRefuseMixedOperands()
+        {
+            Assert.Empty(Validate("form Calc {\n a: \"A:\" integer\n b: \"B:\" integer\n ge: \"Is A at least B?\" boolean(a >= b)\n mx: \"The larger:\" integer((a > b) ? a : b)\n}"));
+
+            var mixed = Validate(Form("a: \"A?\" integer\n b: \"B?\" boolean\n c: \"C?\" boolean(a == b)"));
+            Assert.Contains(mixed, e => e.Message == "Expression 'a == b' has a invalid type.");
+        }
+
+        [Fact]
         public void StyleRulesAreReported()
         {
             var spec = Form("a: \"A?\" integer\n b: \"B?\" boolean") +

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Evvidor.Onion
 {
@@ -17,20 +18,36 @@ namespace Evvidor.Onion
 		/// </summary>
 		public static SourcePosition FromOffset(string source, int offset)
 		{
-			var result = new SourcePosition { Line = 1, Column = 1, Position = offset };
-			for (int i = 0; i < offset && i < source.Length; i++)
+			return FromOffset(LineStarts(source), offset);
+		}
+
+		/// <summary>
+		/// The offset of each line's first character, ascending; the first is 0.
+		/// </summary>
+		public static List<int> LineStarts(string source)
+		{
+			var starts = new List<int> { 0 };
+			for (int i = 0; i < source.Length; i++)
 			{
 				if (source[i] == '\n')
 				{
-					result.Line++;
-					result.Column = 1;
-				}
-				else
-				{
-					result.Column++;
+					starts.Add(i + 1);
 				}
 			}
-			return result;
+			return starts;
+		}
+
+		/// <summary>
+		/// The position of the given offset, found in the line starts of its source text.
+		/// </summary>
+		public static SourcePosition FromOffset(List<int> lineStarts, int offset)
+		{
+			int line = lineStarts.BinarySearch(offset);
+			if (line < 0)
+			{
+				line = ~line - 1;
+			}
+			return new SourcePosition { Line = line + 1, Column = offset - lineStarts[line] + 1, Position = offset };
 		}
 	}
 

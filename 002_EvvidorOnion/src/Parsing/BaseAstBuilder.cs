@@ -9,11 +9,13 @@ namespace Evvidor.Onion.Parsing
 	{
 		protected readonly string Filename;
 		protected readonly string SourceData;
+		private readonly List<int> _lineStarts;
 
 		protected BaseAstBuilder(string filename, string sourceData)
 		{
 			Filename = filename;
 			SourceData = sourceData;
+			_lineStarts = SourcePosition.LineStarts(sourceData);
 		}
 
 		public abstract IModelElement BuildTree(PegNode node);
@@ -26,8 +28,8 @@ namespace Evvidor.Onion.Parsing
 			element.SourceFile = new SourceFile(Filename);
 			element.SourceBlock = new SourceBlock
 			{
-				Start = SourcePosition.FromOffset(SourceData, node.posBeg_),
-				End = SourcePosition.FromOffset(SourceData, node.posEnd_),
+				Start = SourcePosition.FromOffset(_lineStarts, node.posBeg_),
+				End = SourcePosition.FromOffset(_lineStarts, node.posEnd_),
 			};
 		}
 

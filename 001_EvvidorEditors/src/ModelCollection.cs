@@ -81,13 +81,15 @@ namespace Evvidor.Editors
 			switch (e.Action)
 			{
 				case NotifyCollectionChangedAction.Add:
-					// The source may hold nulls this copy lacks; for index 4 with one null before
-					// it, insertion is at 3.
-					int index = e.NewStartingIndex - GetNullElementsCount(e.NewStartingIndex, sourceCollection);
+					// The source list may hold nulls and other items this copy lacks; for index 4
+					// with one null before it, insertion here is at 3, and an insertion here at 3
+					// goes to 4 there.
+					int index = sourceCollection == items
+						? e.NewStartingIndex - GetNullElementsCount(e.NewStartingIndex, sourceCollection)
+						: GetSourceIndex(e.NewStartingIndex);
 					foreach (var item in e.NewItems)
 					{
-						if (item != null) targetCollection.Insert(index, item);
-						++index;
+						if (item is ModelElement) targetCollection.Insert(index++, item);
 					}
 					break;
 				case NotifyCollectionChangedAction.Remove:
@@ -105,9 +107,22 @@ namespace Evvidor.Editors
 			int retVal = 0;
 			for (int i = 0; i < lastIndex; i++)
 			{
-				if (sourceCollection[i] == null) retVal++;
+				if (!(sourceCollection[i] is ModelElement)) retVal++;
 			}
 			return retVal;
+		}
+
+		/// <summary>
+		/// The position in the source list after the first count elements of this copy.
+		/// </summary>
+		private int GetSourceIndex(int count)
+		{
+			int i = 0;
+			for (int kept = 0; kept < count; i++)
+			{
+				if (items[i] is ModelElement) kept++;
+			}
+			return i;
 		}
 	}
 }

@@ -12,9 +12,9 @@ namespace Evvidor.Editors
     {
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // == on object compares references, so equal boxed values such as two separately boxed
-            // ints count as different.
-            if (values[0] == values[1])
+            // Equals compares values, so two separately boxed equal ints or two equal strings
+            // count as the same.
+            if (Equals(values[0], values[1]))
                 return 0.3d;
 
             return 1d;

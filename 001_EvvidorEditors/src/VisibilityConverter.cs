@@ -11,9 +11,9 @@ namespace Evvidor.Editors
     {
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (value is string) value = !string.IsNullOrEmpty((string)value);
-            // Hidden keeps the layout space, unlike Collapsed; any value that is not a bool or a
-            // string throws on this cast.
+            if (value == null || value is string) value = !string.IsNullOrEmpty((string)value);
+            // Hidden keeps the layout space, unlike Collapsed; null counts as an empty string, and
+            // any other value that is not a bool or a string throws on this cast.
             return (bool)value ? Visibility.Visible : Visibility.Hidden;
         }
 

@@ -204,6 +204,8 @@ namespace Evvidor.Editors.Text
         protected override void OnItemsSourceChanged(IEnumerable oldValue, IEnumerable newValue)
         {
             base.OnItemsSourceChanged(oldValue, newValue);
+            if (oldValue != null && oldValue.GetType() == typeof(ModelCollection))
+                ((ModelCollection)oldValue).CollectionChanged -= ListEditor_CollectionChanged;
             // Subscribed only for an exact ModelCollection, so an empty collection can be refilled
             // with a placeholder.
             if (newValue != null && newValue.GetType() == typeof(ModelCollection))

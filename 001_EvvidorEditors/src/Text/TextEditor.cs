@@ -33,6 +33,7 @@ namespace Evvidor.Editors.Text
         private Popup popup;
         private ListBox completionList;
         private AdornerLayer adornerLayer;
+        private PopulateCompletionHandler closedValuesHandler;
 
         public static readonly DependencyProperty TextProperty = DependencyProperty.Register(
             "Text",
@@ -813,24 +814,28 @@ namespace Evvidor.Editors.Text
         private static void OnIsReadOnlyPropertyChanged(DependencyObject obj, DependencyPropertyChangedEventArgs args)
         {
             TextEditor textEditor = (TextEditor)obj;
-            textEditor.CaretBrush = Brushes.Red;
+            textEditor.CaretBrush = textEditor.IsReadOnly ? Brushes.Red : Brushes.Black;
         }
 
         private static void OnClosedValuesPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            TextEditor textEditor = (TextEditor)d;
+            // The items of a list set before are no longer offered.
+            if (textEditor.closedValuesHandler != null) textEditor.PopulateCompletion -= textEditor.closedValuesHandler;
+            textEditor.closedValuesHandler = null;
             if (e.NewValue != null)
             {
                 List<CompletionItem> items = ((IList)e.NewValue).OfType<CompletionItem>().ToList();
                 if (items.Count > 0)
                 {
-                    TextEditor textEditor = (TextEditor)d;
-                    textEditor.PopulateCompletion += (s, args) =>
+                    textEditor.closedValuesHandler = (s, args) =>
                     {
                         items.ForEach((I) =>
                         {
                             args.Collection.Add(I);
                         });
                     };
+                    textEditor.PopulateCompletion += textEditor.closedValuesHandler;
                 }
             }
         }
@@ -897,8 +902,8 @@ namespace Evvidor.Editors.Text
                 prevCharWidth = currentCharWidth;
             }
 
-            // Reached when x lies at or beyond the full text width.
-            return 0;
+            // Reached when x lies at or beyond the full text width: the caret goes to the end.
+            return this.Text.Length;
         }
 
         /// <summary>

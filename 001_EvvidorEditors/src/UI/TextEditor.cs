@@ -122,6 +122,7 @@ namespace Evvidor.Editors.UI
 		private string propertyName;
 		private Popup popup;
 		private ListBox completionList;
+		private PopulateCompletionHandler closedValuesHandler;
 
 		public event PopulateCompletionHandler PopulateCompletion
 		{
@@ -142,11 +143,12 @@ namespace Evvidor.Editors.UI
 
 
 		/// <summary>
-		/// Raises the given args first, then updates the completion popup and then the Error check.
+		/// Lets the text box raise TextChanged first, then updates the completion popup and then
+		/// the Error check.
 		/// </summary>
-		protected virtual void OnTextChanged(TextChangedArgs e)
+		protected override void OnTextChanged(TextChangedEventArgs e)
 		{
-			RaiseEvent(e);
+			base.OnTextChanged(e);
 			//объявление автокомплита
 			if (AutoComplete && popup.IsOpen)
 			{
@@ -177,6 +179,10 @@ namespace Evvidor.Editors.UI
 
 		private static void OnClosedValuesPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
+			TextEditor editor = (TextEditor)d;
+			// The handler of a list set before is removed, so only the new list's items are offered.
+			if (editor.closedValuesHandler != null) editor.PopulateCompletion -= editor.closedValuesHandler;
+			editor.closedValuesHandler = null;
 			if (e.NewValue != null)
 			{
 				// Only CompletionItem entries take part in completion; other values are used just
@@ -184,13 +190,11 @@ namespace Evvidor.Editors.UI
 				List<CompletionItem> items = ((IList)e.NewValue).OfType<CompletionItem>().ToList();
 				if (items.Count > 0)
 				{
-					TextEditor editor = (TextEditor)d;
-					// Each non-empty assignment adds one more handler, so setting the list twice
-					// offers its items twice.
-					editor.PopulateCompletion += delegate(object sender, PopulateCompletionEventArgs args)
+					editor.closedValuesHandler = delegate(object sender, PopulateCompletionEventArgs args)
 					{
 						items.ForEach(delegate(CompletionItem I) { args.Collection.Add(I); });
 					};
+					editor.PopulateCompletion += editor.closedValuesHandler;
 				}
 			}
 		}

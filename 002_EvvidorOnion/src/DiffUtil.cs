@@ -439,21 +439,19 @@ namespace Evvidor.Onion
             {
                 T candidate = FindPrimitiveCandidateItemIn(list2, item);
 
-                // For value types default(T) is never null, so a missing int is not caught here.
-                // It is matched as 0 and then compared against that 0 on the next lines.
-                if (candidate == null)
+                // Presence is asked of the list itself, so a missing 0 or null is caught here too.
+                if (!list2.Contains(item))
                 {
                     ret = false;
-                    string msg = string.Format(CultureInfo.InvariantCulture, "Diff: In {0}: {1} at property {2} the {3}: {4} is only on the left side.", left.GetType().Name, left.GetLocalId(), key, item.GetType().Name, item);
+                    string msg = string.Format(CultureInfo.InvariantCulture, "Diff: In {0}: {1} at property {2} the {3}: {4} is only on the left side.", left.GetType().Name, left.GetLocalId(), key, typeof(T).Name, item);
                     ReportError(msg, left, null, key, errorReporter);
                     continue;
                 }
 
-                // Once ret is false the check below reports again for each later item, even ones
-                // that match. Later messages then describe values that agree.
-                ret &= item.Equals(candidate);
-                if (!ret)
+                // Only an item that itself differs is reported.
+                if (!Equals(item, candidate))
                 {
+                    ret = false;
                     string msg = string.Format(CultureInfo.InvariantCulture, "Diff: In {0}: {1} at property {2}. Values do not match: {3} != {4}.", left.GetType().Name, left.GetLocalId(), key, item, candidate);
                     ReportError(msg, left, null, key, errorReporter);
                 }
@@ -490,8 +488,8 @@ namespace Evvidor.Onion
         }
 
         /// <summary>
-        /// A candidate matches on Id first and otherwise on local id. Either equal key pairs the
-        /// two elements, so two elements with the same local id but different Ids still pair up.
+        /// A candidate matches on Id first and otherwise on local id, so two elements with the same
+        /// local id but different Ids still pair up when no element has the same Id.
         /// </summary>
         private static T FindCandidateItemIn<T>(IEnumerable<T> list, T item) where T : ModelElement
         {
@@ -503,6 +501,12 @@ namespace Evvidor.Onion
             if (item == null)
             {
                 return default(T);
+            }
+
+            T sameId = list.FirstOrDefault(candidateItem => item.Id.Equals(candidateItem.Id));
+            if (sameId != null)
+            {
+                return sameId;
             }
 
             foreach (T candidateItem in list)

@@ -171,7 +171,7 @@ namespace Evvidor.Onion
         /// <param name="fileName"></param>
         public void XmlGzipSerialize(string fileName)
         {
-            using (FileStream st = File.OpenWrite(fileName))
+            using (FileStream st = File.Create(fileName))
             {
                 using (Stream zipped = SerializationUtil.Gzip(st))
                 {

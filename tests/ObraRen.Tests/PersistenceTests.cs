@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Evvidor.Onion;
@@ -53,10 +54,13 @@ namespace ObraRen.Tests
             {
                 roundTrip(Path.Combine(_folder, "model." + format), format);
             }
+            // The gzip XML is written over a larger file that is there already.
+            File.WriteAllText(Path.Combine(_folder, "model.xml.gz"), new string('x', 100000));
             foreach (var extension in new[] { ".txt", ".gz", ".b64", ".xml", ".xml.gz", ".json", ".yaml", ".bin" })
             {
                 roundTrip(Path.Combine(_folder, "model" + extension), ESerializationFormat.FromExtension);
             }
+            Assert.True(new FileInfo(Path.Combine(_folder, "model.xml.gz")).Length < 100000);
             Assert.StartsWith("<?xml", File.ReadAllText(Path.Combine(_folder, "model.xml")));
             Assert.StartsWith("{", File.ReadAllText(Path.Combine(_folder, "model.json")));
         }
@@ -110,6 +114,14 @@ namespace ObraRen.Tests
             var error = Assert.Single(reporter.Errors);
             Assert.Contains("property Label has a different value", error.Message);
             Assert.Same(left.GetQuestion("b"), error.ModelElement);
+
+            var element = left.GetQuestion("a");
+            var primitives = new SimpleErrorReporter();
+            Assert.True(DiffUtil.DiffPrimitiveList(element, "Tags", new List<string> { null, "a" }, new List<string> { "a", null }, primitives));
+            Assert.False(DiffUtil.DiffPrimitiveList(element, "Tags", new List<string> { "x", "a", "b" }, new List<string> { "a", "b", "y" }, primitives));
+            Assert.False(DiffUtil.DiffPrimitiveList(element, "Counts", new List<int> { 0, 1 }, new List<int> { 1, 2 }, primitives));
+            Assert.Equal(new[] { "x", "0" }, primitives.Errors.Select(e => e.Message.Split(' ')[9]));
+            Assert.All(primitives.Errors, e => Assert.EndsWith("is only on the left side.", e.Message));
         }
 
         [Fact]

@@ -209,65 +209,67 @@ namespace obraRen
 		{
 			if (parsingFlag) return null;
 			parsingFlag = true;
-			
-			var p = new QLSParser();
-			FormStyle result = null;
+			try {
+				var p = new QLSParser();
+				FormStyle result = null;
 
-			using (var strWriter = new StringWriter())
-			{
-				var errorReporter = new SimpleErrorReporter();
-				// A failed parse may still return a partial model. The model is kept in result
-				// until Success is checked.
-				var res = p.Parse(source, "", errorReporter);
-				result = res.Model;
-				
-				if (res.Success) {
-					if (res.Model != null) {
-						res.Model.BuildModelIndexes();
-					}
+				using (var strWriter = new StringWriter())
+				{
+					var errorReporter = new SimpleErrorReporter();
+					// A failed parse may still return a partial model. The model is kept in result
+					// until Success is checked.
+					var res = p.Parse(source, "", errorReporter);
+					result = res.Model;
 					
-					var validator = new QlsModelValidator();
-					bool valid = validator.ValidateModel(res.Model, errorReporter);
-					if (valid) {
-						ReportNoError();
-						
-						ObraRen.Models.QLSInference.Infer(res.Model);
-					}
-					else {
-						ReportErrors(errorReporter);
-						
-						// Only entries typed Error drop the model. Fatal, warning and info entries
-						// still let inference and rendering go ahead.
-						bool hasFatals = errorReporter.Errors.Any(e => e.ErrorType == ErrorType.Error);
-						if (hasFatals) {
-							result = null;
-
+					// A successful parse that built no model is handled as a failed one.
+					if (res.Success && res.Model != null) {
+						if (res.Model != null) {
+							res.Model.BuildModelIndexes();
 						}
-						else {
+						
+						var validator = new QlsModelValidator();
+						bool valid = validator.ValidateModel(res.Model, errorReporter);
+						if (valid) {
+							ReportNoError();
+							
 							ObraRen.Models.QLSInference.Infer(res.Model);
 						}
-					}
-					
-					// The structured view gets the model even when it has errors, so it can be
-					// edited and checked again.
-					this.formStyleView.DataContext = res.Model;
-					// A new handler is attached on each successful parse. Earlier models keep
-					// their handlers as long as they exist.
-					res.Model.PropertyChanged += Model_PropertyChanged;
+						else {
+							ReportErrors(errorReporter);
+							
+							// Entries typed Error or Fatal drop the model. Warning and info entries
+							// still let inference and rendering go ahead.
+							bool hasFatals = errorReporter.Errors.Any(e => e.ErrorType == ErrorType.Error || e.ErrorType == ErrorType.Fatal);
+							if (hasFatals) {
+								result = null;
 
+							}
+							else {
+								ObraRen.Models.QLSInference.Infer(res.Model);
+							}
+						}
+						
+						// The structured view gets the model even when it has errors, so it can be
+						// edited and checked again.
+						this.formStyleView.DataContext = res.Model;
+						// A new handler is attached on each successful parse. Earlier models keep
+						// their handlers as long as they exist.
+						res.Model.PropertyChanged += Model_PropertyChanged;
+
+					}
+					else {
+						result = null;
+						
+						ReportError(res);
+					}
 				}
-				else {
-					result = null;
-					
-					ReportError(res);
-				}
+				
+				return result;
 			}
-			
-			// This is not in a finally block. If an exception is thrown above, parsingFlag stays
-			// true and every later ParseForm returns null.
-			parsingFlag = false;
-			
-			return result;
+			finally {
+				// Reset in finally, so that an exception above does not block every later parse.
+				parsingFlag = false;
+			}
 		}
 
 		private void Model_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -306,7 +308,7 @@ namespace obraRen
 				else {
 					ReportErrors(errorReporter);
 					
-					bool hasFatals = errorReporter.Errors.Any(e => e.ErrorType == ErrorType.Error);
+					bool hasFatals = errorReporter.Errors.Any(e => e.ErrorType == ErrorType.Error || e.ErrorType == ErrorType.Fatal);
 					if (!hasFatals) {
 						ObraRen.Models.QLSInference.Infer(model);
 					}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace obraRen
@@ -17,17 +18,19 @@ namespace obraRen
 
         /// <summary>
         /// Expects text like "{'q1':true,'q2':5}", which gives q1 = true and q2 = 5. Key quotes are
-        /// stripped, and values are kept as they are. A repeated key makes Dictionary.Add throw.
+        /// stripped, and values are kept as they are; a comma or colon inside a quoted value stays
+        /// part of it. A repeated key makes Dictionary.Add throw.
         /// </summary>
         public void SaveForm(string name, string values)
         {
             Dictionary<string, string> formContent = new Dictionary<string, string>();
             values = values.Trim(new char[] { '{', '}' });
-            string[] elementsList = values.Split(',');
+            // A comma separates entries only where an even number of quotes follows it.
+            string[] elementsList = Regex.Split(values, ",(?=(?:[^']*'[^']*')*[^']*$)");
 
             foreach (var element in elementsList)
             {
-                string[] questionElements = element.Split(':');
+                string[] questionElements = element.Split(new char[] { ':' }, 2);
                 formContent.Add(questionElements[0].Trim('\''), questionElements[1]);
 
             }

@@ -16,13 +16,13 @@ namespace ObraRen.Tests
             {
                 try
                 {
-                    new obraRen.ScriptObject().SaveForm(name, "{'q1':true,'q2':5,'q3':'yes'}");
+                    new obraRen.ScriptObject().SaveForm(name, "{'q1':true,'q2':5,'q3':'yes','q4':'yes, at 10:30'}");
                 }
                 catch (Win32Exception)
                 {
                     // Opening the written file needs a program for .txt files, which a test machine may lack.
                 }
-                Assert.Equal(new[] { "q1 = true", "q2 = 5", "q3 = 'yes'" }, File.ReadAllLines(path));
+                Assert.Equal(new[] { "q1 = true", "q2 = 5", "q3 = 'yes'", "q4 = 'yes, at 10:30'" }, File.ReadAllLines(path));
             }
             finally
             {

@@ -31,16 +31,16 @@ namespace ObraRen.Editors
         }
 
         /// <summary>
-        /// Offers the predefined values for the current key as keywords; a key without predefined
-        /// values adds no suggestions.
+        /// Offers the predefined values for the current key as keywords; no key, a key without
+        /// predefined values, or a view with no style property adds no suggestions.
         /// </summary>
         private void Value_PopulateCompletion(object sender, PopulateCompletionEventArgs e)
         {
-            var key = ((StyleProperty)this.DataContext).Key;
+            var styleProperty = this.DataContext as StyleProperty;
 
-            if (PredefinedStyleProperties.Properties.ContainsKey(key))
+            if (styleProperty != null && styleProperty.Key != null && PredefinedStyleProperties.Properties.ContainsKey(styleProperty.Key))
             {
-                PredefinedStyleProperties.Properties[key].Values.ToList().ForEach(V => e.Collection.Add(new CompletionItem { Name= V, Type= CompletionItem.ItemType.Keyword, Description = V}));
+                PredefinedStyleProperties.Properties[styleProperty.Key].Values.ToList().ForEach(V => e.Collection.Add(new CompletionItem { Name= V, Type= CompletionItem.ItemType.Keyword, Description = V}));
             }
         }
     }

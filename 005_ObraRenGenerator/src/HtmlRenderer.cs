@@ -57,10 +57,11 @@ namespace ObraRen.Generator
                         .GetManifestResourceStream("ObraRen.Generator.HtmlTemplates.Templates.html5.stg")))
             {
                 var content = readerIn.ReadToEnd();
-                // Errors while loading the group throw through the exception listener.
+                // Errors while loading the group throw through the exception listener, before the
+                // group is kept.
                 var g = new TemplateGroupString("html5", content) { Listener = listener };
+                g.Load();
                 _group = g;
-                _group.Load();
                 _group.TrackCreationEvents = true;
             }
         }

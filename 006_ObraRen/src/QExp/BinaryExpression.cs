@@ -371,8 +371,7 @@ namespace ObraRen.QExp
 				var result = 1;
 				
 				result ^= (Operator != null ? Operator.GetHashCode() : 7907) * 7919;
-				// Children add their own hashes, so the hash, and with it equality, follows the
-				// whole subtree.
+				// Children add their own hashes, so the hash follows the whole subtree.
 				if (Left != null) { result ^= (this.Left).GetHashCode() * 7901; }
 				if (Right != null) { result ^= (this.Right).GetHashCode() * 7883; }
 				result ^= (Type != null ? Type.GetHashCode() : 7877) * 7879;
@@ -400,19 +399,18 @@ namespace ObraRen.QExp
 		
 		public override bool Equals(object obj) 
 		{
-			// Equality is decided only by GetHashCode, so any two elements whose hashes match
-			// count as equal, whatever their actual types.
-			return obj != null && this.GetHashCode() == obj.GetHashCode();
+			// Equal when of the same type with equal fields and subtrees; Id takes no part.
+			return obj is BinaryExpression other && GetType() == other.GetType() && Operator == other.Operator && Equals(Left, other.Left) && Equals(Right, other.Right) && Type == other.Type;
 		}
 		
 		public static bool Equals(object obj1, object obj2) 
 		{
 			if (null == obj1 && null == obj2) { return true; }
 			if (null == obj1 || null == obj2) { return false; }
-			// Both arguments null counts as equal, one null as unequal; otherwise the hashes
-			// decide. The property setters rely on this through Equals(old, value) to skip
+			// Both arguments null counts as equal, one null as unequal; otherwise the instance
+			// Equals decides. The property setters rely on this through Equals(old, value) to skip
 			// redundant change notifications.
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 		
 		public static bool operator==(BinaryExpression obj1, BinaryExpression obj2)

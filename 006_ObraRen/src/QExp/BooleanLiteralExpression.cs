@@ -366,7 +366,7 @@ namespace ObraRen.QExp
 
     /// <summary>
     /// Only StringValue and Type feed the hash; Id does not. Two elements that differ only in Id
-    /// therefore hash alike, and Equals and == count them as equal. A null member is replaced by a
+    /// therefore hash alike, as Equals and == count them as equal. A null member is replaced by a
     /// fixed constant before it is multiplied and XORed in.
     /// </summary>
     public override int GetHashCode()
@@ -390,22 +390,15 @@ namespace ObraRen.QExp
     }
 
     /// <summary>
-    /// Equality is decided by comparing hash codes alone. Any object whose GetHashCode matches
-    /// counts as equal, whatever its type.
+    /// Equal when of the same type with the same StringValue and Type, whatever the Id.
     /// </summary>
     public override bool Equals(object obj)
     {
-      if (obj == null)
-      {
-        return false;
-      }
-
-      return this.GetHashCode() == obj.GetHashCode();
+      return obj is BooleanLiteralExpression other && GetType() == other.GetType() && this.StringValue == other.StringValue && this.Type == other.Type;
     }
 
     /// <summary>
-    /// Two nulls are equal and one null is unequal. Otherwise the result comes from hash codes
-    /// only, as in the instance Equals.
+    /// Two nulls are equal and one null is unequal. Otherwise the instance Equals decides.
     /// </summary>
     public static bool Equals(object obj1, object obj2)
     {
@@ -419,7 +412,7 @@ namespace ObraRen.QExp
         return false;
       }
 
-      return obj1.GetHashCode() == obj2.GetHashCode();
+      return obj1.Equals(obj2);
     }
 
     /// <summary>

@@ -319,14 +319,10 @@ namespace ObraRen.QExp {
 		}
 
 		/// <summary>
-		/// Equality compares hash codes, so two expressions with the same Type compare equal
-		/// whatever their Id.
+		/// Two expressions of the same type with the same Type compare equal whatever their Id.
 		/// </summary>
 		public override bool Equals(object obj) {
-			if(obj == null)
-				return false;
-
-			return this.GetHashCode() == obj.GetHashCode();
+			return obj is Expression other && GetType() == other.GetType() && Type == other.Type;
 		}
 
 		public static bool Equals(object obj1, object obj2) {
@@ -336,7 +332,7 @@ namespace ObraRen.QExp {
 			if(obj1 == null || obj2 == null)
 				return false;
 
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 
 		/// <summary>

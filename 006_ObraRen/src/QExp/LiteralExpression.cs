@@ -452,18 +452,17 @@ namespace ObraRen.QExp
 		#region Equals
 
 		/// <summary>
-		/// Equality comparison of this instance with an object, based on their hash codes.
+		/// Equality comparison of this instance with an object, based on their type and fields.
 		/// </summary>
 		/// <param name="obj">The object that will be compared to this instance.</param>
 		public override bool Equals(object obj)
 		{
-			// Equality here is decided only by hash codes, so it follows Literal and Type and
-			// ignores Id.
-			return obj != null && this.GetHashCode() == obj.GetHashCode();
+			// Equality follows the type, Literal and Type and ignores Id.
+			return obj is LiteralExpression other && GetType() == other.GetType() && this.Literal == other.Literal && this.Type == other.Type;
 		}
 
 		/// <summary>
-		/// Two nulls are equal and one null is unequal. Otherwise only the hash codes are compared.
+		/// Two nulls are equal and one null is unequal. Otherwise the instance Equals decides.
 		/// </summary>
 		public static bool Equals(object obj1, object obj2)
 		{
@@ -475,7 +474,7 @@ namespace ObraRen.QExp
 			{
 				return false;
 			}
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 
 		/// <summary>

@@ -49,8 +49,8 @@ namespace ObraRen.QExp
 	        {
 	            decimal value;
                 // A failed parse is ignored and leaves value at 0, so null, empty or non-numeric
-                // text reads as 0. Parsing follows the current culture.
-                decimal.TryParse(StringValue, out value);
+                // text reads as 0. The text is read in the invariant culture, as it is stored.
+                decimal.TryParse(StringValue, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
 	            return value;
 	        }
 	    }
@@ -297,18 +297,18 @@ namespace ObraRen.QExp
 
 		public override bool Equals(object obj)
 		{
-			// Equality is decided by GetHashCode alone, so two elements with different Id but the
-			// same StringValue and Type compare equal.
-			return obj != null && GetHashCode() == obj.GetHashCode();
+			// Two elements of the same type with different Id but the same StringValue and Type
+			// compare equal.
+			return obj is NumericExpression other && GetType() == other.GetType() && StringValue == other.StringValue && Type == other.Type;
 		}
 
 		public static bool Equals(object obj1, object obj2)
 		{
-			// Two nulls are equal and exactly one null is unequal; otherwise the hash codes
-			// decide, as in the instance Equals.
+			// Two nulls are equal and exactly one null is unequal; otherwise the instance Equals
+			// decides.
 			if (obj1 == null && obj2 == null) return true;
 			if (obj1 == null || obj2 == null) return false;
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 
 		public static bool operator==(NumericExpression obj1, NumericExpression obj2)

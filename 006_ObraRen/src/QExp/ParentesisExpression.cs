@@ -396,18 +396,16 @@ namespace ObraRen.QExp
 		/// <returns><c>true</c> if the specified object is equal to this instance; otherwise, <c>false</c>.</returns>
 		public override bool Equals(object obj)
 		{
-			// Equality here means only that the two hash codes match. Two different expressions
-			// whose hashes collide compare equal, and any object type with the same hash code is
-			// accepted.
-			return (obj != null) && (this.GetHashCode() == obj.GetHashCode());
+			// Equal when of the same type with an equal inner expression and the same Type.
+			return obj is ParentesisExpression other && GetType() == other.GetType() && Equals(this.InnerExpression, other.InnerExpression) && this.Type == other.Type;
 		}
 
 		/// <summary>
-		/// Determines whether the specified objects have equal hash codes.
+		/// Determines whether the specified objects are equal.
 		/// </summary>
 		/// <param name="obj1">First object to compare.</param>
 		/// <param name="obj2">Second object to compare.</param>
-		/// <returns><c>true</c> if the specified objects have same hash code; otherwise, <c>false</c>.</returns>
+		/// <returns><c>true</c> if the specified objects are equal; otherwise, <c>false</c>.</returns>
 		public static bool Equals(object obj1, object obj2)
 		{
 			if ((obj1 == null) && (obj2 == null))
@@ -420,7 +418,7 @@ namespace ObraRen.QExp
 				return false;
 			}
 
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 
 		/// <summary>

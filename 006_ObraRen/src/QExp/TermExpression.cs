@@ -265,7 +265,7 @@ namespace ObraRen.QExp
 
         public override bool Equals (object obj)
         {
-            return obj != null && GetHashCode () == obj.GetHashCode ();
+            return obj is TermExpression other && GetType() == other.GetType() && Identifier == other.Identifier && Type == other.Type;
         }
         
         public static bool Equals (object obj1, object obj2)
@@ -276,7 +276,7 @@ namespace ObraRen.QExp
             if (obj1 == null || obj2 == null)
                 return false;
             
-            return obj1.GetHashCode () == obj2.GetHashCode ();
+            return obj1.Equals(obj2);
         }
         
         public static bool operator == (TermExpression obj1, TermExpression obj2)

@@ -60,8 +60,8 @@ namespace ObraRen.QExp
 			get => _Condition;
 			set
 			{
-				// Uses the overridden equality, so assigning a different child with a colliding
-				// hash is ignored and raises no event.
+				// Uses the overridden equality, so assigning an equal child is ignored and raises
+				// no event.
 				if (object.Equals(_Condition, value))
 				{
 					return;
@@ -524,17 +524,17 @@ namespace ObraRen.QExp
 		}
 
 		/// <summary>
-		/// Equality is hash equality: two different expressions whose hash codes collide compare
-		/// equal, and a change to any child changes the result.
+		/// Equal when of the same type with equal children and Type; a change to any child
+		/// changes the result.
 		/// </summary>
 		public override  bool Equals(object obj)
 		{
-			return obj != null && (GetHashCode() == obj.GetHashCode());
+			return obj is TernaryExpression other && GetType() == other.GetType() && Equals(Condition, other.Condition) && Equals(PositiveExpression, other.PositiveExpression) && Equals(NegativeExpression, other.NegativeExpression) && Type == other.Type;
 		}
 
 		/// <summary>
 		/// Hides object.Equals(object, object) for calls made through this class; two nulls are
-		/// equal, one null is not, otherwise hash codes decide.
+		/// equal, one null is not, otherwise the instance Equals decides.
 		/// </summary>
 		public static bool Equals(object obj1, object obj2)
 		{
@@ -548,7 +548,7 @@ namespace ObraRen.QExp
 				return false;
 			}
 
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 
 		/// <summary>

@@ -74,9 +74,8 @@ namespace ObraRen.QExp
             }
             set
             {
-                // Object.Equals dispatches to the overridden Equals, which compares hash codes, so
-                // assigning a different but hash-equal expression is ignored and the old
-                // subscription stays.
+                // Object.Equals dispatches to the overridden Equals, which compares content, so
+                // assigning an equal expression is ignored and the old subscription stays.
                 if(Object.Equals(_InnerExpression, value))
                 {
                     return;
@@ -521,10 +520,9 @@ namespace ObraRen.QExp
         /// <inheritdoc />
         public override bool Equals(Object obj)
         {
-            // Equality compares only hash codes, so two distinct elements whose hashes collide
-            // count as equal; Id takes no part in the hash, so elements differing only in Id are
-            // equal.
-            return obj != null && GetHashCode() == obj.GetHashCode();
+            // Equal when of the same type with the same Operator, inner expression and Type; Id
+            // takes no part, so elements differing only in Id are equal.
+            return obj is UnaryExpression other && GetType() == other.GetType() && Operator == other.Operator && Equals(InnerExpression, other.InnerExpression) && Type == other.Type;
         }
 
         /// <inheritdoc />
@@ -538,9 +536,8 @@ namespace ObraRen.QExp
             {
                 return false;
             }
-            // Relies on the dynamic GetHashCode of each argument, so comparing a UnaryExpression
-            // with any other object whose hash happens to match returns true.
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            // The first argument's own Equals decides.
+            return obj1.Equals(obj2);
         }
 
         /// <inheritdoc />

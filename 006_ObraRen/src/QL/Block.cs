@@ -361,13 +361,12 @@ namespace ObraRen.QL{
 		}
 		public override bool Equals(object obj)
 		{
-			// Equality compares only hash codes, so two blocks with the same Name are equal
-			// regardless of Id, and two different names with colliding hashes also compare equal.
-			return obj != null && GetHashCode() == obj.GetHashCode();
+			// Two blocks of the same type with the same Name are equal regardless of Id.
+			return obj is Block other && GetType() == other.GetType() && Name == other.Name;
 		}
 		/// <summary>
 		/// Static helper used by both operators. Two nulls are equal and one null is unequal;
-		/// otherwise the hash codes decide.
+		/// otherwise the instance Equals decides.
 		/// </summary>
 		public static bool Equals(object obj1, object obj2)
 		{
@@ -379,7 +378,7 @@ namespace ObraRen.QL{
 			{
 				return false;
 			}
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 		public static bool operator ==(Block obj1, Block obj2)
 		{

@@ -403,15 +403,15 @@ namespace ObraRen.QL
  		#region Query support
 		    
         /// <summary>
-        /// Combines Condition, each nested block and Name with XOR. For example, two blocks with
-        /// equal hash codes cancel out, and the block order does not change the result.
+        /// Combines Condition, the nested blocks in their order and Name with XOR, so two equal
+        /// nested blocks do not cancel out.
         /// </summary>
         public override int GetHashCode()
         {
             var hashCodeValue = 1;
             // Id is left out, so two blocks with different ids but equal content hash the same.
             if (Condition != null) hashCodeValue ^= Condition.GetHashCode() * 7919;
-            hashCodeValue ^= Blocks.Aggregate(7907, (acc, next) => acc ^ next.GetHashCode());
+            hashCodeValue ^= Blocks.Aggregate(7907, (acc, next) => acc * 31 ^ next.GetHashCode());
             hashCodeValue ^= (Name != null ? Name.GetHashCode() : 7883) * 7901;
             return hashCodeValue;
         }
@@ -423,16 +423,17 @@ namespace ObraRen.QL
         {
             var hashCodeValue = 1;
             if (Condition != null) hashCodeValue ^= Condition.GetHashCode() * 7879;
-            hashCodeValue ^= Blocks.Aggregate(7877, (acc, next) => acc ^ next.GetHashCode());
+            hashCodeValue ^= Blocks.Aggregate(7877, (acc, next) => acc * 31 ^ next.GetHashCode());
             hashCodeValue ^= (Name != null ? Name.GetHashCode() : 7867) * 7873;
             return hashCodeValue;
         }
         /// <summary>
-        /// Equality means equal hash codes, so distinct contents that collide compare as equal.
+        /// Equal when of the same type with an equal Condition, equal blocks in the same order and
+        /// the same Name.
         /// </summary>
         public override bool Equals(Object obj)
         {
-            return obj != null && GetHashCode() == obj.GetHashCode();
+            return obj is ClauseBlock other && GetType() == other.GetType() && Equals(Condition, other.Condition) && Blocks.SequenceEqual(other.Blocks) && Name == other.Name;
         }
         
         /// <summary>
@@ -443,7 +444,7 @@ namespace ObraRen.QL
         {
             if (obj1 == null && obj2 == null) return true;
             if (obj1 == null || obj2 == null) return false;
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            return obj1.Equals(obj2);
         }
         
         /// <summary>

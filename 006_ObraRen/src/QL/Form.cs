@@ -370,9 +370,9 @@ public class Form : Model, IHasGlobalId
 	            // blocks the result is 1 ^ 62615533 ^ 7901.
 	            result ^= (Name != null ? Name.GetHashCode() : 7907) * 7919;
 	        }
-	        // XOR folding makes the block hash independent of block order, and two blocks with the
-	        // same hash cancel each other out. An empty collection contributes the seed 7901.
-	        result ^= Blocks.Aggregate(7901, (acc, next) => acc ^ next.GetHashCode());
+	        // The blocks are folded in their order, so two equal blocks do not cancel each other
+	        // out. An empty collection contributes the seed 7901.
+	        result ^= Blocks.Aggregate(7901, (acc, next) => acc * 31 ^ next.GetHashCode());
 	        return result;
 	    }
 	}
@@ -387,28 +387,26 @@ public class Form : Model, IHasGlobalId
                 // differ. A null Name contributes 7879 * 7883.
                 result ^= (Name != null ? Name.GetHashCode() : 7879) * 7883;
             }
-            // Blocks are folded with XOR from the seed 7877, so order does not matter and
-            // duplicate hashes cancel.
-            result ^= Blocks.Aggregate(7877, (acc, next) => acc ^ next.GetHashCode());
+            // Blocks are folded in their order from the seed 7877.
+            result ^= Blocks.Aggregate(7877, (acc, next) => acc * 31 ^ next.GetHashCode());
             return result;
         }
     }
 
 	public override bool Equals(object obj)
 	{
-	    // Equality is decided by hash code alone, so two forms are equal exactly when GetHashCode
-	    // returns the same value, whatever their references or other fields.
-	    return obj != null && GetHashCode() == obj.GetHashCode();
+	    // Two forms are equal when they have the same Name and equal blocks in the same order.
+	    return obj is Form other && GetType() == other.GetType() && Name == other.Name && Blocks.SequenceEqual(other.Blocks);
 	}
 
     /// <summary>
-    /// Two nulls are equal and one null is unequal; otherwise only the hash codes are compared.
+    /// Two nulls are equal and one null is unequal; otherwise the instance Equals decides.
     /// </summary>
     public static bool Equals(object obj1, object obj2)
     {
         if (obj1 == null && obj2 == null) return true;
         if (obj1 == null || obj2 == null) return false;
-        return obj1.GetHashCode() == obj2.GetHashCode();
+        return obj1.Equals(obj2);
     }
 
 	public static bool operator ==(Form obj1, Form obj2)

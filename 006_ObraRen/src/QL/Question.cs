@@ -442,7 +442,7 @@ namespace ObraRen.QL {
     ///   <c>true</c> if the specified <see cref="System.Object" /> is equal to this instance; otherwise, <c>false</c>.
     /// </returns>
     public override bool Equals(object obj) {
-      return obj != null && GetHashCode() == obj.GetHashCode();
+      return obj is Question other && GetType() == other.GetType() && Label == other.Label && Type == other.Type && Equals(Calculation, other.Calculation) && Name == other.Name;
     }
 
     public static bool Equals(object obj1, object obj2) {
@@ -452,7 +452,7 @@ namespace ObraRen.QL {
       if (obj1 == null || obj2 == null) {
         return false;
       }
-      return obj1.GetHashCode() == obj2.GetHashCode();
+      return obj1.Equals(obj2);
     }
 
     public static bool operator ==(Question obj1, Question obj2) {

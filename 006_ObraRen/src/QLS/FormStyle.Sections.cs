@@ -85,9 +85,8 @@ namespace ObraRen.QLS
 
             set
             {
-                // Equals here resolves to the static Equals of this class, which compares hash
-                // codes, so replacing the collection with a different one whose items hash the
-                // same is ignored and keeps the old handler.
+                // Equals here resolves to the static Equals of this class, which for two
+                // collections compares references, so only the same collection is ignored.
                 if (Equals(this._StyleDefinitions, value)) return;
                 // The handler is moved from the old collection to the new one, so the old
                 // collection stops raising change notifications on this element.
@@ -420,7 +419,7 @@ namespace ObraRen.QLS
             result ^= (this.Label != null ? this.Label.GetHashCode() : 7907) * 7919;
             // The items are XOR-folded starting from 7901, so their order in the list does not
             // change the result; an empty list contributes 7901.
-            result ^= this.StyleDefinitions.Aggregate(7901, (acc, next) => acc ^ next.GetHashCode());
+            result ^= this.StyleDefinitions.Aggregate(7901, (acc, next) => acc * 31 ^ next.GetHashCode());
             result ^= (this.Name != null ? this.Name.GetHashCode() : 7879) * 7883;
             return result;
         }
@@ -434,25 +433,25 @@ namespace ObraRen.QLS
             int result = 1;
             
             result ^= (this.Label != null ? this.Label.GetHashCode() : 7873) * 7877;
-            result ^= this.StyleDefinitions.Aggregate(7867, (acc, next) => acc ^ next.GetHashCode());
+            result ^= this.StyleDefinitions.Aggregate(7867, (acc, next) => acc * 31 ^ next.GetHashCode());
             result ^= (this.Name != null ? this.Name.GetHashCode() : 7841) * 7853;
             return result;
         }
 
         public override bool Equals(object obj)
         {
-            // Equality here means equal hash codes, so two instances count as equal when Label,
-            // Name and the StyleDefinitions hashes combine to the same value; Id takes no part.
-            return obj != null && this.GetHashCode() == obj.GetHashCode();
+            // Two instances count as equal when Label, Name and the StyleDefinitions in their
+            // order are equal; Id takes no part.
+            return obj is SectionStyle other && GetType() == other.GetType() && this.Label == other.Label && this.StyleDefinitions.SequenceEqual(other.StyleDefinitions) && this.Name == other.Name;
         }
 
         public static bool Equals(object obj1, object obj2)
         {
             if (obj1 == null && obj2 == null) return true;
             if (obj1 == null || obj2 == null) return false;
-            // Two nulls are equal and one null is unequal; otherwise only the hash codes are
-            // compared, which is the same rule the == and != operators below rely on.
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            // Two nulls are equal and one null is unequal; otherwise the instance Equals decides,
+            // which is the same rule the == and != operators below rely on.
+            return obj1.Equals(obj2);
         }
 
         public static bool operator ==(SectionStyle obj1, SectionStyle obj2)

@@ -310,14 +310,14 @@ namespace ObraRen.QLS
 		}
 
 		/// <summary>
-		/// Equality is decided only by hash codes, so the operators below follow the same rule.
+		/// Equal when Form and Style are equal; the operators below follow the same rule.
 		/// </summary>
-		public override bool Equals(object obj) { return obj != null && GetHashCode() == obj.GetHashCode(); }
+		public override bool Equals(object obj) { return obj is FormStyle other && GetType() == other.GetType() && Equals(Form, other.Form) && Equals(Style, other.Style); }
 		public static bool Equals(object obj1, object obj2)
 		{
 			if (obj1 == null && obj2 == null) return true;
 			if (obj1 == null || obj2 == null) return false;
-			return obj1.GetHashCode() == obj2.GetHashCode();
+			return obj1.Equals(obj2);
 		}
 		public static bool operator ==(FormStyle obj1, FormStyle obj2) { return Equals(obj1, obj2); }
 		public static bool operator !=(FormStyle obj1, FormStyle obj2) { return !Equals(obj1, obj2); }

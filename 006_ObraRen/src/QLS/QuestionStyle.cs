@@ -355,10 +355,9 @@ namespace ObraRen.QLS
             unchecked
             {
                 var result = 1;
-                // XOR-folding makes the result independent of the order of StyleProperties. Two
-                // items with equal hash codes cancel each other out. StyleProperties must not be
-                // null here.
-                result ^= StyleProperties.Aggregate(7919, (acc, next) => acc ^ next.GetHashCode());
+                // StyleProperties are folded in their order, so two equal items do not cancel
+                // each other out. StyleProperties must not be null here.
+                result ^= StyleProperties.Aggregate(7919, (acc, next) => acc * 31 ^ next.GetHashCode());
                 // A null Name contributes 7901 * 7907 instead of a string hash. This keeps a null
                 // Name distinct from most named styles.
                 result ^= (Name != null ? Name.GetHashCode() : 7901)*7907;
@@ -373,7 +372,7 @@ namespace ObraRen.QLS
                 var result = 1;
                 // This uses the same scheme as GetHashCode but with different seeds, so the two
                 // codes differ for the same data.
-                result ^= StyleProperties.Aggregate(7883, (acc, next) => acc ^ next.GetHashCode());
+                result ^= StyleProperties.Aggregate(7883, (acc, next) => acc * 31 ^ next.GetHashCode());
                 result ^= (Name != null ? Name.GetHashCode() : 7877)*7879;
                 return result;
             }
@@ -381,9 +380,8 @@ namespace ObraRen.QLS
 
         public override bool Equals(object obj)
         {
-            // Two objects count as equal whenever their hash codes match, so equality follows
-            // GetHashCode: the Name and the set of style properties.
-            return obj != null && GetHashCode() == obj.GetHashCode();
+            // Equality follows the Name and the style properties in their order.
+            return obj is QuestionStyle other && GetType() == other.GetType() && StyleProperties.SequenceEqual(other.StyleProperties) && Name == other.Name;
         }
 
         public static bool Equals(Object obj1, Object obj2)
@@ -392,7 +390,7 @@ namespace ObraRen.QLS
                 return true;
             if (obj1 == null || obj2 == null)
                 return false;
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            return obj1.Equals(obj2);
         }
 
         public static bool operator ==(QuestionStyle obj1, QuestionStyle obj2)

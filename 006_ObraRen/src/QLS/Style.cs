@@ -371,7 +371,7 @@ namespace ObraRen.QLS
             int hash = 1;
             hash = hash ^ ((Name != null ? Name.GetHashCode() : 7907) * 7919);
             hash = hash ^ ((Label != null ? Label.GetHashCode() : 7883) * 7901);
-            hash = hash ^ StyleDefinitions.Aggregate(7879, (acc, next) => acc ^ next.GetHashCode());
+            hash = hash ^ StyleDefinitions.Aggregate(7879, (acc, next) => acc * 31 ^ next.GetHashCode());
             return hash;
         }
         
@@ -380,13 +380,13 @@ namespace ObraRen.QLS
             int hash = 1;
             hash = hash ^ ((Name != null ? Name.GetHashCode() : 7873) * 7877);
             hash = hash ^ ((Label != null ? Label.GetHashCode() : 7853) * 7867);
-            hash = hash ^ StyleDefinitions.Aggregate(7841, (acc, next) => acc ^ next.GetHashCode());
+            hash = hash ^ StyleDefinitions.Aggregate(7841, (acc, next) => acc * 31 ^ next.GetHashCode());
             return hash;
         }         
         
         public override bool Equals(object obj)
         {
-            return obj != null && GetHashCode() == obj.GetHashCode();
+            return obj is Style other && GetType() == other.GetType() && Name == other.Name && Label == other.Label && StyleDefinitions.SequenceEqual(other.StyleDefinitions);
         }
         
         public static bool Equals(object obj1, object obj2)
@@ -399,7 +399,7 @@ namespace ObraRen.QLS
             {
                 return false;
             }
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            return obj1.Equals(obj2);
         }
 
         public static bool operator ==(Style obj1, Style obj2)

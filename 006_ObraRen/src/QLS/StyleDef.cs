@@ -43,7 +43,7 @@ namespace ObraRen.QLS
             get { return _id; }
             // The setter returns early when the value is unchanged, so OnPropertyChanged fires
             // only on a real change; Equals here resolves to the static Equals of this class,
-            // which compares hash codes.
+            // which compares the two values.
             set { if (Equals(_id, value)) return; _id = value; OnPropertyChanged("Id"); }
         }
 
@@ -426,10 +426,9 @@ namespace ObraRen.QLS
         /// <returns>true if obj and this instance are the same type and represent the same value; otherwise, false.</returns>
         public override bool Equals(object obj)
         {
-            // Equality compares only the hash codes, so two definitions with the same Name are
-            // equal even when their Id values differ, and the other object's own GetHashCode
-            // decides the result when it is not a StyleDef.
-            return obj != null && GetHashCode() == obj.GetHashCode();
+            // Two definitions of the same type with the same Name are equal even when their Id
+            // values differ.
+            return obj is StyleDef other && GetType() == other.GetType() && Name == other.Name;
         }
 
         /// <summary>
@@ -444,7 +443,7 @@ namespace ObraRen.QLS
             // so a null argument never throws.
             if (obj1 == null && obj2 == null) return true;
             if (obj1 == null || obj2 == null) return false;
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            return obj1.Equals(obj2);
         }
 
         /// <summary>

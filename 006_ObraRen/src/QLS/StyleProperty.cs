@@ -413,16 +413,15 @@ namespace ObraRen.QLS
         }
 
         /// <summary>
-        /// This we define Equals by calling GetHashCode, in general, we do not define GetHashCode in terms of Equals.
+        /// Equals compares the type, Key and Value; GetHashCode is computed from the same fields.
         /// Redefining Equals also requires redefining == operator and != operator also.
         /// </summary>
         /// <param name="obj"></param>
         /// <returns></returns>
         public override bool Equals(object obj)
         {
-            // Equality is hash equality only. Any object, of any type, whose hash matches counts
-            // as equal.
-            return obj != null && GetHashCode() == obj.GetHashCode();
+            // Equal when of the same type with the same Key and an equal Value.
+            return obj is StyleProperty other && GetType() == other.GetType() && Key == other.Key && Equals(Value, other.Value);
         }
 
         /// <summary>
@@ -433,11 +432,11 @@ namespace ObraRen.QLS
         /// <returns></returns>
         public static bool Equals(object obj1, object obj2)
         {
-            // Two nulls are equal and one null is unequal. After that, hashes decide.
+            // Two nulls are equal and one null is unequal. After that, the instance Equals decides.
             if (obj1 == null && obj2 == null) return true;
             if (obj1 == null || obj2 == null) return false;
 
-            return obj1.GetHashCode() == obj2.GetHashCode();
+            return obj1.Equals(obj2);
         }
         /// <summary>
         /// Both operators route through the static Equals, which never uses ==, so there is no

@@ -68,6 +68,26 @@ namespace ObraRen.Tests
         }
     
         [Fact]
+        public void NamesMayBeginWithAKeyword()
+        {
+            var spec = "form F { iffy: \"I?\" boolean  trueish: \"T?\" boolean(falsey)  falsey: \"F?\" boolean  if (iffy) { q: \"Q?\" boolean(true) } }";
+            var styled = new QLSParser().Parse(spec + " style F \"F\" { sections: { Color: (trueish) ? Black : Red; } }", "", new SimpleErrorReporter());
+            Assert.True(styled.Success, styled.ErrorMessages);
+            Assert.Equal(new[] { "iffy", "trueish", "falsey", "q" }, styled.Model.Form.AllQuestions.Select(q => q.Name));
+            Assert.Equal("falsey", Assert.IsType<TermExpression>(styled.Model.Form.GetQuestion("trueish").Calculation).Identifier);
+            Assert.Equal("sections", Assert.IsType<QuestionStyle>(styled.Model.Style.StyleDefinitions.Single()).Name);
+            Assert.IsType<BooleanLiteralExpression>(styled.Model.Form.GetQuestion("q").Calculation);
+
+            var form = new QLParser().Parse(spec, "", new SimpleErrorReporter());
+            Assert.True(form.Success, form.ErrorMessages);
+            Assert.Equal("falsey", Assert.IsType<TermExpression>(form.Model.GetQuestion("trueish").Calculation).Identifier);
+
+            var expression = new QExpParser().Parse("trueish == falsey", "", new SimpleErrorReporter());
+            Assert.True(expression.Success, expression.ErrorMessages);
+            Assert.Equal("trueish", Assert.IsType<TermExpression>(Assert.IsType<BinaryExpression>(expression.Model).Left).Identifier);
+        }
+
+        [Fact]
         public void ParserFactoryGivesTheTreeThatPrintAstPrints()
         {
             var spec = "form F { q: \"Q?\" boolean }";

@@ -263,7 +263,10 @@ namespace ObraRen.QExp {
 
         public bool BOOL_KEYWORD() {
             return this.TreeNT(230, delegate () {
-                return this.TRUE() || this.FALSE();
+                // The keyword must not go on as a name, so "trueValue" is read as a Term.
+                return (this.TRUE() || this.FALSE()) && this.Not(delegate () {
+                    return this.In('A', 'Z', 'a', 'z', '0', '9') || this.OneOf("_");
+                });
             });
         }
 

@@ -263,11 +263,12 @@ namespace ObraRen.QL {
 		    return TreeNT(
 		        (int) EQLPeg.IF,
 		        delegate {
-		            // Matches the two letters if with no boundary check, so an identifier such as
-		            // iffy starting a block item is taken as a keyword and then fails fatally at
-		            // the missing parenthesis.
+		            // The keyword must not go on as a name, so a question such as iffy is read
+		            // as a question.
 		            return
-		                Char('i', 'f')
+		                Char('i', 'f') && Not(delegate {
+		                    return In('A', 'Z', 'a', 'z', '0', '9') || OneOf("_");
+		                })
 		            ;
 		        }
 		    );
@@ -650,10 +651,13 @@ namespace ObraRen.QL {
 		    return TreeNT(
 		        (int) EQLPeg.BOOL_KEYWORD,
 		        delegate {
+		            // The keyword must not go on as a name, so trueValue is read as a Term.
 		            return
-		                TRUE()
+		                (TRUE()
 		            ||
-		                FALSE()
+		                FALSE()) && Not(delegate {
+		                    return In('A', 'Z', 'a', 'z', '0', '9') || OneOf("_");
+		                })
 		            ;
 		        }
 		    );

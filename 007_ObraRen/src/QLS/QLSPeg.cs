@@ -164,8 +164,9 @@ public bool STYLE()
 /// </summary>
 public bool SECTION()
 {
+    // The keyword must not go on as a name, so "sections: { ... }" styles a question.
     return TreeNT((int)EQLSPeg.SECTION, () =>
-        Char('s','e','c','t','i','o','n'));
+        Char('s','e','c','t','i','o','n') && Not(() => In('A','Z','a','z','0','9') || OneOf("_")));
 }
 
 /// <summary>
@@ -394,8 +395,9 @@ public bool NOT()
 /// </summary>
 public bool BOOL_KEYWORD()
 {
+    // The keyword must not go on as a name, so "trueValue" is read as a Term.
     return TreeNT((int)EQLSPeg.BOOL_KEYWORD, () =>
-        (TRUE() || FALSE()));
+        (TRUE() || FALSE()) && Not(() => In('A','Z','a','z','0','9') || OneOf("_")));
 }
 
 /// <summary>
@@ -617,8 +619,9 @@ public bool RBRACKET()
 /// </summary>
 public bool IF()
 {
+    // The keyword must not go on as a name, so a question such as "iffy" is read as a question.
     return TreeNT((int)EQLSPeg.IF, () =>
-        Char('i','f'));
+        Char('i','f') && Not(() => In('A','Z','a','z','0','9') || OneOf("_")));
 }
 
 /// <summary>

@@ -338,16 +338,20 @@ namespace ObraRen.Validators
             if (ternaryExpression != null)
             {
                 var conditionType = BuildTypeFor(ternaryExpression.Condition, symTable);
-                // Both branches are typed for their side effects, but only the positive branch
-                // decides the result type; the two branches are not compared.
-                BuildTypeFor(ternaryExpression.PositiveExpression, symTable);
-                BuildTypeFor(ternaryExpression.NegativeExpression, symTable);
+                // The positive branch decides the result type; the negative branch must be of a
+                // type that can be compared with it.
+                var positiveType = BuildTypeFor(ternaryExpression.PositiveExpression, symTable);
+                var negativeType = BuildTypeFor(ternaryExpression.NegativeExpression, symTable);
 
                 if (!TypeUtils.IsBoolean(conditionType))
                 {
                     _errorReporter.ReportError(ErrorType.Error, string.Format("Condition '{0}' is expected to be boolean but has type: {1}."
                                     , ternaryExpression.Condition, ternaryExpression.Condition.Type)
                                 , ternaryExpression.Condition, ternaryExpression.Condition.GetLocalId());
+                }
+                if (positiveType != null && negativeType != null && !TypeUtils.OperatorSupportTypes("==", positiveType, negativeType))
+                {
+                    _errorReporter.ReportError(ErrorType.Error, string.Format("Expression '{0}' has a invalid type.", ternaryExpression.ToString()), ternaryExpression, ternaryExpression.GetLocalId());
                 }
 
                 ternaryExpression.Type = ternaryExpression.PositiveExpression.Type;

@@ -212,11 +212,15 @@ namespace ObraRen.Validators
 
         /// <summary>
         /// Maps a literal to its question type: a value with no fractional part, such as 42.0m,
-        /// gives "integer", while 42.5m gives "decimal". The explicit decimal-to-int cast throws
-        /// OverflowException for values outside the int range.
+        /// gives "integer", while 42.5m gives "decimal". A value outside the int range gives
+        /// "decimal".
         /// </summary>
         internal static string CalculateTypeFor(decimal num)
         {
+            if (num < int.MinValue || num > int.MaxValue)
+            {
+                return "decimal";
+            }
             var intValue = (int)num;
 
             // The round trip through int drops any fraction, so equality holds only when the value

@@ -78,6 +78,9 @@ namespace ObraRen.Tests
             var ternary = Validate(Form("a: \"A?\" integer\n b: \"B?\" integer(a ? 1 : 2)"));
             Assert.Contains(ternary, e => e.Message.StartsWith("Condition 'a' is expected to be boolean"));
 
+            var branches = Validate(Form("a: \"A?\" boolean\n b: \"B?\" integer(a ? 1 : true)"));
+            Assert.Contains(branches, e => e.Message.StartsWith("Expression 'a ? 1 : ") && e.Message.EndsWith("' has a invalid type."));
+
             var calculation = Assert.Single(Validate(Form("a: \"A?\" integer\n b: \"B?\" boolean(a - 1)")));
             Assert.Equal("Invalid type for b. Expected Boolean but evaluated to: integer.", calculation.Message);
 

@@ -511,8 +511,7 @@ namespace Evvidor.Onion
 
             foreach (T candidateItem in list)
             {
-                var g = item.Id;
-                if (g.Equals(candidateItem.Id))
+                if (item.Id.Equals(candidateItem.Id))
                 {
                     return candidateItem;
                 }

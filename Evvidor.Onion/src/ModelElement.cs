@@ -71,12 +71,12 @@ namespace Evvidor.Onion
         /// </summary>
         public T Clone<T>() where T : ModelElement
         {
-            using (var np = new MemoryStream())
+            using (var serialized = new MemoryStream())
             {
-                Serializer.NonGeneric.Serialize(np, this);
-                using (var dp = new MemoryStream(np.ToArray()))
+                Serializer.NonGeneric.Serialize(serialized, this);
+                using (var copySource = new MemoryStream(serialized.ToArray()))
                 {
-                    return Serializer.Deserialize<T>(dp);
+                    return Serializer.Deserialize<T>(copySource);
                 }
             }
         }
@@ -85,26 +85,24 @@ namespace Evvidor.Onion
         {
             var cloneMethod = GetType().GetMethod("Clone", 1, Type.EmptyTypes);
             var finalMethod = cloneMethod.MakeGenericMethod(GetType());
-            var o = finalMethod.Invoke(this, null) as ModelElement;
-            return o;
+            return finalMethod.Invoke(this, null) as ModelElement;
         }
 
         public T Copy<T>() where T : ModelElement
         {
-            var nl = Clone<T>();
-            nl.Visit(mi =>
+            var copy = Clone<T>();
+            copy.Visit(mi =>
             {
                 mi.Id = Guid.NewGuid();
             });
-            return nl;
+            return copy;
         }
 
         public ModelElement Copy()
         {
             var copyMethod = GetType().GetMethod("Copy", 1, Type.EmptyTypes);
             var finalMethod = copyMethod.MakeGenericMethod(GetType());
-            var o = finalMethod.Invoke(this, null) as ModelElement;
-            return o;
+            return finalMethod.Invoke(this, null) as ModelElement;
         }
 
         /// <summary>
@@ -375,7 +373,7 @@ namespace Evvidor.Onion
             {
                 if (it is T)
                 {
-                    accumulator.Add((T)(object)it);
+                    accumulator.Add((T)it);
                 }
             });
             return accumulator;

@@ -68,13 +68,13 @@ namespace Evvidor.Onion.Parsing
         {
             // Anything other than a Token, null included, is reported through DiffUtil and counts
             // as a difference.
-            Token her = element as Token;
-            if (her == null)
+            Token other = element as Token;
+            if (other == null)
             {
                  DiffUtil.ReportRightNull(this, errorReporter);
                 return false;
             }
-            return DiffUtil.Diff(this, "Value", Value, her.Value, errorReporter);
+            return DiffUtil.Diff(this, "Value", Value, other.Value, errorReporter);
         }
         #endregion //DIFF
     }

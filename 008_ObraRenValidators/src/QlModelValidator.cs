@@ -116,12 +116,12 @@ namespace ObraRen.Validators
 
             _currentModel.Visit(mi =>
             {
-                var question = mi as Block;
-                if (question != null)
+                var block = mi as Block;
+                if (block != null)
                 {
                     // Last block with a given name wins; names come from NameBlocks or question
                     // names.
-                    dicBlocks[question.Name] = question;
+                    dicBlocks[block.Name] = block;
 
                 }
 
@@ -182,7 +182,6 @@ namespace ObraRen.Validators
 
             var cycles = graph.LocateCycles();
             graph.PrintDependences();
-            Dictionary<string, string> potencialCycles = new Dictionary<string, string>();
 
             foreach (var cycle in cycles)
             {

@@ -52,19 +52,19 @@ namespace ObraRen.Validators
         private bool CheckReferencesToQuestionsExists(SymbolTable symTable)
         {
             bool isValid = true;
-            Dictionary<string, QuestionStyle> _dicQuestionStyle = new Dictionary<string, QuestionStyle>();
-            var qustionRefererences = _formStyle.CollectChildren<QuestionStyle>().ToList();
-            foreach (var questionRef in qustionRefererences)
+            Dictionary<string, QuestionStyle> dicQuestionStyle = new Dictionary<string, QuestionStyle>();
+            var questionReferences = _formStyle.CollectChildren<QuestionStyle>().ToList();
+            foreach (var questionRef in questionReferences)
             {
-                if (_dicQuestionStyle.ContainsKey(questionRef.Name))
+                if (dicQuestionStyle.ContainsKey(questionRef.Name))
                 {
                     _errorReporter.ReportError(ErrorType.Warning, string.Format("Question style for {0} has been redefined.", questionRef.Name), questionRef, questionRef.Name);
                 }
-                _dicQuestionStyle[questionRef.Name] = questionRef;
+                dicQuestionStyle[questionRef.Name] = questionRef;
             }
 
             Question question;
-            foreach (var questionRef in qustionRefererences)
+            foreach (var questionRef in questionReferences)
             {
                 question = symTable.LocateQuestion(questionRef.Name);
                 if (question == null)

@@ -225,7 +225,7 @@ namespace ObraRen.Validators
 
             // The round trip through int drops any fraction, so equality holds only when the value
             // was already whole.
-            if(((decimal)intValue) == num)
+            if(intValue == num)
             {
                 return "integer";
             }

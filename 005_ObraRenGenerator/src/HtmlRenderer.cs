@@ -21,10 +21,7 @@ namespace ObraRen.Generator
             {
                 // Reports the directory of whichever assembly called this getter, not necessarily
                 // this one.
-                var assembly = Assembly.GetCallingAssembly();
-                var assemblyLocation = assembly.Location;
-                var result = new FileInfo(assemblyLocation).Directory.FullName;
-                return result;
+                return new FileInfo(Assembly.GetCallingAssembly().Location).Directory.FullName;
             }
         }
 
@@ -42,8 +39,7 @@ namespace ObraRen.Generator
                 t.Add("debugMode", debugMode);
                 return t.Render();
             }
-            var t2 = _group.GetInstanceOf("genInvalidModel");
-            return t2.Render();
+            return _group.GetInstanceOf("genInvalidModel").Render();
         }
         private void LoadTemplates()
         {

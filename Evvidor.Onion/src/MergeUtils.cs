@@ -7,34 +7,21 @@ using Evvidor.Onion.Validation;
 namespace Evvidor.Onion
 {
 	/// <summary>
-	/// How a merge settles a value that both sides have. Names of one meaning are aliases.
+	/// How a merge settles a value that both sides have.
 	/// </summary>
 	public enum EMergeStrategy
 	{
 		/// <summary>The right value replaces the left one.</summary>
 		Overwrite = 0,
-		DefaultMerge = Overwrite,
-		OverwriteExisting = Overwrite,
-		PreferRight = Overwrite,
-		TargetWins = Overwrite,
-		PreferNone = Overwrite,
-		FavourFlagged = Overwrite,
 
 		/// <summary>The right value replaces the left one only when it has a value.</summary>
 		OverrideIfNotDefault = 1,
-		LeftWinsOnMissing = OverrideIfNotDefault,
-		JoinFragments = OverrideIfNotDefault,
 
 		/// <summary>The left value stays; the right one only fills a left value that is missing.</summary>
 		TakeMine = 2,
-		UseThisValue = TakeMine,
-		CHOOSE_LEFT_OBJECT = TakeMine,
-		UnionKeepLeftValueAsDefault = TakeMine,
-		MergeMissingMember = TakeMine,
 
 		/// <summary>Two different values are an error; a missing one is filled.</summary>
 		ErrorOnMismatch = 3,
-		BaseLeftRightConflictIsError = ErrorOnMismatch,
 	}
 
 	public static class MergeUtils

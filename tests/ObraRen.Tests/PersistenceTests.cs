@@ -58,7 +58,7 @@ namespace ObraRen.Tests
             File.WriteAllText(Path.Combine(_folder, "model.xml.gz"), new string('x', 100000));
             foreach (var extension in new[] { ".txt", ".gz", ".b64", ".xml", ".xml.gz", ".json", ".yaml", ".bin" })
             {
-                roundTrip(Path.Combine(_folder, "model" + extension), ESerializationFormat.FromExtension);
+                roundTrip(Path.Combine(_folder, "model" + extension), ESerializationFormat.Auto);
             }
             Assert.True(new FileInfo(Path.Combine(_folder, "model.xml.gz")).Length < 100000);
             Assert.StartsWith("<?xml", File.ReadAllText(Path.Combine(_folder, "model.xml")));

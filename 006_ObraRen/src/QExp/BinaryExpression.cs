@@ -216,32 +216,31 @@ namespace ObraRen.QExp
 			
 			// Values from rightItem overwrite this element's values for each field. A rightItem
 			// that is not a BinaryExpression is ignored without any report.
-			Operator = MergeUtils.Merge(Operator,rightItemAsBinaryExpression.Operator, EMergeStrategy.OverwriteExisting);
-			Left = MergeUtils.Merge(this.Left,rightItemAsBinaryExpression.Left, EMergeStrategy.OverwriteExisting) as Expression;
-			Right = MergeUtils.Merge(this.Right,rightItemAsBinaryExpression.Right, EMergeStrategy.OverwriteExisting) as Expression;
-			Type = MergeUtils.Merge(Type,rightItemAsBinaryExpression.Type, EMergeStrategy.OverwriteExisting);
+			Operator = MergeUtils.Merge(Operator,rightItemAsBinaryExpression.Operator, EMergeStrategy.Overwrite);
+			Left = MergeUtils.Merge(this.Left,rightItemAsBinaryExpression.Left, EMergeStrategy.Overwrite) as Expression;
+			Right = MergeUtils.Merge(this.Right,rightItemAsBinaryExpression.Right, EMergeStrategy.Overwrite) as Expression;
+			Type = MergeUtils.Merge(Type,rightItemAsBinaryExpression.Type, EMergeStrategy.Overwrite);
 		}
 		
 		public static BinaryExpression DeserializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
 		{
 			try
 			{
-				// Auto3 is first resolved from the file name. If it still comes back as Auto3, the
+				// Auto is first resolved from the file name. If it still comes back as Auto, the
 				// switch falls through to the Essential text format.
-				if (serializationFormat == ESerializationFormat.Auto3) 
+				if (serializationFormat == ESerializationFormat.Auto) 
 				{
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				}
 				
 				switch (serializationFormat)
 				{
-					case ESerializationFormat.EssentialGZipB64: return EssentialGzipBase64Deserialize(fileName);
-					case ESerializationFormat.EssentialGZip: return EssentialGzipDeserialize(fileName);
+					case ESerializationFormat.EssentialGzipBase64: return EssentialGzipBase64Deserialize(fileName);
+					case ESerializationFormat.EssentialGzip: return EssentialGzipDeserialize(fileName);
 					case ESerializationFormat.Essential: return EssentialDeserialize(fileName);
-					case ESerializationFormat.Auto3:
 					case ESerializationFormat.Auto: return EssentialDeserialize(fileName);
 					case ESerializationFormat.Xml: return XmlDeserialize(fileName);
-					case ESerializationFormat.XmlGZip: return XmlGzipDeserialize(fileName);
+					case ESerializationFormat.XmlGzip: return XmlGzipDeserialize(fileName);
 					case ESerializationFormat.Yaml: return YamlDeserialize(fileName);
 					case ESerializationFormat.Binary: return BinaryDeserialize(fileName);
 					case ESerializationFormat.Json: return JsonDeserialize(fileName);
@@ -263,7 +262,7 @@ namespace ObraRen.QExp
 		{
 			try
 			{		
-				if (serializationFormat == ESerializationFormat.Auto3) 
+				if (serializationFormat == ESerializationFormat.Auto) 
 				{
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				}
@@ -272,13 +271,12 @@ namespace ObraRen.QExp
 				// falling back to Essential.
 				switch (serializationFormat)
 				{
-					case ESerializationFormat.EssentialGZipB64: EssentialGzipBase64Serialize(fileName); break;
-					case ESerializationFormat.EssentialGZip: EssentialGzipSerialize(fileName); break;
+					case ESerializationFormat.EssentialGzipBase64: EssentialGzipBase64Serialize(fileName); break;
+					case ESerializationFormat.EssentialGzip: EssentialGzipSerialize(fileName); break;
 					case ESerializationFormat.Essential: EssentialSerialize(fileName); break;
-					case ESerializationFormat.Auto3:
 					case ESerializationFormat.Auto: EssentialSerialize(fileName); break;
 					case ESerializationFormat.Xml: XmlSerialize(fileName); break;
-					case ESerializationFormat.XmlGZip: XmlGzipSerialize(fileName); break;
+					case ESerializationFormat.XmlGzip: XmlGzipSerialize(fileName); break;
 					case ESerializationFormat.Yaml: YamlSerialize(fileName); break;
 					case ESerializationFormat.Binary: BinarySerialize(fileName); break;
 					case ESerializationFormat.Json: JsonSerialize(fileName); break;

@@ -113,7 +113,7 @@ namespace ObraRen.QExp
       var localId = this.GetGlobalId();
       if (string.IsNullOrEmpty(this.StringValue))
       {
-        errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.Mandatory, string.Format(System.Globalization.CultureInfo.InvariantCulture, "StringValue is mandatory in BooleanLiteralExpression: {0} but has no value.", localId), this, localId);
+        errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.Error, string.Format(System.Globalization.CultureInfo.InvariantCulture, "StringValue is mandatory in BooleanLiteralExpression: {0} but has no value.", localId), this, localId);
       }
     }
 
@@ -149,7 +149,7 @@ namespace ObraRen.QExp
     }
 
     /// <summary>
-    /// Auto is first resolved from the file name. Undefined, Essential and any unlisted format fall
+    /// Auto is first resolved from the file name. Essential and any unlisted format fall
     /// back to the essential text reader. With a reporter, any failure is reported and null is
     /// returned; without one, the exception is rethrown.
     /// </summary>
@@ -192,9 +192,8 @@ namespace ObraRen.QExp
             {
               return BooleanLiteralExpression.EssentialGzipBase64Deserialize(fileName);
             }
-          case Evvidor.Onion.ESerializationFormat.Undefined:
-          case Evvidor.Onion.ESerializationFormat.Essential:
           case Evvidor.Onion.ESerializationFormat.Auto:
+          case Evvidor.Onion.ESerializationFormat.Essential:
             {
               return BooleanLiteralExpression.EssentialDeserialize(fileName);
             }
@@ -206,7 +205,7 @@ namespace ObraRen.QExp
       {
         if (errorReporter != null)
         {
-          errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.ErrorInProvided, ex.Message, null, null);
+          errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.Error, ex.Message, null, null);
           return null;
         }
         else
@@ -266,9 +265,8 @@ namespace ObraRen.QExp
               this.EssentialGzipBase64Serialize(fileName);
               break;
             }
-          case Evvidor.Onion.ESerializationFormat.Undefined:
-          case Evvidor.Onion.ESerializationFormat.Essential:
           case Evvidor.Onion.ESerializationFormat.Auto:
+          case Evvidor.Onion.ESerializationFormat.Essential:
             {
               this.EssentialSerialize(fileName);
               break;
@@ -285,7 +283,7 @@ namespace ObraRen.QExp
       {
         if (errorReporter != null)
         {
-          errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.ErrorInProvided, ex.Message, null, null);
+          errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.Error, ex.Message, null, null);
         }
         else
         {

@@ -159,7 +159,7 @@ namespace ObraRen.QExp {
 			var r = rightItem as Expression;
 			if(r == null) return;
 			// Only Type is merged. Id stays with the left side.
-			Type = MergeUtils.Merge(Type, r.Type, EMergeStrategy.FavourFlagged);
+			Type = MergeUtils.Merge(Type, r.Type, EMergeStrategy.Overwrite);
 		}
 
 		public static Expression DeserializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter) {
@@ -176,11 +176,11 @@ namespace ObraRen.QExp {
 						return  YamlDeserialize(fileName);
 					case ESerializationFormat.Binary:
 						return  BinaryDeserialize(fileName);
-					case ESerializationFormat.XmlGZip:
+					case ESerializationFormat.XmlGzip:
 						return  XmlGzipDeserialize(fileName);
-					case ESerializationFormat.EssentialGZip:
+					case ESerializationFormat.EssentialGzip:
 						return  EssentialGzipDeserialize(fileName);
-					case ESerializationFormat.EssentialGZipBase64:
+					case ESerializationFormat.EssentialGzipBase64:
 						return  EssentialGzipBase64Deserialize(fileName);
 					default:
 						// Default, Essential and any unlisted format all read the essential text
@@ -220,18 +220,17 @@ namespace ObraRen.QExp {
 					case ESerializationFormat.Binary:
 						BinarySerialize(fileName);
 						break;
-					case ESerializationFormat.XmlGZip:
+					case ESerializationFormat.XmlGzip:
 						XmlGzipSerialize(fileName);
 						break;
-					case ESerializationFormat.EssentialGZip:
+					case ESerializationFormat.EssentialGzip:
 						EssentialGzipSerialize(fileName);
 						break;
-					case ESerializationFormat.EssentialGZipBase64:
+					case ESerializationFormat.EssentialGzipBase64:
 						EssentialGzipBase64Serialize(fileName);
 						break;
-					case ESerializationFormat.Default:
-					case ESerializationFormat.Essential:
 					case ESerializationFormat.Auto:
+					case ESerializationFormat.Essential:
                     	EssentialSerialize(fileName);                        
                         break;
 				}

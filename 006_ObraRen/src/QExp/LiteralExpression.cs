@@ -164,10 +164,10 @@ namespace ObraRen.QExp
 			{
 				return;
 			}
-			// Type is merged after Literal, and both use LeftWinsOnMissing. A right item of
+			// Type is merged after Literal, and both use OverrideIfNotDefault. A right item of
 			// another type leaves this element unchanged.
-			Literal = MergeUtils.Merge(Literal, targetRightItem.Literal, EMergeStrategy.LeftWinsOnMissing);
-			Type = MergeUtils.Merge(Type, targetRightItem.Type, EMergeStrategy.LeftWinsOnMissing);
+			Literal = MergeUtils.Merge(Literal, targetRightItem.Literal, EMergeStrategy.OverrideIfNotDefault);
+			Type = MergeUtils.Merge(Type, targetRightItem.Type, EMergeStrategy.OverrideIfNotDefault);
 			return; 
 		}
 

@@ -99,18 +99,18 @@ namespace ObraRen.QExp
 			{
 				return;
 			}
-            // TargetWins takes the values of rightItem. Id is not merged.
-            StringValue = MergeUtils.Merge(StringValue, target.StringValue, EMergeStrategy.TargetWins);
-            Type = MergeUtils.Merge(Type, target.Type, EMergeStrategy.TargetWins);
+            // Overwrite takes the values of rightItem. Id is not merged.
+            StringValue = MergeUtils.Merge(StringValue, target.StringValue, EMergeStrategy.Overwrite);
+            Type = MergeUtils.Merge(Type, target.Type, EMergeStrategy.Overwrite);
 		}
 
         public static NumericExpression DeserializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
 	    {
 	        try
 	        {
-                // Auto-resolution happens first, so the AutoResolveFromFileName case below is only
+                // Auto-resolution happens first, so the Auto case below is only
                 // reached if the resolver returns that value again.
-                if (serializationFormat == ESerializationFormat.AutoResolveFromFileName)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -128,10 +128,10 @@ namespace ObraRen.QExp
 	                    return XmlGzipDeserialize(fileName);
 	                case (ESerializationFormat.EssentialGzip):
 	                    return EssentialGzipDeserialize(fileName);
-	                case (ESerializationFormat.EssentialBase64Gzip):
+	                case (ESerializationFormat.EssentialGzipBase64):
 	                    return EssentialGzipBase64Deserialize(fileName);
 	                case (ESerializationFormat.Essential):
-	                case (ESerializationFormat.AutoResolveFromFileName):
+	                case (ESerializationFormat.Auto):
 	                    return EssentialDeserialize(fileName);
 	                // Any unlisted format is read as the essential text format.
 	                default:
@@ -156,7 +156,7 @@ namespace ObraRen.QExp
 		{
             try
             {
-                if (serializationFormat == ESerializationFormat.AutoResolveFromFileName)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -181,11 +181,11 @@ namespace ObraRen.QExp
                     case ESerializationFormat.EssentialGzip:
                         EssentialGzipSerialize(fileName);
                         break;
-                    case ESerializationFormat.EssentialBase64Gzip:
+                    case ESerializationFormat.EssentialGzipBase64:
                         EssentialGzipBase64Serialize(fileName);
                         break;
                     case ESerializationFormat.Essential:
-                    case ESerializationFormat.AutoResolveFromFileName:
+                    case ESerializationFormat.Auto:
                         EssentialSerialize(fileName);
                         break;
                     // An unlisted format writes nothing and creates no file.

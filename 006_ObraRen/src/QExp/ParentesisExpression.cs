@@ -35,8 +35,8 @@ namespace ObraRen.QExp
 		{
 			try
 			{
-				// Auto is resolved from the file name first. If the resolver still yields Auto or
-				// Unknown, the switch falls back to Essential.
+				// Auto is resolved from the file name first. If the resolver still yields Auto,
+				// the switch falls back to Essential.
 				if (serializationFormat == ESerializationFormat.Auto)
 				{
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
@@ -68,13 +68,13 @@ namespace ObraRen.QExp
 					}
 
 						break;
-					case ESerializationFormat.XmlGzipped:
+					case ESerializationFormat.XmlGzip:
 					{
 						base.XmlGzipSerialize(fileName);
 					}
 
 						break;
-					case ESerializationFormat.EssentialGzipped:
+					case ESerializationFormat.EssentialGzip:
 					{
 						this.EssentialGzipSerialize(fileName);
 					}
@@ -86,9 +86,8 @@ namespace ObraRen.QExp
 					}
 
 						break;
-					case ESerializationFormat.Unknown:
-					case ESerializationFormat.Essential:
 					case ESerializationFormat.Auto:
+					case ESerializationFormat.Essential:
 					{
 						this.EssentialSerialize(fileName);
 					}
@@ -100,7 +99,7 @@ namespace ObraRen.QExp
 			{
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.FATAL, ex.Message, null, null);
+					errorReporter.ReportError(ErrorType.Fatal, ex.Message, null, null);
 				}
 				else
 				{
@@ -153,13 +152,13 @@ namespace ObraRen.QExp
 					}
 
 						break;
-					case ESerializationFormat.XmlGzipped:
+					case ESerializationFormat.XmlGzip:
 					{
 						res = XmlGzipDeserialize(fileName);
 					}
 
 						break;
-					case ESerializationFormat.EssentialGzipped:
+					case ESerializationFormat.EssentialGzip:
 					{
 						res = EssentialGzipDeserialize(fileName);
 					}
@@ -171,7 +170,7 @@ namespace ObraRen.QExp
 					}
 
 						break;
-					// Unknown, Essential and any unresolved Auto all fall through to Essential
+					// Essential and any unresolved Auto all fall through to Essential
 					// loading.
 					default:
 					{
@@ -187,7 +186,7 @@ namespace ObraRen.QExp
 				// must check the result for null.
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.FATAL, ex.Message, null, null);
+					errorReporter.ReportError(ErrorType.Fatal, ex.Message, null, null);
 					res = null;
 				}
 				else
@@ -823,10 +822,10 @@ namespace ObraRen.QExp
 			// prints as x. It is therefore not unique across equal-looking expressions.
 			var idString = this.GetGlobalId();
 
-			// A missing inner expression is reported as ERROR but does not stop validation.
+			// A missing inner expression is reported as an Error but does not stop validation.
 			if (this.InnerExpression == null)
 			{
-				errorReporter.ReportError(ErrorType.ERROR, string.Format(CultureInfo.InvariantCulture, "InnerExpression is mandatory in ParentesisExpression: {0} but has no value.", idString), this, idString);
+				errorReporter.ReportError(ErrorType.Error, string.Format(CultureInfo.InvariantCulture, "InnerExpression is mandatory in ParentesisExpression: {0} but has no value.", idString), this, idString);
 			}
 		}
 		#endregion
@@ -871,8 +870,8 @@ namespace ObraRen.QExp
 
 			// Both members go through the same merge strategy, so a base/left/right conflict on
 			// either one is treated as an error by MergeUtils.
-			this.InnerExpression = MergeUtils.Merge(this.InnerExpression, rightParentesisExpression.InnerExpression, EMergeStrategy.BaseLeftRightConflictIsError) as Expression;
-			this.Type = MergeUtils.Merge(this.Type, rightParentesisExpression.Type, EMergeStrategy.BaseLeftRightConflictIsError);
+			this.InnerExpression = MergeUtils.Merge(this.InnerExpression, rightParentesisExpression.InnerExpression, EMergeStrategy.ErrorOnMismatch) as Expression;
+			this.Type = MergeUtils.Merge(this.Type, rightParentesisExpression.Type, EMergeStrategy.ErrorOnMismatch);
 		}
 		#endregion
 		#endregion

@@ -97,36 +97,36 @@ namespace ObraRen.QExp
             var rightInstance = rightItem as TermExpression;
             if (rightInstance == null) 
                 return;
-            Identifier = MergeUtils.Merge (Identifier, rightInstance.Identifier, EMergeStrategy.PreferRight);
-            Type = MergeUtils.Merge (Type, rightInstance.Type, EMergeStrategy.PreferRight);
+            Identifier = MergeUtils.Merge (Identifier, rightInstance.Identifier, EMergeStrategy.Overwrite);
+            Type = MergeUtils.Merge (Type, rightInstance.Type, EMergeStrategy.Overwrite);
         }
 
         public static TermExpression DeserializeFile (string fileName, ESerializationFormat serializationFormat, Evvidor.Onion.Validation.IErrorReporter errorReporter)
         {
             try {
-                if (serializationFormat == ESerializationFormat.Undefined)
+                if (serializationFormat == ESerializationFormat.Auto)
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor (fileName);
                 switch (serializationFormat) {
-                case ESerializationFormat.XmlDeserialize:
+                case ESerializationFormat.Xml:
                     return XmlDeserialize (fileName);
-                case ESerializationFormat.JsonDeserialize:
+                case ESerializationFormat.Json:
                     return JsonDeserialize (fileName);
-                case ESerializationFormat.YamlDeserialize:
+                case ESerializationFormat.Yaml:
                     return YamlDeserialize (fileName);
-                case ESerializationFormat.BinaryDeserialize:
+                case ESerializationFormat.Binary:
                     return BinaryDeserialize (fileName);
-                case ESerializationFormat.XmlGzipDeserialize:
+                case ESerializationFormat.XmlGzip:
                     return XmlGzipDeserialize (fileName);
-                case ESerializationFormat.EssentialGzipDeserialize:
+                case ESerializationFormat.EssentialGzip:
                     return EssentialGzipDeserialize (fileName);
-                case ESerializationFormat.EssentialGzipBase64Deserialize:
+                case ESerializationFormat.EssentialGzipBase64:
                     return EssentialGzipBase64Deserialize (fileName);
                 default:
                     return EssentialDeserialize (fileName);
                 }
             } catch (Exception exc) {
                 if (errorReporter != null) {
-					errorReporter.ReportError (ErrorType.CriticalError, exc.Message, null, null);
+					errorReporter.ReportError (ErrorType.Fatal, exc.Message, null, null);
 	                return null;
 	            }
 	            else {
@@ -138,33 +138,32 @@ namespace ObraRen.QExp
         public void SerializeFile (string fileName, ESerializationFormat serializationFormat, Evvidor.Onion.Validation.IErrorReporter errorReporter)
         {
             try {
-                if (serializationFormat == ESerializationFormat.Undefined)
+                if (serializationFormat == ESerializationFormat.Auto)
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor (fileName);
                 switch (serializationFormat) {
-                case ESerializationFormat.XmlDeserialize:
+                case ESerializationFormat.Xml:
                     XmlSerialize (fileName);
                     break;
-                case ESerializationFormat.JsonDeserialize:
+                case ESerializationFormat.Json:
                     JsonSerialize (fileName);
                     break;
-                case ESerializationFormat.YamlDeserialize:
+                case ESerializationFormat.Yaml:
                     YamlSerialize (fileName);
                     break;
-                case ESerializationFormat.BinaryDeserialize:
+                case ESerializationFormat.Binary:
                     BinarySerialize (fileName);
                     break;
-                case ESerializationFormat.XmlGzipDeserialize:
+                case ESerializationFormat.XmlGzip:
                     XmlGzipSerialize (fileName);
                     break;
-                case ESerializationFormat.EssentialGzipDeserialize:
+                case ESerializationFormat.EssentialGzip:
                     EssentialGzipSerialize (fileName);
                     break;
-                case ESerializationFormat.EssentialGzipBase64Deserialize:
+                case ESerializationFormat.EssentialGzipBase64:
                     EssentialGzipBase64Serialize (fileName);
                     break;
-                case ESerializationFormat.Default:
-                case ESerializationFormat.EssentialDeserialize:
-                case ESerializationFormat.Undefined:
+                case ESerializationFormat.Auto:
+                case ESerializationFormat.Essential:
                     EssentialSerialize (fileName);
                     break;
                 default:
@@ -172,7 +171,7 @@ namespace ObraRen.QExp
                 }
             } catch (Exception exc) {
                 if (errorReporter != null) {
-	                errorReporter.ReportError (ErrorType.CriticalError, exc.Message, null, null);
+	                errorReporter.ReportError (ErrorType.Fatal, exc.Message, null, null);
     	            return;
 	            }
 	            else {

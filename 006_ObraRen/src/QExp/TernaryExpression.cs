@@ -210,7 +210,7 @@ namespace ObraRen.QExp
 			// validation does not stop at the first.
 			if (Condition == null)
 			{
-				errorReporter.ReportError(ErrorType.MandatoryFieldIsEmpty,
+				errorReporter.ReportError(ErrorType.Error,
 					string.Format(CultureInfo.InvariantCulture, "Condition is mandatory in TernaryExpression: {0} but has no value.", globalId),
 					this,
 					globalId);
@@ -218,7 +218,7 @@ namespace ObraRen.QExp
 
 			if (PositiveExpression == null)
 			{
-				errorReporter.ReportError(ErrorType.MandatoryFieldIsEmpty,
+				errorReporter.ReportError(ErrorType.Error,
 					string.Format(CultureInfo.InvariantCulture, "PositiveExpression is mandatory in TernaryExpression: {0} but has no value.", globalId),
 					this,
 					globalId);
@@ -226,7 +226,7 @@ namespace ObraRen.QExp
 
 			if (NegativeExpression == null)
 			{
-				errorReporter.ReportError(ErrorType.MandatoryFieldIsEmpty,
+				errorReporter.ReportError(ErrorType.Error,
 					string.Format(CultureInfo.InvariantCulture, "NegativeExpression is mandatory in TernaryExpression: {0} but has no value.", globalId),
 					this,
 					globalId);
@@ -277,10 +277,10 @@ namespace ObraRen.QExp
 
 			// Each property goes through its setter, so a merge that changes a child re-wires
 			// change forwarding and raises events.
-			Condition = MergeUtils.Merge(Condition, right.Condition, EMergeStrategy.JoinFragments) as Expression;
-			PositiveExpression = MergeUtils.Merge(PositiveExpression, right.PositiveExpression, EMergeStrategy.JoinFragments) as Expression;
-			NegativeExpression = MergeUtils.Merge(NegativeExpression, right.NegativeExpression, EMergeStrategy.JoinFragments) as Expression;
-			Type = MergeUtils.Merge(Type, right.Type, EMergeStrategy.JoinFragments);
+			Condition = MergeUtils.Merge(Condition, right.Condition, EMergeStrategy.OverrideIfNotDefault) as Expression;
+			PositiveExpression = MergeUtils.Merge(PositiveExpression, right.PositiveExpression, EMergeStrategy.OverrideIfNotDefault) as Expression;
+			NegativeExpression = MergeUtils.Merge(NegativeExpression, right.NegativeExpression, EMergeStrategy.OverrideIfNotDefault) as Expression;
+			Type = MergeUtils.Merge(Type, right.Type, EMergeStrategy.OverrideIfNotDefault);
 		}
 
 		#endregion Merge
@@ -290,29 +290,29 @@ namespace ObraRen.QExp
 		public static TernaryExpression DeserializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
 		{
 			try {
-				// Detect is replaced by a format resolved from the file name before dispatch.
-				if (serializationFormat == ESerializationFormat.Detect) {
+				// Auto is replaced by a format resolved from the file name before dispatch.
+				if (serializationFormat == ESerializationFormat.Auto) {
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				}
 
 				switch(serializationFormat) {
-					case ESerializationFormat.xml: 
+					case ESerializationFormat.Xml: 
 						return XmlDeserialize(fileName);
-					case ESerializationFormat.json: 
+					case ESerializationFormat.Json: 
 						return JsonDeserialize(fileName);
-					case ESerializationFormat.yaml: 
+					case ESerializationFormat.Yaml: 
 						return YamlDeserialize(fileName);
-					case ESerializationFormat.binary: 
+					case ESerializationFormat.Binary: 
 						return BinaryDeserialize(fileName);
-					case ESerializationFormat.xmlgzip: 
+					case ESerializationFormat.XmlGzip: 
 						return XmlGzipDeserialize(fileName);
-					case ESerializationFormat.essentialgzip: 
+					case ESerializationFormat.EssentialGzip: 
 						return EssentialGzipDeserialize(fileName);
-					case ESerializationFormat.essentialgzipb64: 
+					case ESerializationFormat.EssentialGzipBase64: 
 						return EssentialGzipBase64Deserialize(fileName);
-					// Essential is also the fallback for Detect and for any unlisted format.
-					case ESerializationFormat.essential:
-					case ESerializationFormat.Detect:
+					// Essential is also the fallback for Auto and for any unlisted format.
+					case ESerializationFormat.Essential:
+					case ESerializationFormat.Auto:
 						return EssentialDeserialize(fileName);
 					default:
 						return EssentialDeserialize(fileName);
@@ -324,7 +324,7 @@ namespace ObraRen.QExp
 				// the exception propagates.
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.GenericError, ex.Message, null, null);
+					errorReporter.ReportError(ErrorType.Error, ex.Message, null, null);
 					return null;
 				}
 				throw;
@@ -338,35 +338,35 @@ namespace ObraRen.QExp
 		public void SerializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
 		{
 			try {
-				if (serializationFormat == ESerializationFormat.Detect) {
+				if (serializationFormat == ESerializationFormat.Auto) {
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				}
 
 				// Unlike loading, an unlisted format writes nothing.
 				switch(serializationFormat) {
-					case ESerializationFormat.xml: 
+					case ESerializationFormat.Xml: 
 						XmlSerialize(fileName);
 						break;
-					case ESerializationFormat.json: 
+					case ESerializationFormat.Json: 
 						JsonSerialize(fileName);
 						break;
-					case ESerializationFormat.yaml: 
+					case ESerializationFormat.Yaml: 
 						YamlSerialize(fileName);
 						break;
-					case ESerializationFormat.binary: 
+					case ESerializationFormat.Binary: 
 						BinarySerialize(fileName);
 						break;
-					case ESerializationFormat.xmlgzip: 
+					case ESerializationFormat.XmlGzip: 
 						XmlGzipSerialize(fileName);
 						break;
-					case ESerializationFormat.essentialgzip: 
+					case ESerializationFormat.EssentialGzip: 
 						EssentialGzipSerialize(fileName);
 						break;
-					case ESerializationFormat.essentialgzipb64: 
+					case ESerializationFormat.EssentialGzipBase64: 
 						EssentialGzipBase64Serialize(fileName);
 						break;
-					case ESerializationFormat.essential:
-					case ESerializationFormat.Detect:
+					case ESerializationFormat.Essential:
+					case ESerializationFormat.Auto:
 						EssentialSerialize(fileName);
 						break;
 				}
@@ -377,7 +377,7 @@ namespace ObraRen.QExp
 				// rethrown.
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.GenericError, ex.Message, null, null);
+					errorReporter.ReportError(ErrorType.Error, ex.Message, null, null);
 					return;
 				}
 				throw;

@@ -192,11 +192,11 @@ namespace ObraRen.QExp
             {
                 return;
             }
-            // CHOOSE_LEFT_OBJECT keeps this element's values, so a merge can only change
+            // TakeMine keeps this element's values, so a merge can only change
             // properties that are missing here, depending on MergeUtils.
-            Operator = MergeUtils.Merge(Operator, it.Operator, EMergeStrategy.CHOOSE_LEFT_OBJECT);
-            InnerExpression = MergeUtils.Merge(InnerExpression, it.InnerExpression, EMergeStrategy.CHOOSE_LEFT_OBJECT) as Expression;
-            Type = MergeUtils.Merge(Type, it.Type, EMergeStrategy.CHOOSE_LEFT_OBJECT);
+            Operator = MergeUtils.Merge(Operator, it.Operator, EMergeStrategy.TakeMine);
+            InnerExpression = MergeUtils.Merge(InnerExpression, it.InnerExpression, EMergeStrategy.TakeMine) as Expression;
+            Type = MergeUtils.Merge(Type, it.Type, EMergeStrategy.TakeMine);
         }
 
         /// <summary>
@@ -211,9 +211,9 @@ namespace ObraRen.QExp
             UnaryExpression result;
             try
             {
-                // The extension is resolved before the switch so the AutoResolveByExtension case
+                // The extension is resolved before the switch so the Auto case
                 // below is reached only if resolution returns that same value.
-                if (serializationFormat == ESerializationFormat.AutoResolveByExtension)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -241,8 +241,7 @@ namespace ObraRen.QExp
                         result = EssentialGzipBase64Deserialize(fileName);
                         break;
                     case ESerializationFormat.Essential:
-                    case ESerializationFormat.Default:
-                    case ESerializationFormat.AutoResolveByExtension:
+                    case ESerializationFormat.Auto:
                         result = EssentialDeserialize(fileName);
                         break;
                     // Unrecognised formats fall back to the Essential text format rather than
@@ -276,7 +275,7 @@ namespace ObraRen.QExp
         {
             try
             {
-                if (serializationFormat == ESerializationFormat.AutoResolveByExtension)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -304,8 +303,7 @@ namespace ObraRen.QExp
                         EssentialGzipBase64Serialize(fileName);
                         break;
                     case ESerializationFormat.Essential:
-                    case ESerializationFormat.Default:
-                    case ESerializationFormat.AutoResolveByExtension:
+                    case ESerializationFormat.Auto:
                         EssentialSerialize(fileName);
                         break;
                     // Image formats are accepted but write nothing, so the call completes without

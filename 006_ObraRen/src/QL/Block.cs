@@ -158,8 +158,8 @@ namespace ObraRen.QL{
 			{
 				return;
 			}
-			// UseThisValue keeps this block's Name in preference to the right-hand one.
-			Name = MergeUtils.Merge(Name, rightModelItem.Name, Evvidor.Onion.EMergeStrategy.UseThisValue);
+			// TakeMine keeps this block's Name in preference to the right-hand one.
+			Name = MergeUtils.Merge(Name, rightModelItem.Name, Evvidor.Onion.EMergeStrategy.TakeMine);
 		}
 		#endregion
 		#region Deserialization
@@ -167,10 +167,10 @@ namespace ObraRen.QL{
 		{
 			try
 			{
-				// UseFileExtions is replaced with the format resolved from the file name before
+				// Auto is replaced with the format resolved from the file name before
 				// the switch. An unresolved or unknown format falls through to the essential text
 				// reader.
-				if (serializationFormat == ESerializationFormat.UseFileExtions)
+				if (serializationFormat == ESerializationFormat.Auto)
 				{
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				}
@@ -191,8 +191,7 @@ namespace ObraRen.QL{
 					case ESerializationFormat.EssentialGzipBase64:
 						return EssentialGzipBase64Deserialize(fileName);
 					case ESerializationFormat.Essential:
-					case ESerializationFormat.Unknown:
-					case ESerializationFormat.UseFileExtions:
+					case ESerializationFormat.Auto:
 					default:
 					return EssentialDeserialize(fileName);
 				}
@@ -201,7 +200,7 @@ namespace ObraRen.QL{
 			{
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.Critical, ex.Message);
+					errorReporter.ReportError(ErrorType.Fatal, ex.Message);
 					return null;
 				}
 				throw;
@@ -214,8 +213,8 @@ namespace ObraRen.QL{
 			try
 			{
 				// The format is resolved from the extension first, so the switch never sees
-				// UseFileExtions from a caller unless resolution itself returns it.
-				if (serializationFormat == ESerializationFormat.UseFileExtions)
+				// Auto from a caller unless resolution itself returns it.
+				if (serializationFormat == ESerializationFormat.Auto)
 				{
 					serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				}
@@ -243,8 +242,7 @@ namespace ObraRen.QL{
 						EssentialGzipBase64Serialize(fileName);
 						break;
 					case ESerializationFormat.Essential:
-					case ESerializationFormat.Unknown:
-					case ESerializationFormat.UseFileExtions:
+					case ESerializationFormat.Auto:
 						EssentialSerialize(fileName);
 						break;
 					case ESerializationFormat.ProtoBuf:
@@ -261,7 +259,7 @@ namespace ObraRen.QL{
 			{
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.Critical, ex.Message);
+					errorReporter.ReportError(ErrorType.Fatal, ex.Message);
 					return;
 				}
 				throw;

@@ -212,7 +212,7 @@ namespace ObraRen.QL
 
 
         /// <summary>
-        /// A right item of another type is ignored without a report. With MergeMissingMember,
+        /// A right item of another type is ignored without a report. With TakeMine,
         /// values already set on this block are kept and only missing ones are taken from the right
         /// side.
         /// </summary>
@@ -225,9 +225,9 @@ namespace ObraRen.QL
 			if (rightModel == null)
 				return;
 
-			Condition = MergeUtils.Merge(Condition, rightModel.Condition, EMergeStrategy.MergeMissingMember) as Expression;
-			MergeUtils.MergeObservableCollection<Block>(Blocks, rightModel.Blocks, EMergeStrategy.MergeMissingMember, errorReporter);
-			Name = MergeUtils.Merge(Name, rightModel.Name, EMergeStrategy.MergeMissingMember);
+			Condition = MergeUtils.Merge(Condition, rightModel.Condition, EMergeStrategy.TakeMine) as Expression;
+			MergeUtils.MergeObservableCollection<Block>(Blocks, rightModel.Blocks, EMergeStrategy.TakeMine, errorReporter);
+			Name = MergeUtils.Merge(Name, rightModel.Name, EMergeStrategy.TakeMine);
 		}		
 		#endregion Generated VI-VO methods	
 		
@@ -251,7 +251,7 @@ namespace ObraRen.QL
                     return JsonDeserialize(fileName);
                 case ESerializationFormat.Yaml:
                     return YamlDeserialize(fileName);
-                case ESerializationFormat.XmlBinary:
+                case ESerializationFormat.Binary:
                     return BinaryDeserialize(fileName);
                 case ESerializationFormat.XmlGzip:
                     return XmlGzipDeserialize(fileName);
@@ -298,7 +298,7 @@ namespace ObraRen.QL
 	                case ESerializationFormat.Yaml:
 	                    YamlSerialize(fileName);
 	                    break;
-	                case ESerializationFormat.XmlBinary:
+	                case ESerializationFormat.Binary:
 	                    BinarySerialize(fileName);
 	                    break;
 	                case ESerializationFormat.XmlGzip:

@@ -201,12 +201,11 @@ public class Form : Model, IHasGlobalId
                 case ESerializationFormat.EssentialGzip:
                     return EssentialGzipDeserialize(fileName);
 
-                case ESerializationFormat.EssentialGzipB64:
+                case ESerializationFormat.EssentialGzipBase64:
                     return EssentialGzipBase64Deserialize(fileName);
             
-                case ESerializationFormat.Standard:
-                case ESerializationFormat.Essential:
                 case ESerializationFormat.Auto:
+                case ESerializationFormat.Essential:
 
                     return EssentialDeserialize(fileName);
 
@@ -258,13 +257,12 @@ public class Form : Model, IHasGlobalId
                     EssentialGzipSerialize(fileName);
                     break;
 
-                case ESerializationFormat.EssentialGzipB64:
+                case ESerializationFormat.EssentialGzipBase64:
                     EssentialGzipBase64Serialize(fileName);
                     break;
 
-                case ESerializationFormat.Standard:
-                case ESerializationFormat.Essential:
                 case ESerializationFormat.Auto:
+                case ESerializationFormat.Essential:
 
                     EssentialSerialize(fileName);
                     break;

@@ -198,10 +198,10 @@ namespace ObraRen.QL {
       }
       var item = rightItem as Question;
       if (item == null) return;
-      Label = MergeUtils.Merge(Label, item.Label, EMergeStrategy.DefaultMerge);
-      Type = MergeUtils.Merge(Type, item.Type, EMergeStrategy.DefaultMerge);
-      Calculation = MergeUtils.Merge(Calculation, item.Calculation, EMergeStrategy.DefaultMerge) as Expression;
-      Name = MergeUtils.Merge(Name, item.Name, EMergeStrategy.DefaultMerge);
+      Label = MergeUtils.Merge(Label, item.Label, EMergeStrategy.Overwrite);
+      Type = MergeUtils.Merge(Type, item.Type, EMergeStrategy.Overwrite);
+      Calculation = MergeUtils.Merge(Calculation, item.Calculation, EMergeStrategy.Overwrite) as Expression;
+      Name = MergeUtils.Merge(Name, item.Name, EMergeStrategy.Overwrite);
     }
 
     #endregion Merge

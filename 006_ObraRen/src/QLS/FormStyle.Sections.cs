@@ -202,10 +202,10 @@ namespace ObraRen.QLS
         {
             try
             {
-                // Automatic is turned into a concrete format from the file name before the switch;
-                // the Automatic cases in the switch are only reached if that lookup returns
-                // Automatic again.
-                if (serializationFormat == ESerializationFormat.Automatic)
+                // Auto is turned into a concrete format from the file name before the switch;
+                // the Auto cases in the switch are only reached if that lookup returns
+                // Auto again.
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -227,9 +227,8 @@ namespace ObraRen.QLS
                     case ESerializationFormat.EssentialGzipBase64:
                         return SectionStyle.EssentialGzipBase64Deserialize(fileName);
                     case ESerializationFormat.Essential:
-                    case ESerializationFormat.Unspecified:
-                    case ESerializationFormat.Automatic:
-                    // Any format not listed, including Unspecified, is read as the Essential text
+                    case ESerializationFormat.Auto:
+                    // Any format not listed is read as the Essential text
                     // format.
                     default:
                         return SectionStyle.EssentialDeserialize(fileName);
@@ -249,13 +248,13 @@ namespace ObraRen.QLS
         }
 
         /// <summary>
-        ///     Serialize file. Use ESerializationFormat.Automatic to get serialization format from file name.
+        ///     Serialize file. Use ESerializationFormat.Auto to get serialization format from file name.
         /// </summary>
         public void SerializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
         {
             try
             {
-                if (serializationFormat == ESerializationFormat.Automatic)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -286,8 +285,7 @@ namespace ObraRen.QLS
                     // Unlike the reading side, this switch has no default branch, so a format
                     // value not listed here writes nothing.
                     case ESerializationFormat.Essential:
-                    case ESerializationFormat.Unspecified:
-                    case ESerializationFormat.Automatic:
+                    case ESerializationFormat.Auto:
                         EssentialSerialize(fileName);
                         break;
                 }

@@ -120,7 +120,7 @@ namespace ObraRen.QLS
 
 			if (Form == null)
 			{
-				errorReporter.ReportError(ErrorType.MissingMandatoryValueOrReference, string.Format(System.Globalization.CultureInfo.InvariantCulture, "Form is mandatory in FormStyle: {0} but has no value.", id2), this, id2);
+				errorReporter.ReportError(ErrorType.Error, string.Format(System.Globalization.CultureInfo.InvariantCulture, "Form is mandatory in FormStyle: {0} but has no value.", id2), this, id2);
 			}
 		}
 
@@ -179,21 +179,20 @@ namespace ObraRen.QLS
 		{
 			try
 			{
-				// FromExtension is swapped for the format that matches the file name before the
+				// Auto is swapped for the format that matches the file name before the
 				// switch. Any value that is still unknown falls back to the essential format.
-				if (serializationFormat == ESerializationFormat.FromExtension) serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
+				if (serializationFormat == ESerializationFormat.Auto) serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				switch (serializationFormat)
 				{
 					case ESerializationFormat.Xml : return XmlDeserialize(fileName);
 					case ESerializationFormat.Json : return JsonDeserialize(fileName);
 					case ESerializationFormat.Yaml : return YamlDeserialize(fileName);
 					case ESerializationFormat.Binary : return BinaryDeserialize(fileName);
-					case ESerializationFormat.GzipXml : return XmlGzipDeserialize(fileName);
+					case ESerializationFormat.XmlGzip : return XmlGzipDeserialize(fileName);
 					case ESerializationFormat.EssentialGzip : return EssentialGzipDeserialize(fileName);
-					case ESerializationFormat.EssentialGzipB64 : return EssentialGzipBase64Deserialize(fileName);
-					case ESerializationFormat.Default : 
+					case ESerializationFormat.EssentialGzipBase64 : return EssentialGzipBase64Deserialize(fileName);
+					case ESerializationFormat.Auto : 
 					case ESerializationFormat.Essential : 
-					case ESerializationFormat.FromExtension : 
 					default : return EssentialDeserialize(fileName);
 				}
 			}
@@ -201,7 +200,7 @@ namespace ObraRen.QLS
 			{
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.SerializationError, e.Message);
+					errorReporter.ReportError(ErrorType.Error, e.Message);
 					return null;
 				}
 				else
@@ -213,19 +212,18 @@ namespace ObraRen.QLS
 		{
 			try
 			{
-				if (serializationFormat == ESerializationFormat.FromExtension) serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
+				if (serializationFormat == ESerializationFormat.Auto) serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 				switch (serializationFormat)
 				{
 					case ESerializationFormat.Xml : XmlSerialize(fileName); break;
 					case ESerializationFormat.Json : JsonSerialize(fileName); break;
 					case ESerializationFormat.Yaml : YamlSerialize(fileName); break;
 					case ESerializationFormat.Binary : BinarySerialize(fileName); break;
-					case ESerializationFormat.GzipXml : XmlGzipSerialize(fileName); break;
+					case ESerializationFormat.XmlGzip : XmlGzipSerialize(fileName); break;
 					case ESerializationFormat.EssentialGzip : EssentialGzipSerialize(fileName); break;
-					case ESerializationFormat.EssentialGzipB64 : EssentialGzipBase64Serialize(fileName); break;
-					case ESerializationFormat.Default : 
-					case ESerializationFormat.Essential : 
-					case ESerializationFormat.FromExtension : EssentialSerialize(fileName); break;
+					case ESerializationFormat.EssentialGzipBase64 : EssentialGzipBase64Serialize(fileName); break;
+					case ESerializationFormat.Auto : 
+					case ESerializationFormat.Essential : EssentialSerialize(fileName); break;
 					// Csv, CsvDynamic, Yuml and Custom write nothing and report nothing.
 					case ESerializationFormat.Csv : break;
 					case ESerializationFormat.CsvDynamic : break;
@@ -237,7 +235,7 @@ namespace ObraRen.QLS
 			{
 				if (errorReporter != null)
 				{
-					errorReporter.ReportError(ErrorType.SerializationError, e.Message);
+					errorReporter.ReportError(ErrorType.Error, e.Message);
 				}
 				else
 					throw;

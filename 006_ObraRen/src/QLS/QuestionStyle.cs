@@ -169,8 +169,8 @@ namespace ObraRen.QLS
 
             // Style properties are merged before Name. In both merges the left (this) value wins
             // on conflict, and right-only entries are added.
-            MergeUtils.MergeObservableCollection(StyleProperties, right.StyleProperties, EMergeStrategy.UnionKeepLeftValueAsDefault, errorReporter);
-            Name = MergeUtils.Merge(Name, right.Name, EMergeStrategy.UnionKeepLeftValueAsDefault);
+            MergeUtils.MergeObservableCollection(StyleProperties, right.StyleProperties, EMergeStrategy.TakeMine, errorReporter);
+            Name = MergeUtils.Merge(Name, right.Name, EMergeStrategy.TakeMine);
         }
         
         /// <summary>
@@ -181,13 +181,13 @@ namespace ObraRen.QLS
         /// <param name="errorReporter"> The error reporter to use to report general errors.</param>
         /// <returns>The model deserialized to an object.</returns>
         /// <remarks>If the file cannot be loaded, an error of ErrorType
-        /// UnableToLoadFile is repored, and the function returns null.</remarks>
+        /// Fatal is repored, and the function returns null.</remarks>
         public new static QuestionStyle DeserializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
         {
             try
             {
-                // AutoDetect picks the format from the file name before dispatching.
-                if (serializationFormat == ESerializationFormat.AutoDetect)
+                // Auto picks the format from the file name before dispatching.
+                if (serializationFormat == ESerializationFormat.Auto)
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 
                 switch (serializationFormat)
@@ -217,7 +217,7 @@ namespace ObraRen.QLS
                 // original exception propagates.
                 if (errorReporter != null)
                 {
-                    errorReporter.ReportError(ErrorType.UnableToLoadFile, exc.Message);
+                    errorReporter.ReportError(ErrorType.Fatal, exc.Message);
                     return null;
                 }
                 throw;
@@ -229,7 +229,7 @@ namespace ObraRen.QLS
         {
             try
             {
-                if (serializationFormat == ESerializationFormat.AutoDetect)
+                if (serializationFormat == ESerializationFormat.Auto)
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 
                 switch (serializationFormat)
@@ -275,7 +275,7 @@ namespace ObraRen.QLS
             {
                 // Save failures are reported under the same error type as load failures.
                 if (errorReporter != null)
-                    errorReporter.ReportError(ErrorType.UnableToLoadFile,exc.Message);
+                    errorReporter.ReportError(ErrorType.Fatal,exc.Message);
                 else
                     throw;
             }

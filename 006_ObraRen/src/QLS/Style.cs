@@ -197,9 +197,9 @@ namespace ObraRen.QLS
                 return;
             }
                 
-            this.Name = MergeUtils.Merge(Name, modelElement.Name, EMergeStrategy.PreferNone);
-            this.Label = MergeUtils.Merge(Label, modelElement.Label, EMergeStrategy.PreferNone);
-            MergeUtils.MergeObservableCollection(this.StyleDefinitions, modelElement.StyleDefinitions, EMergeStrategy.PreferNone, errorReporter);
+            this.Name = MergeUtils.Merge(Name, modelElement.Name, EMergeStrategy.Overwrite);
+            this.Label = MergeUtils.Merge(Label, modelElement.Label, EMergeStrategy.Overwrite);
+            MergeUtils.MergeObservableCollection(this.StyleDefinitions, modelElement.StyleDefinitions, EMergeStrategy.Overwrite, errorReporter);
         }
 
 
@@ -207,7 +207,7 @@ namespace ObraRen.QLS
         {
             try
             {
-                if (serializationFormat == ESerializationFormat.AutoDetect)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -246,7 +246,7 @@ namespace ObraRen.QLS
         {
             try
             {
-                if (serializationFormat == ESerializationFormat.AutoDetect)
+                if (serializationFormat == ESerializationFormat.Auto)
                 {
                     serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
                 }
@@ -273,9 +273,8 @@ namespace ObraRen.QLS
                     case ESerializationFormat.EssentialGzipBase64:
                         EssentialGzipBase64Serialize(fileName);
                         break;
-                    case ESerializationFormat.Default:
+                    case ESerializationFormat.Auto:
                     case ESerializationFormat.Essential:
-                    case ESerializationFormat.AutoDetect:
                         EssentialSerialize(fileName);
                         break;
                 }

@@ -211,9 +211,9 @@ namespace ObraRen.QLS
 		{
 		        try
 		        {
-		            // FromExtension is resolved from the file name first. If it still resolves to
-		            // FromExtension, the Essential reader is used.
-		            if (serializationFormat == ESerializationFormat.FromExtension)
+		            // Auto is resolved from the file name first. If it still resolves to
+		            // Auto, the Essential reader is used.
+		            if (serializationFormat == ESerializationFormat.Auto)
 		            {
 		                serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 		            }
@@ -234,8 +234,7 @@ namespace ObraRen.QLS
 		                case ESerializationFormat.EssentialGzipBase64:
 		                    return EssentialGzipBase64Deserialize(fileName);
 		                case ESerializationFormat.Essential:
-		                case ESerializationFormat.FromExtension:
-		                case ESerializationFormat.Deployment:
+		                case ESerializationFormat.Auto:
 		                    return EssentialDeserialize(fileName);
 			            // Any unlisted format is read as Essential.
 			            default:
@@ -262,7 +261,7 @@ namespace ObraRen.QLS
 		{
 		        try
 		        {
-		            if (serializationFormat == ESerializationFormat.FromExtension)
+		            if (serializationFormat == ESerializationFormat.Auto)
 		            {
 		                serializationFormat = SerializationUtil.ResolveSerializationFormatFor(fileName);
 		            }
@@ -292,8 +291,7 @@ namespace ObraRen.QLS
 		                    EssentialGzipBase64Serialize(fileName);
 		                    break;
 		                case ESerializationFormat.Essential:
-		                case ESerializationFormat.FromExtension:
-		                case ESerializationFormat.Deployment:
+		                case ESerializationFormat.Auto:
 		                    EssentialSerialize(fileName);
 		                    break;
 		            }

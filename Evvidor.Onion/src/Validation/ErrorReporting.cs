@@ -4,8 +4,7 @@ using System.Linq;
 namespace Evvidor.Onion.Validation
 {
 	/// <summary>
-	/// Severity of a report. Fatal, Error, Warning, Info and Undefined are distinct; the other
-	/// names are aliases of Error or Fatal.
+	/// Severity of a report.
 	/// </summary>
 	public enum ErrorType
 	{
@@ -14,19 +13,6 @@ namespace Evvidor.Onion.Validation
 		Warning = 2,
 		Error = 3,
 		Fatal = 4,
-
-		ERROR = Error,
-		GenericError = Error,
-		ErrorInProvided = Error,
-		Mandatory = Error,
-		MandatoryFieldIsEmpty = Error,
-		MissingMandatoryValueOrReference = Error,
-		SerializationError = Error,
-
-		FATAL = Fatal,
-		Critical = Fatal,
-		CriticalError = Fatal,
-		UnableToLoadFile = Fatal,
 	}
 
 	public interface IErrorInfo

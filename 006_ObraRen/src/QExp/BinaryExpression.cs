@@ -169,21 +169,21 @@ namespace ObraRen.QExp
 		{
 			if (errorReporter == null) { throw new ArgumentNullException("errorReporter"); }
 			
-			var uuid = GetGlobalId();
+			var globalId = GetGlobalId();
 
 			if (string.IsNullOrEmpty(Operator))
 			{
-				errorReporter.ReportError(ErrorType.Warning, string.Format(CultureInfo.InvariantCulture, "Operator is mandatory in BinaryExpression: {0} but has no value.", uuid),this,uuid);
+				errorReporter.ReportError(ErrorType.Warning, string.Format(CultureInfo.InvariantCulture, "Operator is mandatory in BinaryExpression: {0} but has no value.", globalId),this,globalId);
 			}
 			
 			if (Left == null)
 			{
-				errorReporter.ReportError(ErrorType.Warning, string.Format(CultureInfo.InvariantCulture, "Left is mandatory in BinaryExpression: {0} but has no value.", uuid),this,uuid);
+				errorReporter.ReportError(ErrorType.Warning, string.Format(CultureInfo.InvariantCulture, "Left is mandatory in BinaryExpression: {0} but has no value.", globalId),this,globalId);
 			}
 			
 			if (Right == null)
 			{
-				errorReporter.ReportError(ErrorType.Warning, string.Format(CultureInfo.InvariantCulture, "Right is mandatory in BinaryExpression: {0} but has no value.", uuid),this,uuid);
+				errorReporter.ReportError(ErrorType.Warning, string.Format(CultureInfo.InvariantCulture, "Right is mandatory in BinaryExpression: {0} but has no value.", globalId),this,globalId);
 			}
 		}
 		
@@ -217,8 +217,8 @@ namespace ObraRen.QExp
 			// Values from rightItem overwrite this element's values for each field. A rightItem
 			// that is not a BinaryExpression is ignored without any report.
 			Operator = MergeUtils.Merge(Operator,rightItemAsBinaryExpression.Operator, EMergeStrategy.Overwrite);
-			Left = MergeUtils.Merge(this.Left,rightItemAsBinaryExpression.Left, EMergeStrategy.Overwrite) as Expression;
-			Right = MergeUtils.Merge(this.Right,rightItemAsBinaryExpression.Right, EMergeStrategy.Overwrite) as Expression;
+			Left = MergeUtils.Merge(this.Left,rightItemAsBinaryExpression.Left, EMergeStrategy.Overwrite);
+			Right = MergeUtils.Merge(this.Right,rightItemAsBinaryExpression.Right, EMergeStrategy.Overwrite);
 			Type = MergeUtils.Merge(Type,rightItemAsBinaryExpression.Type, EMergeStrategy.Overwrite);
 		}
 		
@@ -526,22 +526,19 @@ namespace ObraRen.QExp
 		
 		public static BinaryExpression EssentialDeserializeString(string payload)
 		{
-			var model = Expression.DeserializeModelItems(payload);
+			var items = Expression.DeserializeModelItems(payload);
 			// The root is the first record written.
-			var found = model.Values.Where( it => it.Element is BinaryExpression).First();
+			var mainItem = items.Values.Where( it => it.Element is BinaryExpression).First();
 			// Left and Right are stored as ids, so references are resolved against the whole
 			// parsed set before the element is returned.
-			return ResolveEssentialReferencesForBinaryExpression(found.SerializationId,model);
+			return ResolveEssentialReferencesForBinaryExpression(mainItem.SerializationId,items);
 		}
 		
 		public static BinaryExpression EssentialDeserialize(Stream st)
         {	
         	using(var sr = new StreamReader(st, Encoding.UTF8))
         	{
-	        	var ms = new BinaryExpression();
-				var me = ms.EssentialDeserializeFromString(sr.ReadToEnd());
-				
-				return me as BinaryExpression;
+				return new BinaryExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as BinaryExpression;
 			}
 		}
 		

@@ -547,10 +547,10 @@ namespace ObraRen.QExp
 
     public static BooleanLiteralExpression EssentialDeserializeString(string payload)
     {
-      var dict = Expression.DeserializeModelItems(payload);
+      var items = Expression.DeserializeModelItems(payload);
       // The root is the first record written.
-      var selected = dict.Values.Where(it => it.Element is BooleanLiteralExpression).First();
-      return Expression.ResolveEssentialReferencesForBooleanLiteralExpression(selected.SerializationId, dict);
+      var mainItem = items.Values.Where(it => it.Element is BooleanLiteralExpression).First();
+      return Expression.ResolveEssentialReferencesForBooleanLiteralExpression(mainItem.SerializationId, items);
     }
 
     public static BooleanLiteralExpression EssentialDeserialize(System.IO.Stream st)
@@ -559,10 +559,9 @@ namespace ObraRen.QExp
       // caller's stream.
       using (var sr = new System.IO.StreamReader(st, System.Text.Encoding.UTF8))
       {
-        var element = new BooleanLiteralExpression();
         // The new instance is only used to reach the virtual string reader, and the returned
         // element is a different object.
-        return element.EssentialDeserializeFromString(sr.ReadToEnd()) as BooleanLiteralExpression;
+        return new BooleanLiteralExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as BooleanLiteralExpression;
       }
     }
 

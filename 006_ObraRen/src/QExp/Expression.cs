@@ -183,7 +183,7 @@ namespace ObraRen.QExp {
 					case ESerializationFormat.EssentialGzipBase64:
 						return  EssentialGzipBase64Deserialize(fileName);
 					default:
-						// Default, Essential and any unlisted format all read the essential text
+						// Essential and any unlisted format all read the essential text
 						// form.
 						return EssentialDeserialize(fileName);
 				}
@@ -437,9 +437,9 @@ namespace ObraRen.QExp {
 		/// the root, and links its children from that table.
 		/// </summary>
 		public static Expression EssentialDeserializeString(string payload) {
-			var dic = DeserializeModelItems(payload);
-			var hook = dic.Values.Where(it => it.Element is Expression).First();
-			return ResolveEssentialReferencesForExpression(hook.SerializationId, dic);
+			var items = DeserializeModelItems(payload);
+			var mainItem = items.Values.Where(it => it.Element is Expression).First();
+			return ResolveEssentialReferencesForExpression(mainItem.SerializationId, items);
 		}		
 
 		#region ResolveEssentialReferences
@@ -522,23 +522,19 @@ namespace ObraRen.QExp {
 		}
 
 		internal static TermExpression ResolveEssentialReferencesForTermExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic) {
-			var serializedTermExpression = (TermExpression)dic[serializationId].Element;
-			return serializedTermExpression;
+			return (TermExpression)dic[serializationId].Element;
 		}
 
 		internal static LiteralExpression ResolveEssentialReferencesForLiteralExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic) {
-			var serializedLiteralExpression = (LiteralExpression)dic[serializationId].Element;
-			return serializedLiteralExpression;
+			return (LiteralExpression)dic[serializationId].Element;
 		}
 
 		internal static NumericExpression ResolveEssentialReferencesForNumericExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic) {
-			var serializedNumericExpression = (NumericExpression)dic[serializationId].Element;
-			return serializedNumericExpression;
+			return (NumericExpression)dic[serializationId].Element;
 		}
 
 		internal static BooleanLiteralExpression ResolveEssentialReferencesForBooleanLiteralExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic) {
-			var serializedBooleanLiteralExpression = (BooleanLiteralExpression)dic[serializationId].Element;
-			return serializedBooleanLiteralExpression;
+			return (BooleanLiteralExpression)dic[serializationId].Element;
 		}
 
 		internal static TernaryExpression ResolveEssentialReferencesForTernaryExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic) {
@@ -576,9 +572,8 @@ namespace ObraRen.QExp {
 				string data = sr.ReadToEnd();
 				// The temporary instance exists only to reach the instance-level deserialization
 				// entry point. The result is a new object taken from the parsed data.
-				var model = new Expression()
+				return new Expression()
 					.EssentialDeserializeFromString(data) as Expression;
-				return model;
 			}
 		}
 		

@@ -651,8 +651,7 @@ namespace ObraRen.QExp
 			{
                 // A blank instance is created only to reach the instance method. The result is a
                 // new object, not this one.
-                var element = new LiteralExpression();
-                return element.EssentialDeserializeFromString(sw.ReadToEnd()) as LiteralExpression;
+                return new LiteralExpression().EssentialDeserializeFromString(sw.ReadToEnd()) as LiteralExpression;
 			}
 		}
 

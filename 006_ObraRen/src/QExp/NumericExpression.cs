@@ -427,10 +427,10 @@ namespace ObraRen.QExp
 
 		public static new NumericExpression EssentialDeserializeString(string payload)
 		{
-			var nodeHelperItems = Expression.DeserializeModelItems(payload);
+			var items = Expression.DeserializeModelItems(payload);
 			// The root is the first record written.
-			var root = nodeHelperItems.Values.Where(it => it.Element is NumericExpression).First();
-	        return ResolveEssentialReferencesForNumericExpression(root.SerializationId, nodeHelperItems);
+			var mainItem = items.Values.Where(it => it.Element is NumericExpression).First();
+	        return ResolveEssentialReferencesForNumericExpression(mainItem.SerializationId, items);
 		}		
 
 		public static new NumericExpression EssentialDeserialize(Stream st)
@@ -439,8 +439,7 @@ namespace ObraRen.QExp
 			{
 				// A throwaway instance is needed only to call the instance override; the parse
 				// itself goes through the static EssentialDeserializeString.
-				var temp = new NumericExpression();
-				return temp.EssentialDeserializeFromString(sr.ReadToEnd()) as NumericExpression;
+				return new NumericExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as NumericExpression;
 			}
 		}
 

@@ -594,11 +594,11 @@ namespace ObraRen.QExp
 		{
 			var items = Expression.DeserializeModelItems(payload);
 			// The root is the first record written.
-			var rootItem = items.Values.Where(it => it.Element is ParentesisExpression).First();
+			var mainItem = items.Values.Where(it => it.Element is ParentesisExpression).First();
 
 			// References between items are resolved starting from the root's serialization id, so
 			// InnerExpression is rebuilt as an object rather than left as an id.
-			return ResolveEssentialReferencesForParentesisExpression(rootItem.SerializationId, items);
+			return ResolveEssentialReferencesForParentesisExpression(mainItem.SerializationId, items);
 		}
 		#endregion
 		#region EssentialDeserialize
@@ -612,9 +612,7 @@ namespace ObraRen.QExp
 			// Disposing the StreamReader closes st as well.
 			using (StreamReader sr = new StreamReader(st, Encoding.UTF8))
 			{
-				var me = new ParentesisExpression();
-				var result = me.EssentialDeserializeFromString(sr.ReadToEnd()) as ParentesisExpression;
-				return result;
+				return new ParentesisExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as ParentesisExpression;
 			}
 		}
 
@@ -870,7 +868,7 @@ namespace ObraRen.QExp
 
 			// Both members go through the same merge strategy, so a base/left/right conflict on
 			// either one is treated as an error by MergeUtils.
-			this.InnerExpression = MergeUtils.Merge(this.InnerExpression, rightParentesisExpression.InnerExpression, EMergeStrategy.ErrorOnMismatch) as Expression;
+			this.InnerExpression = MergeUtils.Merge(this.InnerExpression, rightParentesisExpression.InnerExpression, EMergeStrategy.ErrorOnMismatch);
 			this.Type = MergeUtils.Merge(this.Type, rightParentesisExpression.Type, EMergeStrategy.ErrorOnMismatch);
 		}
 		#endregion

@@ -277,9 +277,9 @@ namespace ObraRen.QExp
 
 			// Each property goes through its setter, so a merge that changes a child re-wires
 			// change forwarding and raises events.
-			Condition = MergeUtils.Merge(Condition, right.Condition, EMergeStrategy.OverrideIfNotDefault) as Expression;
-			PositiveExpression = MergeUtils.Merge(PositiveExpression, right.PositiveExpression, EMergeStrategy.OverrideIfNotDefault) as Expression;
-			NegativeExpression = MergeUtils.Merge(NegativeExpression, right.NegativeExpression, EMergeStrategy.OverrideIfNotDefault) as Expression;
+			Condition = MergeUtils.Merge(Condition, right.Condition, EMergeStrategy.OverrideIfNotDefault);
+			PositiveExpression = MergeUtils.Merge(PositiveExpression, right.PositiveExpression, EMergeStrategy.OverrideIfNotDefault);
+			NegativeExpression = MergeUtils.Merge(NegativeExpression, right.NegativeExpression, EMergeStrategy.OverrideIfNotDefault);
 			Type = MergeUtils.Merge(Type, right.Type, EMergeStrategy.OverrideIfNotDefault);
 		}
 
@@ -685,11 +685,11 @@ namespace ObraRen.QExp
 
 		public static TernaryExpression EssentialDeserializeString(string payload)
 		{
-			var modelItemDic = DeserializeModelItems(payload);
+			var items = DeserializeModelItems(payload);
 			// The root is the first record written.
-			var trueClassType = modelItemDic.Values.Where(it => it.Element as TernaryExpression != null).First();
-			return ResolveEssentialReferencesForTernaryExpression(trueClassType.SerializationId,
-						modelItemDic);
+			var mainItem = items.Values.Where(it => it.Element as TernaryExpression != null).First();
+			return ResolveEssentialReferencesForTernaryExpression(mainItem.SerializationId,
+						items);
 		}
 
 		public static TernaryExpression EssentialDeserialize(Stream st)
@@ -698,8 +698,7 @@ namespace ObraRen.QExp
 			{
 				// A throwaway instance is needed only to reach the instance entry point; the
 				// result is a new object.
-				var me = new TernaryExpression();
-				return me.EssentialDeserializeFromString(sr.ReadToEnd()) as TernaryExpression;
+				return new TernaryExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as TernaryExpression;
 			}
 		}
 

@@ -195,7 +195,7 @@ namespace ObraRen.QExp
             // TakeMine keeps this element's values, so a merge can only change
             // properties that are missing here, depending on MergeUtils.
             Operator = MergeUtils.Merge(Operator, it.Operator, EMergeStrategy.TakeMine);
-            InnerExpression = MergeUtils.Merge(InnerExpression, it.InnerExpression, EMergeStrategy.TakeMine) as Expression;
+            InnerExpression = MergeUtils.Merge(InnerExpression, it.InnerExpression, EMergeStrategy.TakeMine);
             Type = MergeUtils.Merge(Type, it.Type, EMergeStrategy.TakeMine);
         }
 
@@ -694,16 +694,14 @@ namespace ObraRen.QExp
         /// </summary>
         public static UnaryExpression EssentialDeserializeString(string payload)
         {
-            var dict = DeserializeModelItems(payload);
+            var items = DeserializeModelItems(payload);
 
             // The root is the first record written.
-            var root = dict.Values.Where(it => it.Element is UnaryExpression).First();
+            var mainItem = items.Values.Where(it => it.Element is UnaryExpression).First();
 
             // References such as InnerExpression are resolved from the dictionary of all
             // deserialized items, keyed by serialization id.
-            var result = ResolveEssentialReferencesForUnaryExpression(root.SerializationId, dict);
-
-            return result;
+            return ResolveEssentialReferencesForUnaryExpression(mainItem.SerializationId, items);
         }
 
         /// <summary>
@@ -721,8 +719,7 @@ namespace ObraRen.QExp
             {
                 // The throwaway instance exists only to reach the instance method; the returned
                 // element is a new object built from the payload.
-                var newItem = new UnaryExpression();
-                return newItem.EssentialDeserializeFromString(sr.ReadToEnd()) as UnaryExpression;
+                return new UnaryExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as UnaryExpression;
             }
         }
 

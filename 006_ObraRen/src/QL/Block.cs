@@ -488,22 +488,21 @@ namespace ObraRen.QL{
 		#region essentialDeserialize
 		public static Block EssentialDeserializeString(string payload)
 		{
-			var allItems = Form.DeserializeModelItems(payload);
+			var items = Form.DeserializeModelItems(payload);
 			// The root is the first record written.
-			var rootItem = allItems.Values.Where(it => it.Element is Block).First();
+			var mainItem = items.Values.Where(it => it.Element is Block).First();
 			// References are resolved starting from the root's serialization id, so the returned
 			// block is rebuilt from the full item map and not from the raw parsed element.
-			return Form.ResolveEssentialReferencesForBlock(rootItem.SerializationId, allItems);
+			return Form.ResolveEssentialReferencesForBlock(mainItem.SerializationId, items);
 		}
 		public static Block EssentialDeserialize(Stream st)
 		{
 			using(var reader = new StreamReader(st, encoding: Encoding.UTF8))
 			{
-				var res = new Block();
 				// The empty instance exists only to reach the instance override. The result comes
 				// from the payload, and the cast yields null if the override returns something
 				// other than a Block.
-				return res.EssentialDeserializeFromString(reader.ReadToEnd()) as Block;
+				return new Block().EssentialDeserializeFromString(reader.ReadToEnd()) as Block;
 			}
 		}
 		public static Block EssentialDeserialize(string fileName)

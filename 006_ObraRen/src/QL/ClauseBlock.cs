@@ -225,7 +225,7 @@ namespace ObraRen.QL
 			if (rightModel == null)
 				return;
 
-			Condition = MergeUtils.Merge(Condition, rightModel.Condition, EMergeStrategy.TakeMine) as Expression;
+			Condition = MergeUtils.Merge(Condition, rightModel.Condition, EMergeStrategy.TakeMine);
 			MergeUtils.MergeObservableCollection<Block>(Blocks, rightModel.Blocks, EMergeStrategy.TakeMine, errorReporter);
 			Name = MergeUtils.Merge(Name, rightModel.Name, EMergeStrategy.TakeMine);
 		}		
@@ -578,10 +578,10 @@ namespace ObraRen.QL
         
         public static ClauseBlock EssentialDeserializeString(string payload)
         {
-            var itemsMap = Form.DeserializeModelItems(payload);
+            var items = Form.DeserializeModelItems(payload);
             // The root is the first record written.
-            var target = itemsMap.Values.Where(it => it.Element is ClauseBlock).First();
-            return Form.ResolveEssentialReferencesForClauseBlock(target.SerializationId, itemsMap);
+            var mainItem = items.Values.Where(it => it.Element is ClauseBlock).First();
+            return Form.ResolveEssentialReferencesForClauseBlock(mainItem.SerializationId, items);
         }
 
         /// <summary>
@@ -592,8 +592,7 @@ namespace ObraRen.QL
         {
             using (StreamReader sr = new StreamReader(st, Encoding.UTF8))
             {
-                var instance = new ClauseBlock();
-                return instance.EssentialDeserializeFromString(sr.ReadToEnd()) as ClauseBlock;  
+                return new ClauseBlock().EssentialDeserializeFromString(sr.ReadToEnd()) as ClauseBlock;  
             }
         }
 

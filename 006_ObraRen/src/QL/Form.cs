@@ -567,12 +567,12 @@ public class Form : Model, IHasGlobalId
 	/// <returns>Deserialized object.</returns>
 	public static Form EssentialDeserializeString(string payload)
 	{
-		var list = DeserializeModelItems(payload);
+		var items = DeserializeModelItems(payload);
 		// The root is the first record written.
-		var modelItem = list.Values.Where(it => it.Element is Form).First();
+		var mainItem = items.Values.Where(it => it.Element is Form).First();
 		// Only after every item is created are cross references resolved, walking down from the
 		// form root.
-		return ResolveEssentialReferencesForForm(modelItem.SerializationId, list);
+		return ResolveEssentialReferencesForForm(mainItem.SerializationId, items);
 	}
 	
 	internal static Form ResolveEssentialReferencesForForm(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
@@ -724,30 +724,22 @@ public class Form : Model, IHasGlobalId
 	
 	internal static ObraRen.QExp.TermExpression ResolveEssentialReferencesForTermExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 	{
-		var model = (ObraRen.QExp.TermExpression)dic[serializationId].Element;
-		
-		return model;
+		return (ObraRen.QExp.TermExpression)dic[serializationId].Element;
 	}
 	
 	internal static ObraRen.QExp.LiteralExpression ResolveEssentialReferencesForLiteralExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 	{
-		var model = (ObraRen.QExp.LiteralExpression)dic[serializationId].Element;
-		
-		return model;
+		return (ObraRen.QExp.LiteralExpression)dic[serializationId].Element;
 	}
 	
 	internal static ObraRen.QExp.NumericExpression ResolveEssentialReferencesForNumericExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 	{
-		var model = (ObraRen.QExp.NumericExpression)dic[serializationId].Element;
-		
-		return model;
+		return (ObraRen.QExp.NumericExpression)dic[serializationId].Element;
 	}
 	
 	internal static ObraRen.QExp.BooleanLiteralExpression ResolveEssentialReferencesForBooleanLiteralExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 	{
-		var model = (ObraRen.QExp.BooleanLiteralExpression)dic[serializationId].Element;
-		
-		return model;
+		return (ObraRen.QExp.BooleanLiteralExpression)dic[serializationId].Element;
 	}
 	
 	internal static ObraRen.QExp.TernaryExpression ResolveEssentialReferencesForTernaryExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
@@ -791,8 +783,7 @@ public class Form : Model, IHasGlobalId
 	{
 		using(var stReader = new System.IO.StreamReader(st, System.Text.Encoding.UTF8))
 		{
-			Form model = new Form();
-			return model.EssentialDeserializeFromString(stReader.ReadToEnd()) as Form;
+			return new Form().EssentialDeserializeFromString(stReader.ReadToEnd()) as Form;
 		}
 	}
 

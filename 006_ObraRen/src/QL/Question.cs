@@ -200,7 +200,7 @@ namespace ObraRen.QL {
       if (item == null) return;
       Label = MergeUtils.Merge(Label, item.Label, EMergeStrategy.Overwrite);
       Type = MergeUtils.Merge(Type, item.Type, EMergeStrategy.Overwrite);
-      Calculation = MergeUtils.Merge(Calculation, item.Calculation, EMergeStrategy.Overwrite) as Expression;
+      Calculation = MergeUtils.Merge(Calculation, item.Calculation, EMergeStrategy.Overwrite);
       Name = MergeUtils.Merge(Name, item.Name, EMergeStrategy.Overwrite);
     }
 
@@ -564,8 +564,7 @@ SerializationUtil.EssentialSerialize("Name", Name, sb, indentLevel);
 
     public static Question EssentialDeserialize(Stream st) {
       using (var sr = new StreamReader(st, Encoding.UTF8)) {
-        var item = new Question();
-        return item.EssentialDeserializeFromString(sr.ReadToEnd()) as Question;
+        return new Question().EssentialDeserializeFromString(sr.ReadToEnd()) as Question;
       }
     }
 

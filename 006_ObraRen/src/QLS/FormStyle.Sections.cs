@@ -586,17 +586,17 @@ namespace ObraRen.QLS
 
 		public static SectionStyle EssentialDeserializeString(string payload)
 		{
-            var deserializedItems = FormStyle.DeserializeModelItems(payload);
+            var items = FormStyle.DeserializeModelItems(payload);
 
             // The root is the first record written.
-            var sectionStyleItem = deserializedItems
+            var mainItem = items
 				.Values
 				.Where(it => it.Element is SectionStyle)
 				.First();
 				
 			// The resolver is looked up by serial id so that references to nested style
 			// definitions are restored from the same parsed set of items.
-			return FormStyle.ResolveEssentialReferencesForSectionStyle(sectionStyleItem.SerializationId, deserializedItems);
+			return FormStyle.ResolveEssentialReferencesForSectionStyle(mainItem.SerializationId, items);
 		}
 
         
@@ -607,9 +607,8 @@ namespace ObraRen.QLS
             {
                 // A throwaway instance is created only to call the instance method; the returned
                 // element is a new object, not this one.
-                var li = new SectionStyle();
 		    	
-		    	return li.EssentialDeserializeFromString(sr.ReadToEnd()) as SectionStyle;
+                return new SectionStyle().EssentialDeserializeFromString(sr.ReadToEnd()) as SectionStyle;
             }
         }
 

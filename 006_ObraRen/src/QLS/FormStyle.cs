@@ -167,8 +167,8 @@ namespace ObraRen.QLS
 
 			// The merged values go through the setters, so change handlers are moved and
 			// PropertyChanged fires when a value changes.
-			Form = MergeUtils.Merge(Form, right.Form) as ObraRen.QL.Form;
-			Style = MergeUtils.Merge(Style, right.Style) as Style;
+			Form = MergeUtils.Merge(Form, right.Form);
+			Style = MergeUtils.Merge(Style, right.Style);
 
 		}
 		#endregion //Model Merge
@@ -429,10 +429,10 @@ namespace ObraRen.QLS
 
 		public static FormStyle EssentialDeserializeString(string payload)
 		{
-			var dic = DeserializeModelItems(payload);
+			var items = DeserializeModelItems(payload);
 			// The root is the first record written.
-			var element = dic.Values.Where(it => it.Element is FormStyle).First();
-			return ResolveEssentialReferencesForFormStyle(element.SerializationId, dic);
+			var mainItem = items.Values.Where(it => it.Element is FormStyle).First();
+			return ResolveEssentialReferencesForFormStyle(mainItem.SerializationId, items);
 		}
 
 		/// <summary>
@@ -583,26 +583,22 @@ namespace ObraRen.QLS
 		/// </summary>
 		internal static TermExpression ResolveEssentialReferencesForTermExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 		{
-			var element = (TermExpression)dic[serializationId].Element;
-			return element;
+			return (TermExpression)dic[serializationId].Element;
 		}
 
 		internal static LiteralExpression ResolveEssentialReferencesForLiteralExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 		{
-			var element = (LiteralExpression)dic[serializationId].Element;
-			return element;
+			return (LiteralExpression)dic[serializationId].Element;
 		}
 
 		internal static NumericExpression ResolveEssentialReferencesForNumericExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 		{
-			var element = (NumericExpression)dic[serializationId].Element;
-			return element;
+			return (NumericExpression)dic[serializationId].Element;
 		}
 
 		internal static BooleanLiteralExpression ResolveEssentialReferencesForBooleanLiteralExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
 		{
-			var element = (BooleanLiteralExpression)dic[serializationId].Element;
-			return element;
+			return (BooleanLiteralExpression)dic[serializationId].Element;
 		}
 
 		internal static TernaryExpression ResolveEssentialReferencesForTernaryExpression(string serializationId, IDictionary<string, DeserializationNodeHelper> dic)
@@ -686,8 +682,7 @@ namespace ObraRen.QLS
 			// afterwards.
 			using (var sr = new StreamReader(st, Encoding.UTF8))
 			{
-				var obj = new FormStyle();
-				return obj.EssentialDeserializeFromString(sr.ReadToEnd()) as FormStyle;
+				return new FormStyle().EssentialDeserializeFromString(sr.ReadToEnd()) as FormStyle;
 			}
 		}
 

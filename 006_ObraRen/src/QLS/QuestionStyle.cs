@@ -511,10 +511,10 @@ namespace ObraRen.QLS
         {
             var items = FormStyle.DeserializeModelItems(payload);
             // The root is the first record written.
-            var it = items.Values.Where(node => node.Element is QuestionStyle).First();
+            var mainItem = items.Values.Where(node => node.Element is QuestionStyle).First();
             // References between serialized items are resolved by id through FormStyle, so nested
             // style properties come back linked to this instance.
-            return FormStyle.ResolveEssentialReferencesForQuestionStyle(it.SerializationId, items);
+            return FormStyle.ResolveEssentialReferencesForQuestionStyle(mainItem.SerializationId, items);
         }
 
         public static QuestionStyle EssentialDeserialize(Stream st)
@@ -522,9 +522,7 @@ namespace ObraRen.QLS
             // Disposing the reader also closes the caller's stream.
             using (var reader = new StreamReader(st, Encoding.UTF8))
             {
-                var instance = new QuestionStyle();
-                var val = instance.EssentialDeserializeFromString(reader.ReadToEnd()) as QuestionStyle;
-                return val;
+                return new QuestionStyle().EssentialDeserializeFromString(reader.ReadToEnd()) as QuestionStyle;
             }
         }
 

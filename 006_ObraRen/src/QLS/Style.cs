@@ -508,17 +508,16 @@ namespace ObraRen.QLS
         
         public static Style EssentialDeserializeString(string payload)
         {              
-                var  elements = FormStyle.DeserializeModelItems(payload);            
-                var form = elements.Values.Where(it => it.Element is Style).First();
-                return FormStyle.ResolveEssentialReferencesForStyle(form.SerializationId, elements);        
+                var items = FormStyle.DeserializeModelItems(payload);            
+                var mainItem = items.Values.Where(it => it.Element is Style).First();
+                return FormStyle.ResolveEssentialReferencesForStyle(mainItem.SerializationId, items);        
         }
 
         public static Style EssentialDeserialize(Stream st)
         {
             using (StreamReader streamReader = new StreamReader(st, Encoding.UTF8))
             {
-                var builder = new Style();
-                return (builder.EssentialDeserializeFromString(streamReader.ReadToEnd()) as Style);
+                return new Style().EssentialDeserializeFromString(streamReader.ReadToEnd()) as Style;
             }
 
         }

@@ -600,12 +600,11 @@ namespace ObraRen.QLS
 
         public static StyleDef EssentialDeserializeString(string payload)
         {
-            var allItems = FormStyle.DeserializeModelItems(payload);
+            var items = FormStyle.DeserializeModelItems(payload);
             // The root is the first record written.
-            var me = allItems.Values.Where(it => it.Element is StyleDef).First();
+            var mainItem = items.Values.Where(it => it.Element is StyleDef).First();
             // References are resolved from the serial id found in the payload, not from Id.
-            var result = FormStyle.ResolveEssentialReferencesForStyleDef(me.SerializationId, allItems);
-            return result;
+            return FormStyle.ResolveEssentialReferencesForStyleDef(mainItem.SerializationId, items);
         }
         /// <summary>
         /// Deserializes from a stream an instance in essential format.
@@ -617,10 +616,9 @@ namespace ObraRen.QLS
             // Disposing the reader also closes the given stream.
             using (var tr = new StreamReader(st, Encoding.UTF8))
             {
-                var me = new StyleDef();
                 // The new instance only gives access to the instance method; the result is a
                 // different object built from the text.
-                return me.EssentialDeserializeFromString(tr.ReadToEnd()) as StyleDef;
+                return new StyleDef().EssentialDeserializeFromString(tr.ReadToEnd()) as StyleDef;
             }
         }
 

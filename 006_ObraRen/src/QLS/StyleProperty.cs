@@ -198,7 +198,7 @@ namespace ObraRen.QLS
             // TakeMine is used for both fields, so this element's values win over the other's.
             Key = MergeUtils.Merge(Key, other.Key, EMergeStrategy.TakeMine);
             // The merged result is cast with as, so a non-Expression result becomes null.
-            Value = MergeUtils.Merge(Value, other.Value, EMergeStrategy.TakeMine) as Expression;
+            Value = MergeUtils.Merge(Value, other.Value, EMergeStrategy.TakeMine);
         }
         #endregion // Merge
 
@@ -560,20 +560,18 @@ namespace ObraRen.QLS
         public static StyleProperty EssentialDeserializeString(string payload)
         {
             // The FormStyle will include the contents of this object as well as that this object will have no parents
-            var all = FormStyle.DeserializeModelItems(payload);
+            var items = FormStyle.DeserializeModelItems(payload);
             // The root is the first record written.
-            var typeHelper = all.Values.Where(it => it.Element is StyleProperty).First();
-            return FormStyle.ResolveEssentialReferencesForStyleProperty(typeHelper.SerializationId, all);
+            var mainItem = items.Values.Where(it => it.Element is StyleProperty).First();
+            return FormStyle.ResolveEssentialReferencesForStyleProperty(mainItem.SerializationId, items);
         }
 
         public static StyleProperty EssentialDeserialize(Stream st)
         {
             using (var reader = new StreamReader(st, Encoding.UTF8))
             {
-                StyleProperty newModel = new StyleProperty();
                 // A throwaway instance is created only to reach the instance deserializer.
-                return newModel.EssentialDeserializeFromString(reader.ReadToEnd())
-                    as StyleProperty;
+                return new StyleProperty().EssentialDeserializeFromString(reader.ReadToEnd()) as StyleProperty;
             }
         }
 

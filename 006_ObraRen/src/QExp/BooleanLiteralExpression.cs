@@ -71,7 +71,7 @@ namespace ObraRen.QExp
         throw new ArgumentNullException("action");
       }
 
-      action((Evvidor.Onion.IModelElement)this);
+      action(this);
     }
 
     /// <summary>
@@ -110,10 +110,10 @@ namespace ObraRen.QExp
         throw new ArgumentNullException("errorReporter");
       }
 
-      var localId = this.GetGlobalId();
+      var globalId = this.GetGlobalId();
       if (string.IsNullOrEmpty(this.StringValue))
       {
-        errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.Error, string.Format(System.Globalization.CultureInfo.InvariantCulture, "StringValue is mandatory in BooleanLiteralExpression: {0} but has no value.", localId), this, localId);
+        errorReporter.ReportError(Evvidor.Onion.Validation.ErrorType.Error, string.Format(System.Globalization.CultureInfo.InvariantCulture, "StringValue is mandatory in BooleanLiteralExpression: {0} but has no value.", globalId), this, globalId);
       }
     }
 

@@ -605,8 +605,7 @@ namespace ObraRen.QExp {
 			var dic = new Dictionary<string, DeserializationNodeHelper>();
 			foreach (var item in SerializationUtil.EssentialTokenizer(payload)) {
 				var node = SerializationUtil.ParseEssentialObject(item);
-				var element = DeserializeModelItem(node.TypeInfo, node.Properties);
-				node.Element = element;
+				node.Element = DeserializeModelItem(node.TypeInfo, node.Properties);
 				if(!dic.ContainsKey(node.SerializationId))
 					dic.Add(node.SerializationId, node);
 			}

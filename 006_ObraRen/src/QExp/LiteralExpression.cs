@@ -613,14 +613,14 @@ namespace ObraRen.QExp
 
 		public void EssentialGzipBase64Serialize(string filename)
 		{
-			using (var msInterceptor = new MemoryStream())
+			using (var ms = new MemoryStream())
 			{
-			using (var stream = SerializationUtil.Gzip(msInterceptor))
+			using (var stream = SerializationUtil.Gzip(ms))
 				EssentialSerialize(stream);
 				// This runs after the inner using has disposed the gzip stream, so the compressed
 				// data is complete in the memory stream before it is read. Moving this line inside
 				// the inner using would write truncated data.
-				System.IO.File.WriteAllText(filename, Convert.ToBase64String(msInterceptor.ToArray()));
+				System.IO.File.WriteAllText(filename, Convert.ToBase64String(ms.ToArray()));
 			}
 		}
 
@@ -631,11 +631,11 @@ namespace ObraRen.QExp
 
 		public static LiteralExpression EssentialDeserializeString (string payload)
 		{
-			var itemsAsDictionary = Expression.DeserializeModelItems(payload);
+			var items = Expression.DeserializeModelItems(payload);
 			
             // The root is the first record written.
-            var item = itemsAsDictionary.Values.Where(it => it.Element is LiteralExpression).First();
-			return Expression.ResolveEssentialReferencesForLiteralExpression (item.SerializationId, itemsAsDictionary);
+            var mainItem = items.Values.Where(it => it.Element is LiteralExpression).First();
+			return Expression.ResolveEssentialReferencesForLiteralExpression (mainItem.SerializationId, items);
 		}
 
 		/// <summary>
@@ -647,11 +647,11 @@ namespace ObraRen.QExp
 		{
 			// Disposing the reader closes the given stream. The whole stream is read as UTF-8 text
 			// before parsing.
-			using (StreamReader sw = new StreamReader(st, System.Text.Encoding.UTF8))
+			using (StreamReader sr = new StreamReader(st, System.Text.Encoding.UTF8))
 			{
                 // A blank instance is created only to reach the instance method. The result is a
                 // new object, not this one.
-                return new LiteralExpression().EssentialDeserializeFromString(sw.ReadToEnd()) as LiteralExpression;
+                return new LiteralExpression().EssentialDeserializeFromString(sr.ReadToEnd()) as LiteralExpression;
 			}
 		}
 

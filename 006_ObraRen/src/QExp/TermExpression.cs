@@ -372,16 +372,15 @@ namespace ObraRen.QExp
 
         public static TermExpression EssentialDeserializeString (string payload)
         {
-	        var modelItems = DeserializeModelItems (payload);
-	        var tmp = modelItems.Values.Where (it => it.Element is TermExpression).Single ();
-	        return ResolveEssentialReferencesForTermExpression (tmp.SerializationId, modelItems);
+	        var items = DeserializeModelItems (payload);
+	        var mainItem = items.Values.Where (it => it.Element is TermExpression).Single ();
+	        return ResolveEssentialReferencesForTermExpression (mainItem.SerializationId, items);
         }
 
         public static TermExpression EssentialDeserialize (Stream st)
         {
-	        using (var sw = new StreamReader (st, Encoding.UTF8)) {
-	            var inst = new TermExpression ();
-	            return inst.EssentialDeserializeFromString (sw.ReadToEnd ()) as TermExpression;
+	        using (var sr = new StreamReader (st, Encoding.UTF8)) {
+	            return new TermExpression ().EssentialDeserializeFromString (sr.ReadToEnd ()) as TermExpression;
 	        }
         }
 

@@ -71,14 +71,14 @@ namespace ObraRen.QExp
 				// to this element.
 				if (_Condition != null)
 				{
-					((ModelElement)_Condition).PropertyChanged -= ConditionOnPropertyChanged;
+					_Condition.PropertyChanged -= ConditionOnPropertyChanged;
 				}
 				_Condition = value;
 				// A child's change is re-raised as a change of this property, so listeners on the
 				// parent see edits deep in the tree.
 				if (_Condition != null)
 				{
-					((ModelElement)_Condition).PropertyChanged += ConditionOnPropertyChanged;
+					_Condition.PropertyChanged += ConditionOnPropertyChanged;
 				}
 
 				OnPropertyChanged("Condition");
@@ -98,12 +98,12 @@ namespace ObraRen.QExp
 
 				if (_PositiveExpression != null)
 				{
-					((ModelElement)_PositiveExpression).PropertyChanged -= PositiveExpressionOnPropertyChanged;
+					_PositiveExpression.PropertyChanged -= PositiveExpressionOnPropertyChanged;
 				}
 				_PositiveExpression = value;
 				if (_PositiveExpression != null)
 				{
-					((ModelElement)_PositiveExpression).PropertyChanged += PositiveExpressionOnPropertyChanged;
+					_PositiveExpression.PropertyChanged += PositiveExpressionOnPropertyChanged;
 				}
 
 				OnPropertyChanged("PositiveExpression");
@@ -123,12 +123,12 @@ namespace ObraRen.QExp
 
 				if (_NegativeExpression != null)
 				{
-					((ModelElement)_NegativeExpression).PropertyChanged -= NegativeExpressionOnPropertyChanged;
+					_NegativeExpression.PropertyChanged -= NegativeExpressionOnPropertyChanged;
 				}
 				_NegativeExpression = value;
 				if (_NegativeExpression != null)
 				{
-					((ModelElement)_NegativeExpression).PropertyChanged += NegativeExpressionOnPropertyChanged;
+					_NegativeExpression.PropertyChanged += NegativeExpressionOnPropertyChanged;
 				}
 
 				OnPropertyChanged("NegativeExpression");
@@ -160,15 +160,15 @@ namespace ObraRen.QExp
 
 			if (Condition != null)
 			{
-				((ModelElement)Condition).Visit(action);
+				Condition.Visit(action);
 			}
 			if (PositiveExpression != null)
 			{
-				((ModelElement)PositiveExpression).Visit(action);
+				PositiveExpression.Visit(action);
 			}
 			if (NegativeExpression != null)
 			{
-				((ModelElement)NegativeExpression).Visit(action);
+				NegativeExpression.Visit(action);
 			}
 		}
 
@@ -245,15 +245,15 @@ namespace ObraRen.QExp
 
 			if (Condition != null)
 			{
-				((ModelElement)Condition).BuildElementIndexes(model, this);
+				Condition.BuildElementIndexes(model, this);
 			}
 			if (PositiveExpression != null)
 			{
-				((ModelElement)PositiveExpression).BuildElementIndexes(model, this);
+				PositiveExpression.BuildElementIndexes(model, this);
 			}
 			if (NegativeExpression != null)
 			{
-				((ModelElement)NegativeExpression).BuildElementIndexes(model, this);
+				NegativeExpression.BuildElementIndexes(model, this);
 			}
 		}
 

@@ -655,10 +655,10 @@ namespace ObraRen.QExp
         /// <param name="fileName">File name where the Gzip'ed data will be written.</param>
         public void EssentialGzipSerialize(string fileName)
         {
-            using (var sourceFileStream = File.Create(fileName))
-            using (var destStm = SerializationUtil.Gzip(sourceFileStream))
+            using (var fileStream = File.Create(fileName))
+            using (var gzipStream = SerializationUtil.Gzip(fileStream))
             {
-                EssentialSerialize(destStm);
+                EssentialSerialize(gzipStream);
             }
         }
         /// <summary>
@@ -669,15 +669,15 @@ namespace ObraRen.QExp
         {
             // The gzip stream must be disposed before ToArray so its final compressed block is
             // flushed into the memory stream.
-            using (var fileStm = new MemoryStream())
+            using (var ms = new MemoryStream())
             {
-                using (var destStm = SerializationUtil.Gzip(fileStm))
+                using (var gzipStream = SerializationUtil.Gzip(ms))
                 {
-                    EssentialSerialize(destStm);
+                    EssentialSerialize(gzipStream);
                 }
                 // The base64 text is produced from the fully written buffer, after the inner using
                 // has closed the gzip stream.
-                File.WriteAllText(filename, System.Convert.ToBase64String(fileStm.ToArray()));
+                File.WriteAllText(filename, System.Convert.ToBase64String(ms.ToArray()));
             }
         }
 

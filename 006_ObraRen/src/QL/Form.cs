@@ -821,8 +821,7 @@ public class Form : Model, IHasGlobalId
 			var node = SerializationUtil.ParseEssentialObject(modelItemStr);
 			// Unknown type names produce a null element here, and that null is still stored in the
 			// dictionary.
-			var part = DeserializeModelItem(node.TypeInfo, node.Properties);
-			node.Element = part;
+			node.Element = DeserializeModelItem(node.TypeInfo, node.Properties);
 			// When a serialization id repeats, the first node wins and later ones are dropped.
 			if(!dic.ContainsKey(node.SerializationId))
 				dic.Add(node.SerializationId, node);
@@ -905,7 +904,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.Expression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 				if(dic.ContainsKey("Type")) 
 	 			{
@@ -921,7 +920,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.BinaryExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 	 			if(dic.ContainsKey("Operator")) 
 	 			{
@@ -939,7 +938,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.UnaryExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 	 			if(dic.ContainsKey("Operator")) 
 	 			{
@@ -957,7 +956,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.ParentesisExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 				if(dic.ContainsKey("Type")) 
 	 			{
@@ -971,7 +970,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.TermExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 	 			if(dic.ContainsKey("Identifier")) 
 	 			{
@@ -989,7 +988,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.LiteralExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 	 			if(dic.ContainsKey("Literal")) 
 	 			{
@@ -1007,7 +1006,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.NumericExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 	 			if(dic.ContainsKey("StringValue")) 
 	 			{
@@ -1025,7 +1024,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.BooleanLiteralExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 	 			if(dic.ContainsKey("StringValue")) 
 	 			{
@@ -1043,7 +1042,7 @@ public class Form : Model, IHasGlobalId
 				var model = new ObraRen.QExp.TernaryExpression();
 				if(dic.ContainsKey("Id")) 
 				{
-	               	((Evvidor.Onion.ModelElement)model).Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
+	               	model.Id = Guid.Parse(System.Convert.ToString(dic["Id"], CultureInfo.InvariantCulture));
 	 			}
 				if(dic.ContainsKey("Type")) 
 	 			{

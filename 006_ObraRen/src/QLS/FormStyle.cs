@@ -716,14 +716,12 @@ namespace ObraRen.QLS
 		{
 			var entityMap = new Dictionary<string, DeserializationNodeHelper>();
 			DeserializationNodeHelper helper;
-			IModelElement e;
 			foreach (var item in SerializationUtil.EssentialTokenizer(payload))
 			{
 				helper = SerializationUtil.ParseEssentialObject(item);
 				// Unknown type names give a null element, which is stored anyway; a later cast in
 				// the resolvers then yields null or fails.
-				e = DeserializeModelItem(helper.TypeInfo, helper.Properties);
-				helper.Element = e;
+				helper.Element = DeserializeModelItem(helper.TypeInfo, helper.Properties);
 				// When a serialization id repeats, the first node is kept and later ones are
 				// dropped, though each was still built by DeserializeModelItem.
 				if (!entityMap.ContainsKey(helper.SerializationId))

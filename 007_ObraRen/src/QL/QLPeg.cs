@@ -37,11 +37,10 @@ namespace ObraRen.QL {
             detection = unicodeDetection;
         }
 		/// <summary>
-		/// Both settings are cast from raw numbers into the library's enums; GetProperties hands
-		/// them to the base parser.
+		/// GetProperties hands both settings to the base parser.
 		/// </summary>
-		public static  EncodingClass encodingClass = (EncodingClass)0;
-		public static  UnicodeDetection unicodeDetection = (UnicodeDetection)2;
+		public static  EncodingClass encodingClass = EncodingClass.unicode;
+		public static  UnicodeDetection unicodeDetection = UnicodeDetection.FirstCharIsAscii;
 
 		/// <summary>
 		/// Top rule: the whole input must be one form, optionally preceded by whitespace, followed

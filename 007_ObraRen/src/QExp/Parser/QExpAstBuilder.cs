@@ -166,12 +166,11 @@ namespace ObraRen.QExp.Parser
         }
     
         /// <summary>
-        /// These maps record which rule id each child lookup targets: 30 is Expression2, 10 is
-        /// Expression.
+        /// These maps record which rule id each child lookup targets.
         /// </summary>
-        private static readonly Dictionary<int, object> DicTernaryExpressionCo = new Dictionary<int, object> { { 30 ,EQExpPeg.Expression2 } };
-        private static readonly Dictionary<int, object> DicTernaryExpressionT = new Dictionary<int, object> { { 10 ,EQExpPeg.Expression } };
-        private static readonly Dictionary<int, object> DicTernaryExpressionF = new Dictionary<int, object> { { 10 ,EQExpPeg.Expression } };
+        private static readonly Dictionary<int, object> DicTernaryExpressionCo = new Dictionary<int, object> { { (int)EQExpPeg.Expression2, EQExpPeg.Expression2 } };
+        private static readonly Dictionary<int, object> DicTernaryExpressionT = new Dictionary<int, object> { { (int)EQExpPeg.Expression, EQExpPeg.Expression } };
+        private static readonly Dictionary<int, object> DicTernaryExpressionF = new Dictionary<int, object> { { (int)EQExpPeg.Expression, EQExpPeg.Expression } };
         /// <summary>
         /// Expects children in order condition, then true branch, then false branch; each lookup
         /// starts from the previous node, so the second Expression is found after the first.
@@ -179,11 +178,11 @@ namespace ObraRen.QExp.Parser
         private TernaryExpression BuildTernaryExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            var co = node.GetFirstChildOfType(30);
-            // If no child of id 30 exists, co is null and this call throws NullReferenceException
+            var co = node.GetFirstChildOfType((int)EQExpPeg.Expression2);
+            // If no Expression2 child exists, co is null and this call throws NullReferenceException
             // rather than ArgumentNullException.
-            var t = co.FirstBrotherWithType(10);
-            var f = t.FirstBrotherWithType(10);
+            var t = co.FirstBrotherWithType((int)EQExpPeg.Expression);
+            var f = t.FirstBrotherWithType((int)EQExpPeg.Expression);
             var result = new TernaryExpression();
             BuildSpan(result,node);
             // "as Expression" yields null when the built element is not an Expression, for example
@@ -206,17 +205,16 @@ namespace ObraRen.QExp.Parser
             return BuildTree(node.child_);
         }
     
-        private static readonly Dictionary<int, object> DicUnaryExpressionOp = new Dictionary<int, object> { { 120 ,EQExpPeg.UnaryOperator } };
-        private static readonly Dictionary<int, object> DicUnaryExpressionInner = new Dictionary<int, object> { { 10 ,EQExpPeg.Expression } };
+        private static readonly Dictionary<int, object> DicUnaryExpressionOp = new Dictionary<int, object> { { (int)EQExpPeg.UnaryOperator, EQExpPeg.UnaryOperator } };
+        private static readonly Dictionary<int, object> DicUnaryExpressionInner = new Dictionary<int, object> { { (int)EQExpPeg.Expression, EQExpPeg.Expression } };
         /// <summary>
-        /// Id 120 is UnaryOperator and 10 is Expression; the operand is searched only after the
-        /// operator node.
+        /// The operand Expression is searched only after the UnaryOperator node.
         /// </summary>
         private UnaryExpression BuildUnaryExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            var op = node.GetFirstChildOfType(120);
-            var inner = op.FirstBrotherWithType(10);
+            var op = node.GetFirstChildOfType((int)EQExpPeg.UnaryOperator);
+            var inner = op.FirstBrotherWithType((int)EQExpPeg.Expression);
             var result = new UnaryExpression();
             BuildSpan(result,node);
             // The operator is stored as trimmed source text, not as a Token.
@@ -225,21 +223,21 @@ namespace ObraRen.QExp.Parser
             return result;
         }
     
-        private static readonly Dictionary<int, object> DicBinaryExpressionL = new Dictionary<int, object> { { 60 ,EQExpPeg.BasicExpression } };
-        private static readonly Dictionary<int, object> DicBinaryExpressionOp = new Dictionary<int, object> { { 130 ,EQExpPeg.Operator } };
-        private static readonly Dictionary<int, object> DicBinaryExpressionR = new Dictionary<int, object> { { 10 ,EQExpPeg.Expression } };
+        private static readonly Dictionary<int, object> DicBinaryExpressionL = new Dictionary<int, object> { { (int)EQExpPeg.BasicExpression, EQExpPeg.BasicExpression } };
+        private static readonly Dictionary<int, object> DicBinaryExpressionOp = new Dictionary<int, object> { { (int)EQExpPeg.Operator, EQExpPeg.Operator } };
+        private static readonly Dictionary<int, object> DicBinaryExpressionR = new Dictionary<int, object> { { (int)EQExpPeg.Expression, EQExpPeg.Expression } };
         /// <summary>
-        /// Left operand is a BasicExpression (60), operator is id 130, and the right side is a full
-        /// Expression (10), so a chain such as a + b + c nests to the right: a + (b + c).
+        /// Left operand is a BasicExpression, then the Operator, and the right side is a full
+        /// Expression, so a chain such as a + b + c nests to the right: a + (b + c).
         /// </summary>
         private BinaryExpression BuildBinaryExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
             // Each lookup depends on the previous one being found; a missing child throws
             // NullReferenceException on the next step.
-            var l = node.GetFirstChildOfType(60);
-            var op = l.FirstBrotherWithType(130);
-            var r = op.FirstBrotherWithType(10);
+            var l = node.GetFirstChildOfType((int)EQExpPeg.BasicExpression);
+            var op = l.FirstBrotherWithType((int)EQExpPeg.Operator);
+            var r = op.FirstBrotherWithType((int)EQExpPeg.Expression);
             var result = new BinaryExpression();
             BuildSpan(result,node);
             result.Left = BuildTree(l) as Expression;
@@ -260,20 +258,20 @@ namespace ObraRen.QExp.Parser
             return BuildTree(node.child_);
         }
     
-        private static readonly Dictionary<int, object> DicParentesisExpressionExp = new Dictionary<int, object> { { 10 ,EQExpPeg.Expression } };
+        private static readonly Dictionary<int, object> DicParentesisExpressionExp = new Dictionary<int, object> { { (int)EQExpPeg.Expression, EQExpPeg.Expression } };
         private ParentesisExpression BuildParentesisExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            // Only the inner Expression (id 10) is kept; the parenthesis tokens take no part in
+            // Only the inner Expression is kept; the parenthesis tokens take no part in
             // the built element.
-            var exp = node.GetFirstChildOfType(10);
+            var exp = node.GetFirstChildOfType((int)EQExpPeg.Expression);
             var result = new ParentesisExpression();
             BuildSpan(result,node);
             result.InnerExpression = BuildTree(exp) as Expression;
             return result;
         }
     
-        private static readonly Dictionary<int, object> DicNumberExpressionNe = new Dictionary<int, object> { { 140 ,EQExpPeg.Number } };
+        private static readonly Dictionary<int, object> DicNumberExpressionNe = new Dictionary<int, object> { { (int)EQExpPeg.Number, EQExpPeg.Number } };
         /// <summary>
         /// The number stays as trimmed text in StringValue; no numeric conversion happens here, so
         /// overflow is not checked.
@@ -281,50 +279,50 @@ namespace ObraRen.QExp.Parser
         private NumericExpression BuildNumberExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            var ne = node.GetFirstChildOfType(140);
+            var ne = node.GetFirstChildOfType((int)EQExpPeg.Number);
             var result = new NumericExpression();
             BuildSpan(result,node);
             result.StringValue = BuildStringTrimmed(ne);
             return result;
         }
     
-        private static readonly Dictionary<int, object> DicLiteralExpressionStr = new Dictionary<int, object> { { 360 ,EQExpPeg.STRING_CONTENT } };
+        private static readonly Dictionary<int, object> DicLiteralExpressionStr = new Dictionary<int, object> { { (int)EQExpPeg.STRING_CONTENT, EQExpPeg.STRING_CONTENT } };
         /// <summary>
-        /// Keeps the text between the quotes (STRING_CONTENT, id 360), so the quote characters are
+        /// Keeps the text between the quotes (STRING_CONTENT), so the quote characters are
         /// not part of Literal.
         /// </summary>
         private LiteralExpression BuildLiteralExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            var str = node.GetFirstChildOfType(360);
+            var str = node.GetFirstChildOfType((int)EQExpPeg.STRING_CONTENT);
             var result = new LiteralExpression();
             BuildSpan(result,node);
             result.Literal = BuildStringTrimmed(str);
             return result;
         }
     
-        private static readonly Dictionary<int, object> DicBooleanLiteralExpressionVal = new Dictionary<int, object> { { 230 ,EQExpPeg.BOOL_KEYWORD } };
+        private static readonly Dictionary<int, object> DicBooleanLiteralExpressionVal = new Dictionary<int, object> { { (int)EQExpPeg.BOOL_KEYWORD, EQExpPeg.BOOL_KEYWORD } };
         /// <summary>
         /// Stores the matched keyword text, for example "true", not a parsed bool.
         /// </summary>
         private BooleanLiteralExpression BuildBooleanLiteralExpression(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            var val = node.GetFirstChildOfType(230);
+            var val = node.GetFirstChildOfType((int)EQExpPeg.BOOL_KEYWORD);
             var result = new BooleanLiteralExpression();
             BuildSpan(result,node);
             result.StringValue = BuildStringTrimmed(val);
             return result;
         }
     
-        private static readonly Dictionary<int, object> DicTermId = new Dictionary<int, object> { { 150 ,EQExpPeg.ID } };
+        private static readonly Dictionary<int, object> DicTermId = new Dictionary<int, object> { { (int)EQExpPeg.ID, EQExpPeg.ID } };
         /// <summary>
         /// Keeps the identifier text only; it is not resolved against any declarations here.
         /// </summary>
         private TermExpression BuildTerm(PegNode node)
         {
             if(node == null) throw new ArgumentNullException("node");
-            var id = node.GetFirstChildOfType(150);
+            var id = node.GetFirstChildOfType((int)EQExpPeg.ID);
             var result = new TermExpression();
             BuildSpan(result,node);
             result.Identifier = BuildStringTrimmed(id);

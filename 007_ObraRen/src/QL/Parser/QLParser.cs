@@ -5,6 +5,7 @@ using Evvidor.Onion;
 using Evvidor.Onion.Parsing;
 using Evvidor.Onion.Validation;
 using ObraRen.QExp;
+using ObraRen.QExp.Parser;
 
 namespace ObraRen.QL.Parser
 {
@@ -113,23 +114,6 @@ errorMessages = errorMessages.Replace("<<SEMI>>",  "';'");
 errorMessages = errorMessages.Replace("<<STRING_CONTENT>>",  "'[#x20-#x21#x23-#xFFFF]*'");
 errorMessages = errorMessages.Replace("<<STRING_LITERAL>>",  "' ~QUOTE'");
             return errorMessages;
-        }
-    }
-
-    /// <summary>
-    /// Gives TreePrint a name for each node by looking up its rule id in the parser.
-    /// </summary>
-    internal class NodePrinter
-    {
-        private readonly PegBaseParser _parser;
-
-        internal NodePrinter(PegBaseParser parser)
-        {
-            _parser = parser;
-        }
-        internal string GetNodeName(PegNode n)
-        {
-            return _parser.GetRuleNameFromId(n.id_);
         }
     }
 }

@@ -179,110 +179,110 @@ namespace ObraRen.QLS.Parser
 		/// every ID map uses the same key.
 		/// </summary>
 		private static readonly Dictionary<int,object> DicFormStyleF = new Dictionary<int,object>() {
-			{ 460, (object) EQLSPeg.Form }, };
+			{ (int)EQLSPeg.Form, EQLSPeg.Form }, };
 
 		private static readonly Dictionary<int,object> DicFormStyleS = new Dictionary<int,object>() {
-			{ 10, (object) EQLSPeg.Style }, };
+			{ (int)EQLSPeg.Style, EQLSPeg.Style }, };
 
 		private static readonly Dictionary<int,object> DicStyleNa = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicStyleLa = new Dictionary<int,object>() {
-			{ 440, (object) EQLSPeg.STRING_CONTENT }, };
+			{ (int)EQLSPeg.STRING_CONTENT, EQLSPeg.STRING_CONTENT }, };
 
 		/// <summary>
 		/// DicStyleBi and DicSectionStyleBi hold the same entry, because both styles and sections
 		/// nest StyleDef items.
 		/// </summary>
 		private static readonly Dictionary<int,object> DicStyleBi = new Dictionary<int,object>() {
-			{ 20, (object) EQLSPeg.StyleDef }, };
+			{ (int)EQLSPeg.StyleDef, EQLSPeg.StyleDef }, };
 
 		private static readonly Dictionary<int,object> DicQuestionStyleNaq = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicQuestionStyleSp = new Dictionary<int,object>() {
-			{ 40, (object) EQLSPeg.StyleProperty }, };
+			{ (int)EQLSPeg.StyleProperty, EQLSPeg.StyleProperty }, };
 
 		private static readonly Dictionary<int,object> DicStylePropertyKey = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicStylePropertyExp = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicSectionStyleNa = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicSectionStyleLa = new Dictionary<int,object>() {
-			{ 440, (object) EQLSPeg.STRING_CONTENT }, };
+			{ (int)EQLSPeg.STRING_CONTENT, EQLSPeg.STRING_CONTENT }, };
 
 		private static readonly Dictionary<int,object> DicSectionStyleBi = new Dictionary<int,object>() {
-			{ 20, (object) EQLSPeg.StyleDef }, };
+			{ (int)EQLSPeg.StyleDef, EQLSPeg.StyleDef }, };
 
 		private static readonly Dictionary<int,object> DicTernaryExpressionCo = new Dictionary<int,object>() {
-			{ 110, (object) EQLSPeg.Expression2 }, };
+			{ (int)EQLSPeg.Expression2, EQLSPeg.Expression2 }, };
 
 		private static readonly Dictionary<int,object> DicTernaryExpressionT = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicTernaryExpressionF = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicUnaryExpressionOp = new Dictionary<int,object>() {
-			{ 200, (object) EQLSPeg.UnaryOperator }, };
+			{ (int)EQLSPeg.UnaryOperator, EQLSPeg.UnaryOperator }, };
 
 		private static readonly Dictionary<int,object> DicUnaryExpressionInner = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicBinaryExpressionL = new Dictionary<int,object>() {
-			{ 140, (object) EQLSPeg.BasicExpression }, };
+			{ (int)EQLSPeg.BasicExpression, EQLSPeg.BasicExpression }, };
 
 		private static readonly Dictionary<int,object> DicBinaryExpressionOp = new Dictionary<int,object>() {
-			{ 210, (object) EQLSPeg.Operator }, };
+			{ (int)EQLSPeg.Operator, EQLSPeg.Operator }, };
 
 		private static readonly Dictionary<int,object> DicBinaryExpressionR = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicParentesisExpressionExp = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicNumberExpressionNe = new Dictionary<int,object>() {
-			{ 220, (object) EQLSPeg.Number }, };
+			{ (int)EQLSPeg.Number, EQLSPeg.Number }, };
 
 		private static readonly Dictionary<int,object> DicLiteralExpressionStr = new Dictionary<int,object>() {
-			{ 440, (object) EQLSPeg.STRING_CONTENT }, };
+			{ (int)EQLSPeg.STRING_CONTENT, EQLSPeg.STRING_CONTENT }, };
 
 		private static readonly Dictionary<int,object> DicBooleanLiteralExpressionVal = new Dictionary<int,object>() {
-			{ 310, (object) EQLSPeg.BOOL_KEYWORD }, };
+			{ (int)EQLSPeg.BOOL_KEYWORD, EQLSPeg.BOOL_KEYWORD }, };
 
 		private static readonly Dictionary<int,object> DicTermId = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicFormName = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		/// <summary>
 		/// Forms and if-clauses share this BlockItem entry, since both hold nested block lists.
 		/// </summary>
 		private static readonly Dictionary<int,object> DicFormBi = new Dictionary<int,object>() {
-			{ 470, (object) EQLSPeg.BlockItem }, };
+			{ (int)EQLSPeg.BlockItem, EQLSPeg.BlockItem }, };
 
 		private static readonly Dictionary<int,object> DicQuestionNa = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicQuestionStr = new Dictionary<int,object>() {
-			{ 440, (object) EQLSPeg.STRING_CONTENT }, };
+			{ (int)EQLSPeg.STRING_CONTENT, EQLSPeg.STRING_CONTENT }, };
 
 		private static readonly Dictionary<int,object> DicQuestionTy = new Dictionary<int,object>() {
-			{ 230, (object) EQLSPeg.ID }, };
+			{ (int)EQLSPeg.ID, EQLSPeg.ID }, };
 
 		private static readonly Dictionary<int,object> DicQuestionCalc = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicIfClauseExp = new Dictionary<int,object>() {
-			{ 90, (object) EQLSPeg.Expression }, };
+			{ (int)EQLSPeg.Expression, EQLSPeg.Expression }, };
 
 		private static readonly Dictionary<int,object> DicIfClauseBi = new Dictionary<int,object>() {
-			{ 470, (object) EQLSPeg.BlockItem }, };
+			{ (int)EQLSPeg.BlockItem, EQLSPeg.BlockItem }, };
 		#endregion
 
 
@@ -374,7 +374,7 @@ private FormStyle BuildFormStyle( PegNode node )
 
 			BuildSpan( item, node );
 
-			((StyleDef)item).Name = BuildStringTrimmed( naqChild );
+			item.Name = BuildStringTrimmed( naqChild );
 			BuildAndCollect<StyleProperty>( item.StyleProperties, spChild, DicQuestionStyleSp );
 			return item;
 		}
@@ -412,7 +412,7 @@ private FormStyle BuildFormStyle( PegNode node )
 
 			BuildSpan( item, node );
 
-			((StyleDef)item).Name = BuildStringTrimmed( naChild );
+			item.Name = BuildStringTrimmed( naChild );
 			item.Label = BuildStringTrimmed( laChild );
 			BuildAndCollect<StyleDef>( item.StyleDefinitions, biChild, DicSectionStyleBi );
 			return item;
@@ -873,7 +873,7 @@ private FormStyle BuildFormStyle( PegNode node )
 
 			BuildSpan( item, node );
 
-			((ObraRen.QL.Block)item).Name = BuildStringTrimmed( naChild );
+			item.Name = BuildStringTrimmed( naChild );
 			item.Label = BuildStringTrimmed( strChild );
 			item.Type = BuildStringTrimmed( tyChild );
 			

@@ -3,6 +3,7 @@ using Evvidor.Onion.Parsing;
 using Evvidor.Onion.Validation;
 using System.IO;
 using System.Globalization;
+using ObraRen.QExp.Parser;
 
 namespace ObraRen.QLS.Parser
 {
@@ -142,18 +143,4 @@ namespace ObraRen.QLS.Parser
     }
 
         #endregion
-
-    /// <summary>
-    /// This converter function is called by PrintTree during ast printing operation.
-    /// It converts a numeric tree node id into a string rule-name defined by ruleid number.
-    /// </summary>
-    internal class NodePrinter
-    {
-        private readonly PegBaseParser _parser;
-        internal NodePrinter(PegBaseParser parser) { _parser = parser; }
-        /// <summary>
-        /// Delegates to the parser so that names stay in step with the rule enum.
-        /// </summary>
-        internal string GetNodeName(PegNode n) { return _parser.GetRuleNameFromId(n.id_); }
-    }
 }

@@ -16,10 +16,7 @@ namespace Evvidor.Editors
 		{
 			ClassType,
 			AttributeType,
-			RoleType,
-			Element = ClassType,
-			Identifier = AttributeType,
-			Keyword = RoleType
+			RoleType
 		}
 
 		private ItemType type;

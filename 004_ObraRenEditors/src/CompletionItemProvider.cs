@@ -19,16 +19,16 @@ namespace ObraRen.Editors
             // the enum is suggested with no change here.
             foreach (var questionType in Enum.GetValues(typeof(QuestionType)))
             {
-                QuestionTypes.Add(new CompletionItem { Name = questionType.ToString().ToLower(), Type= CompletionItem.ItemType.Element, Description = questionType.ToString() + " Description." });
+                QuestionTypes.Add(new CompletionItem { Name = questionType.ToString().ToLower(), Type= CompletionItem.ItemType.ClassType, Description = questionType.ToString() + " Description." });
             }
 
             // Fixed set of style keys; a new key must be added here by hand to appear in
             // suggestions.
             StylePropertyKeys = new List<CompletionItem>();
-            StylePropertyKeys.Add(new CompletionItem { Name = "Color", Type = CompletionItem.ItemType.Identifier, Description = "Color Description." });
-            StylePropertyKeys.Add(new CompletionItem { Name = "Control", Type = CompletionItem.ItemType.Identifier, Description = "Control Description." });
-            StylePropertyKeys.Add(new CompletionItem { Name = "FontStyle", Type = CompletionItem.ItemType.Identifier, Description = "FontStyle Description." });
-            StylePropertyKeys.Add(new CompletionItem { Name = "Font", Type = CompletionItem.ItemType.Identifier, Description = "Font Description." });
+            StylePropertyKeys.Add(new CompletionItem { Name = "Color", Type = CompletionItem.ItemType.AttributeType, Description = "Color Description." });
+            StylePropertyKeys.Add(new CompletionItem { Name = "Control", Type = CompletionItem.ItemType.AttributeType, Description = "Control Description." });
+            StylePropertyKeys.Add(new CompletionItem { Name = "FontStyle", Type = CompletionItem.ItemType.AttributeType, Description = "FontStyle Description." });
+            StylePropertyKeys.Add(new CompletionItem { Name = "Font", Type = CompletionItem.ItemType.AttributeType, Description = "Font Description." });
         }
 
         public static List<CompletionItem> QuestionTypes { get; private set; }

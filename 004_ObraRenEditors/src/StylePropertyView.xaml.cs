@@ -40,7 +40,7 @@ namespace ObraRen.Editors
 
             if (styleProperty != null && styleProperty.Key != null && PredefinedStyleProperties.Properties.ContainsKey(styleProperty.Key))
             {
-                PredefinedStyleProperties.Properties[styleProperty.Key].Values.ToList().ForEach(V => e.Collection.Add(new CompletionItem { Name= V, Type= CompletionItem.ItemType.Keyword, Description = V}));
+                PredefinedStyleProperties.Properties[styleProperty.Key].Values.ToList().ForEach(V => e.Collection.Add(new CompletionItem { Name= V, Type= CompletionItem.ItemType.RoleType, Description = V}));
             }
         }
     }

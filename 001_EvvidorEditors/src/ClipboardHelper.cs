@@ -37,7 +37,7 @@ namespace Evvidor.Editors
 		/// same clipboard can be pasted again, and items of an unsuitable type are skipped without
 		/// using an index.
 		/// </summary>
-		public static void Past(ModelCollection collection, int insertionIndex)
+		public static void Paste(ModelCollection collection, int insertionIndex)
 		{
 			foreach (var item in data)
 			{

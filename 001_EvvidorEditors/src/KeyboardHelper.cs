@@ -10,11 +10,10 @@ namespace Evvidor.Editors
 
 		public static bool IsShiftPressed()
 		{
-			// Bit 1 of KeyStates is Down, so this checks whether either Shift key is held.
-			bool retVal =
-			(byte)(((byte)Keyboard.GetKeyStates(Key.LeftShift)) & 1) > 0 ||
-			(byte)(((byte)Keyboard.GetKeyStates(Key.RightShift)) & 1) > 0;
-			return retVal;
+			// Checks whether either Shift key is held down.
+			return
+			(Keyboard.GetKeyStates(Key.LeftShift) & KeyStates.Down) == KeyStates.Down ||
+			(Keyboard.GetKeyStates(Key.RightShift) & KeyStates.Down) == KeyStates.Down;
 		}
 		#endregion
 
@@ -22,10 +21,9 @@ namespace Evvidor.Editors
 
 		public static bool IsCtrlPressed()
 		{
-			bool retVal =
-				(byte)(((byte)Keyboard.GetKeyStates(Key.LeftCtrl)) & 1) > 0 ||
-				(byte)(((byte)Keyboard.GetKeyStates(Key.RightCtrl)) & 1) > 0;
-			return retVal;
+			return
+				(Keyboard.GetKeyStates(Key.LeftCtrl) & KeyStates.Down) == KeyStates.Down ||
+				(Keyboard.GetKeyStates(Key.RightCtrl) & KeyStates.Down) == KeyStates.Down;
 		}
 
 		#endregion

@@ -11,13 +11,13 @@ namespace Evvidor.Editors
         /// </summary>
         public static readonly DependencyProperty IndentProperty =
                 DependencyProperty.RegisterAttached("Indent", typeof(int), typeof(StackPanelBehavior), new FrameworkPropertyMetadata(0, FrameworkPropertyMetadataOptions.AffectsMeasure | FrameworkPropertyMetadataOptions.AffectsArrange | FrameworkPropertyMetadataOptions.AffectsParentMeasure | FrameworkPropertyMetadataOptions.AffectsParentArrange));
-        public static int GetIndent(StackPanel StackPanel)
+        public static int GetIndent(StackPanel stackPanel)
         {
-            return (int)StackPanel.GetValue(IndentProperty);
+            return (int)stackPanel.GetValue(IndentProperty);
         }
-        public static void SetIndent(StackPanel StackPanel, int value)
+        public static void SetIndent(StackPanel stackPanel, int value)
         {
-            StackPanel.SetValue(IndentProperty, value);
+            stackPanel.SetValue(IndentProperty, value);
         }
 
         /// <summary>

@@ -13,13 +13,13 @@ namespace Evvidor.Editors
     {
         public static readonly DependencyProperty HasToolTipProperty =
                 DependencyProperty.RegisterAttached("HasToolTip", typeof(bool), typeof(ToolTipBehavior), new FrameworkPropertyMetadata(false, new PropertyChangedCallback(ToolTipBehavior.HasToolTipPropertyChanged)));
-        public static bool GetHasToolTip(ContentPresenter ContentPresenter)
+        public static bool GetHasToolTip(ContentPresenter contentPresenter)
         {
-            return (bool)ContentPresenter.GetValue(HasToolTipProperty);
+            return (bool)contentPresenter.GetValue(HasToolTipProperty);
         }
-        public static void SetHasToolTip(ContentPresenter ContentPresenter, bool value)
+        public static void SetHasToolTip(ContentPresenter contentPresenter, bool value)
         {
-            ContentPresenter.SetValue(HasToolTipProperty, value);
+            contentPresenter.SetValue(HasToolTipProperty, value);
         }
 
         static void HasToolTipPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -28,11 +28,11 @@ namespace Evvidor.Editors
             // not remove them.
             if ((bool)e.NewValue)
             {
-                var ContentPresenter = d as ContentPresenter;
+                var contentPresenter = d as ContentPresenter;
                 // The ToolTip is wired on Loaded, because the presenter's ToolTip is expected to
                 // be set by then.
-                ContentPresenter.Loaded += ToolTipBehavior_Loaded;
-                ContentPresenter.MouseLeftButtonDown += contentPresenter_MouseLeftButtonDown;
+                contentPresenter.Loaded += ToolTipBehavior_Loaded;
+                contentPresenter.MouseLeftButtonDown += contentPresenter_MouseLeftButtonDown;
             }
         }
 

@@ -19,7 +19,7 @@ namespace ObraRen.Tests
             ClipboardHelper.Clear();
             ClipboardHelper.Mode = ClipboardMode.Copy;
             ClipboardHelper.Take(b);
-            ClipboardHelper.Past(collection, 0);
+            ClipboardHelper.Paste(collection, 0);
             Assert.Equal(new[] { null, "a", "b", "b" }, blocks.Select(q => q == null ? null : q.Name));
             Assert.Equal(blocks.Where(q => q != null), collection);
 

@@ -194,7 +194,7 @@ namespace Evvidor.Editors.Text
                     if (KeyboardHelper.IsCtrlPressed())
                     {
                         // Pasted at the position of the item under the caret.
-                        ClipboardHelper.Past(this.Collection, this.GetItemIndex(textEditor.DataContext));
+                        ClipboardHelper.Paste(this.Collection, this.GetItemIndex(textEditor.DataContext));
                         e.Handled = true;
                     }
                     break;
@@ -332,8 +332,8 @@ namespace Evvidor.Editors.Text
 
         private void FocusOnNewElement()
         {
-            var EmptyEditor = this.DocumentPanel.Editors.FirstOrDefault(E => E.DataContext == null && !E.IsReadOnly);
-            if (EmptyEditor != null) KeyboardHelper.SetFocus(EmptyEditor);
+            var emptyEditor = this.DocumentPanel.Editors.FirstOrDefault(E => E.DataContext == null && !E.IsReadOnly);
+            if (emptyEditor != null) KeyboardHelper.SetFocus(emptyEditor);
         }
 
         /// <summary>

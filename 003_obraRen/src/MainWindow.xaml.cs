@@ -213,55 +213,50 @@ namespace obraRen
 				var p = new QLSParser();
 				FormStyle result = null;
 
-				using (var strWriter = new StringWriter())
-				{
-					var errorReporter = new SimpleErrorReporter();
-					// A failed parse may still return a partial model. The model is kept in result
-					// until Success is checked.
-					var res = p.Parse(source, "", errorReporter);
-					result = res.Model;
+				var errorReporter = new SimpleErrorReporter();
+				// A failed parse may still return a partial model. The model is kept in result
+				// until Success is checked.
+				var res = p.Parse(source, "", errorReporter);
+				result = res.Model;
+				
+				// A successful parse that built no model is handled as a failed one.
+				if (res.Success && res.Model != null) {
+					res.Model.BuildModelIndexes();
 					
-					// A successful parse that built no model is handled as a failed one.
-					if (res.Success && res.Model != null) {
-						if (res.Model != null) {
-							res.Model.BuildModelIndexes();
-						}
+					var validator = new QlsModelValidator();
+					bool valid = validator.ValidateModel(res.Model, errorReporter);
+					if (valid) {
+						ReportNoError();
 						
-						var validator = new QlsModelValidator();
-						bool valid = validator.ValidateModel(res.Model, errorReporter);
-						if (valid) {
-							ReportNoError();
-							
-							ObraRen.Models.QLSInference.Infer(res.Model);
-						}
-						else {
-							ReportErrors(errorReporter);
-							
-							// Entries typed Error or Fatal drop the model. Warning and info entries
-							// still let inference and rendering go ahead.
-							bool hasFatals = errorReporter.Errors.Any(e => e.ErrorType == ErrorType.Error || e.ErrorType == ErrorType.Fatal);
-							if (hasFatals) {
-								result = null;
-
-							}
-							else {
-								ObraRen.Models.QLSInference.Infer(res.Model);
-							}
-						}
-						
-						// The structured view gets the model even when it has errors, so it can be
-						// edited and checked again.
-						this.formStyleView.DataContext = res.Model;
-						// A new handler is attached on each successful parse. Earlier models keep
-						// their handlers as long as they exist.
-						res.Model.PropertyChanged += Model_PropertyChanged;
-
+						ObraRen.Models.QLSInference.Infer(res.Model);
 					}
 					else {
-						result = null;
+						ReportErrors(errorReporter);
 						
-						ReportError(res);
+						// Entries typed Error or Fatal drop the model. Warning and info entries
+						// still let inference and rendering go ahead.
+						bool hasFatals = errorReporter.Errors.Any(e => e.ErrorType == ErrorType.Error || e.ErrorType == ErrorType.Fatal);
+						if (hasFatals) {
+							result = null;
+
+						}
+						else {
+							ObraRen.Models.QLSInference.Infer(res.Model);
+						}
 					}
+					
+					// The structured view gets the model even when it has errors, so it can be
+					// edited and checked again.
+					this.formStyleView.DataContext = res.Model;
+					// A new handler is attached on each successful parse. Earlier models keep
+					// their handlers as long as they exist.
+					res.Model.PropertyChanged += Model_PropertyChanged;
+
+				}
+				else {
+					result = null;
+					
+					ReportError(res);
 				}
 				
 				return result;
@@ -333,8 +328,6 @@ namespace obraRen
 			lvErrors.Items.Clear();
 			lvErrors.Visibility = Visibility.Visible;
 
-			IList<ErrorEntry> errorEntryList = new List<ErrorEntry>();
-
 			int i = 0;
 			
 			foreach (var input in errorReporter.Errors)
@@ -349,7 +342,6 @@ namespace obraRen
 					ModelElement = input.ModelElement
 				};
 
-				errorEntryList.Add(error);
 				lvErrors.Items.Add(error);
 			}
 			

@@ -181,7 +181,7 @@ namespace ObraRen.QLS
         /// <param name="errorReporter"> The error reporter to use to report general errors.</param>
         /// <returns>The model deserialized to an object.</returns>
         /// <remarks>If the file cannot be loaded, an error of ErrorType
-        /// Fatal is repored, and the function returns null.</remarks>
+        /// Fatal is reported, and the function returns null.</remarks>
         public new static QuestionStyle DeserializeFile(string fileName, ESerializationFormat serializationFormat, IErrorReporter errorReporter)
         {
             try
